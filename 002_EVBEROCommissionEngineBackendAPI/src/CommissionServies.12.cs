@@ -1,0 +1,139 @@
+using EVBERO.CommissionEngine.BackendAPIs.DataContract;
+using EVBERO.CommissionEngine.BackendAPIs.Servies.Interface;
+using EVBERO.CommissionEngine.Core.Domain;
+using EVBERO.CommissionEngine.Core.Persistence.Interfaces;
+using EVBERO.CommissionEngine.DummyData;
+using EVBERO.CommissionEngine.ExternalIntegrations;
+using EVBERO.Utilities;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
+{
+    public partial class CommissionServies : ICommissionServies
+    {
+        /// <summary>
+        /// Builds one report row per payout transaction that passes the filters. Rows follow the
+        /// dealer grouping order. An empty list is returned when nothing matches.
+        /// </summary>
+        public async Task<List<PayoutCommissionReport>> GetPayoutListModal(DateTime? dateFrom, DateTime? dateTo, string distributor, string area, int regionId, int segmentId, string dealer, int paymentStatus, int requesterId, long cycleFrequencyId)
+        {
+            List<PayoutCommissionReport> transactions = new();
+            // Moves the upper bound to the last millisecond of that day so records from any time
+            // on the end date are included, e.g. 2.1.x 00:00 becomes 2.1.x 23:59:59.999.
+            if (dateTo != null)
+                dateTo = ((DateTime)dateTo).AddDays(1).AddMilliseconds(-1);
+
+            var requesters = new List<RequesterDto>();
+            var requestersCode = new List<string>();
+            // Requester codes are looked up only when some location or dealer filter is set; area
+            // "0" means no area. When the filter is on but the lookup returns null, the list stays
+            // empty and is still passed with the flag set.
+            bool filterRequesterCodes = !string.IsNullOrWhiteSpace(dealer) || !string.IsNullOrWhiteSpace(distributor) || area != "0" || regionId > 0 || segmentId > 0;
+            if (filterRequesterCodes)
+            {
+                requesters = await LopkupsIntegration.GetRequesterDetailsWithFilter(dealer, distributor, area, regionId, segmentId);
+                if (requesters != null)
+                    requestersCode = requesters.Select(x => x.Code).ToList();
+            }
+            var tr = await unityOfWork.PayoutTransactions.GetPayoutTransactionsInclude(dateFrom, dateTo, dealer, paymentStatus, cycleFrequencyId, filterRequesterCodes, requestersCode);
+            if (tr != null && tr.Count > 0)
+            {
+                var schemasIds = tr.ToList().Select(p => p.SchemaID).ToList();
+                var groupBy = tr.GroupBy(p => p.DealerCode);
+                var schemas = await unityOfWork.Schemas.ListAllAsync(p => schemasIds.Contains(p.ID));
+
+                foreach (var item in groupBy)
+                    foreach (var carr in item.ToList())
+                    {
+                        // First throws if a transaction's schema was not loaded; every SchemaID
+                        // comes from these same transactions, so each should be present.
+                        var schema = schemas.ToList().First(p => (p.ID == carr.SchemaID));
+                        // The requester filter is a substring test on the schema query text, so
+                        // requesterId 1 also matches a query that contains 11 or 21. A requesterId
+                        // of 0 keeps every schema.
+                        if (schema.Query.Contains(requesterId.ToString()) || requesterId == 0)
+                        {
+
+                            var nc = new PayoutCommissionReport();
+                            // Amounts are formatted with three decimals, e.g. 12.5 becomes
+                            // "12.500".
+                            nc.Amount = string.Format("{0:0.000}", carr.Amount);
+                            nc.GrossAmount = string.Format("{0:0.000}", carr.GrossAmount);
+                            nc.Cycle = carr.CommissionTransaction.Cycle.ID.ToString();
+                            nc.Schema = schema.Name;
+                            // The cast throws when RunDateTime has no value.
+                            nc.CycleDate = (DateTime)carr.CommissionTransaction.RunDateTime;
+                            nc.Dealer = carr.DealerCode;
+                            nc.Status = ((Common.DataContract.PaymentStatusEnum)carr.PaymentStatusId).ToString();
+                            // CommissionMeritedClassId is a comma-separated list of requester ids;
+                            // each is parsed with int.Parse, so a blank or non-numeric entry
+                            // throws and fails the whole report. Underscores in the enum names
+                            // become spaces, e.g. "1,2" turns into two names joined by ", ".
+                            nc.DistributionChannel = string.Join(", ", schema.CommissionMeritedClassId.Split(',').Select(c => ((Common.DataContract.Requester)int.Parse(c)).ToString().Replace("_", " ")));
+                            nc.PaidAs = schema.PaymentMethod != null ? ((Common.DataContract.PaymentMethod)schema.PaymentMethod).ToString() : "";
+                            nc.PaymentDate = carr.LastUpdateDate;
+                            transactions.Add(nc);
+                        }
+                    }
+            }
+            return transactions;
+        }
+
+        /// <summary>
+        /// Sums payout Amount per payment status over the same filtered transactions as
+        /// GetPayoutListModal, giving one entry per status.
+        /// </summary>
+        public async Task<List<TotalPayoutCommissions>> GetTotalPayoutCommissions(DateTime? dateFrom, DateTime? dateTo, string distributor, string area, int regionId, int segmentId, string dealer, int paymentStatus, int requesterId, long cycleFrequencyId)
+        {
+            List<TotalPayoutCommissions> transactions = new();
+            if (dateTo != null)
+                dateTo = ((DateTime)dateTo).AddDays(1).AddMilliseconds(-1);
+            var requesters = new List<RequesterDto>();
+            var requestersCode = new List<string>();
+            bool filterRequesterCodes = !string.IsNullOrWhiteSpace(dealer) || !string.IsNullOrWhiteSpace(distributor) || area != "0" || regionId > 0 || segmentId > 0;
+            if (filterRequesterCodes)
+            {
+                requesters = await LopkupsIntegration.GetRequesterDetailsWithFilter(dealer, distributor, area, regionId, segmentId);
+                if (requesters != null)
+                    requestersCode = requesters.Select(x => x.Code).ToList();
+            }
+            var tr = await unityOfWork.PayoutTransactions.GetPayoutTransactionsInclude(dateFrom, dateTo, dealer, paymentStatus, cycleFrequencyId, filterRequesterCodes, requestersCode);
+            if (tr != null && tr.Count > 0)
+            {
+                var schemasIds = tr.ToList().Select(p => p.SchemaID).ToList();
+                var groupBy = tr.GroupBy(p => p.DealerCode);
+                var schemas = await unityOfWork.Schemas.ListAllAsync(p => schemasIds.Contains(p.ID));
+                foreach (var item in groupBy)
+                    foreach (var carr in item.ToList())
+                    {
+                        var schema = schemas.ToList().First(p => (p.ID == carr.SchemaID));
+                        if (schema.Query.Contains(requesterId.ToString()) || requesterId == 0)
+                        {
+                            var statusId = carr.PaymentStatusId;
+                            var status =
+ ((Common.DataContract.PaymentStatusEnum)carr.PaymentStatusId).ToString();
+                            var amount = carr.Amount;
+                            // Entries are keyed by the status name, so each status appears only
+                            // once; the first transaction seen for a status creates its entry and
+                            // the later ones add to its Total.
+                            int r = transactions.FindIndex(r => r.Status == status);
+                            if (r >= 0)
+                            {
+                                var summ = transactions.ElementAt(r);
+                                summ.Total = summ.Total + amount;
+                            }
+                            else
+                            {
+                                transactions.Add(new TotalPayoutCommissions{Total = amount, Status = status, StatusId = statusId });
+                            }
+                        }
+                    }
+            }
+
+            return transactions;
+        }
+    }
+}
