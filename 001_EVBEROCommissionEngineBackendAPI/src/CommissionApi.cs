@@ -177,7 +177,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
               {
                   try
                   {
-                      var cyclSchemas = await commissionServies.GetAllSchemasPerCommissionCycle(commissionCycleId,distributionChannelId,dealerCode, includeNonAchived);
+                      var cyclSchemas = await commissionServies.GetCycleTransactionsSchemas(commissionCycleId,distributionChannelId,dealerCode, includeNonAchived);
 
                       return Results.Ok(cyclSchemas);
                   }
@@ -331,7 +331,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
                async (
                    [FromQuery] long cycleTransactionID,
                    [FromQuery] long schemaID,
-                   [FromQuery] List<string> dealerCodes,
+                   [FromQuery] string[] dealerCodes,
                    [FromQuery] long status,
                    [FromQuery] string changedBy,
                    [FromQuery] double? newAmount,
@@ -340,7 +340,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
                {
                    try
                    {
-                       var result = await commissionServies.ChangeEvaluationResultStatus(cycleTransactionID, schemaID,dealerCodes, status, changedBy, newAmount);
+                       var result = await commissionServies.ChangeEvaluationResultStatus(cycleTransactionID, schemaID,dealerCodes.ToList(), status, changedBy, newAmount);
 
                        return Results.Ok(result);
                    }
@@ -357,7 +357,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
 
                        return Results.Ok(classes);
                    }
-                   catch (Exception ex) { return Results.BadRequest(ex); }
+                   catch (Exception ex) { return Results.BadRequest(ex.Message); }
                });
 
             app.MapGet("/Commission/GetRegions",
@@ -370,7 +370,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
 
                        return Results.Ok(regions);
                    }
-                   catch (Exception ex) { return Results.BadRequest(ex); }
+                   catch (Exception ex) { return Results.BadRequest(ex.Message); }
                });
 
             app.MapGet("/Commission/GetAreas",
@@ -383,7 +383,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
 
                        return Results.Ok(areas);
                    }
-                   catch (Exception ex) { return Results.BadRequest(ex); }
+                   catch (Exception ex) { return Results.BadRequest(ex.Message); }
                });
 
             app.MapGet("/Commission/GetRequesterDetails",
@@ -396,7 +396,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
 
                        return Results.Ok(classes);
                    }
-                   catch (Exception ex) { return Results.BadRequest(ex); }
+                   catch (Exception ex) { return Results.BadRequest(ex.Message); }
                });
 
             app.MapGet("/Commission/GetCommissionEarningsDetails",
@@ -571,9 +571,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
                {
                    try
                    {
-                       await commissionServies.GetDealerDailyReport(distributor, area, regionId, segmentId, dealer, summary);
+                       var report = await commissionServies.GetDealerDailyReport(distributor, area, regionId, segmentId, dealer, summary);
 
-                       return Results.Ok();
+                       return Results.Ok(report);
                    }
                    catch (Exception ex) { return Results.BadRequest(ex.Message); }
                });
@@ -589,9 +589,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
                {
                    try
                    {
-                       await commissionServies.GetInstantCommissionReport(dateFrom, dateTo, dealerCode, groupType);
+                       var report = await commissionServies.GetInstantCommissionReport(dateFrom, dateTo, dealerCode, groupType);
 
-                       return Results.Ok();
+                       return Results.Ok(report);
                    }
                    catch (Exception ex) { return Results.BadRequest(ex.Message); }
                });
@@ -606,9 +606,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
                {
                    try
                    {
-                       await commissionServies.GetCommissionSummaryReport(dateFrom, dateTo, dealerCode, groupType);
+                       var report = await commissionServies.GetCommissionSummaryReport(dateFrom, dateTo, dealerCode, groupType);
 
-                       return Results.Ok();
+                       return Results.Ok(report);
                    }
                    catch (Exception ex) { return Results.BadRequest(ex.Message); }
                });
@@ -654,7 +654,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
                {
                    try
                    {
-                       var commissions = await commissionServies.GetTotalPayoutCommissionsByStatus(dateFrom, dateTo, distributor, area, regionID, segmentId, dealer, paymentStatus, requesterId, cycleFrequencyId);
+                       var commissions = await commissionServies.GetTotalPayoutCommissions(dateFrom, dateTo, distributor, area, regionID, segmentId, dealer, paymentStatus, requesterId, cycleFrequencyId);
 
                        return Results.Ok(commissions);
                    }

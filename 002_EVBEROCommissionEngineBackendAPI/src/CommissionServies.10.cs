@@ -11,6 +11,8 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation;
 
 public partial class CommissionServies : ICommissionServies
 {
+    // Read by GetRevenueShareReport only, which no endpoint reaches; nothing assigns it.
+    private readonly IStocksPortalWorkerRepository stocksPortalWorkerRepository;
     /// <summary>
     /// Builds one general report row per dealer from the filtered evaluation results. It returns an
     /// empty list when nothing matches and null when any step throws.

@@ -120,14 +120,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                     result.Add(row);
                                 }
 
-                                var elements = r.Element.Where(e => e.Result != null).ToList();
+                                var elements = new[] { r.Element }.Where(e => e.Result != null).ToList();
                                 // Results whose elements all have a null Result add nothing to the
                                 // row.
                                 if (elements == null || elements.Count == 0) return;
                                 // These sums cover the whole dealer group, not just the current
                                 // result. They are recalculated on every pass and never written to
                                 // the row.
-                                var filteredRewardingElems = evaluationResultsGroup.Where(r => r.Element.Select(e => e.Code).Intersect(fullElementList.Where(f => f.Reward == true).Select(e => e.Code)).Any()).ToList();
+                                var filteredRewardingElems = evaluationResultsGroup.Where(r => new[] { r.Element }.Select(e => e.Code).Intersect(fullElementList.Where(f => f.Reward == true).Select(e => e.Code)).Any()).ToList();
 
                                 double grossAmount = 0;
                                 double netAmount = 0;
@@ -136,13 +136,13 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                 {
                                     filteredRewardingElems.ForEach(r =>
                                     {
-                                        grossAmount += r.Element.Where(e => e.Result != null && e.Result.GrossAmount != null).Select(e => e.Result.GrossAmount.Value).Sum();
-                                        netAmount += r.Element.Where(e => e.Result != null && e.Result.Amount != null).Select(e => e.Result.Amount.Value).Sum();
+                                        grossAmount += new[] { r.Element }.Where(e => e.Result != null && e.Result.GrossAmount != null).Select(e => e.Result.GrossAmount.Value).Sum();
+                                        netAmount += new[] { r.Element }.Where(e => e.Result != null && e.Result.Amount != null).Select(e => e.Result.Amount.Value).Sum();
                                     });  
                                 }
 
-                                Element gross = r.Element.Where(e => e.Code == ElementsCodes.G).FirstOrDefault();
-                                Element returns = r.Element.Where(e => e.Code == ElementsCodes.R).FirstOrDefault();
+                                Element gross = new[] { r.Element }.Where(e => e.Code == ElementsCodes.G).FirstOrDefault();
+                                Element returns = new[] { r.Element }.Where(e => e.Code == ElementsCodes.R).FirstOrDefault();
                                 if (gross != null)
                                 {
                                     // Only the G element's amounts are added to the earnings. If

@@ -5,6 +5,7 @@ using EVBERO.CommissionEngine.Core.Domain;
 using EVBERO.CommissionEngine.Core.Persistence.Interfaces;
 using EVBERO.CommissionEngine.DummyData;
 using EVBERO.CommissionEngine.ExternalIntegrations;
+using StatusEnum = EVBERO.CommissionEngine.Common.DataContract.StatusEnum;
 
 namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 {

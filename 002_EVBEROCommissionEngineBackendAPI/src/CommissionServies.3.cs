@@ -389,12 +389,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
         public async Task<List<DealerGeneralReportItem>> GetDealerGeneralReport(int? channel, string dealerCode, DateTime? fromDate, DateTime? toDate)
         {
-            return await unityOfWork.Report.GetDealerGeneralReport(channel, dealerCode, fromDate, toDate); ;
-        }
-
-        public async Task<List<DealerEarningsReportItem>> GetDealerEarningsReport(int? channel, string dealerCode, DateTime? fromDate, DateTime? toDate)
-        {
-            return await unityOfWork.Report.GetDealerEarningsReport(channel, dealerCode, fromDate, toDate); ;
+            return await GetReportForCommissionCalculation(channel, dealerCode, fromDate, toDate); ;
         }
 
     }

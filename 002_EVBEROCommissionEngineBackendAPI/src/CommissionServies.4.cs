@@ -145,7 +145,7 @@ public partial class CommissionServies : ICommissionServies
     public async Task<List<FailedPayoutCommissionReport>> GetFailedPayoutCommissions(DateTime? dateFrom, DateTime? dateTo, string distributor, string area, int regionId, int segmentId, string dealer, int requesterId)
     {
 
-       var failedCommissions= await CommissionDummyData.GetFailedPayoutCommissions(dateFrom,  dateTo,  distributor,  area , regionId,  segmentId,  dealer,  requesterId);
+       var failedCommissions= await GetFailedPayoutCommissionReport(dateFrom,  dateTo,  distributor,  area , regionId,  segmentId,  dealer,  requesterId);
 
         #region New
 
@@ -297,7 +297,7 @@ public partial class CommissionServies : ICommissionServies
         {             
             // The date format is yyyy-MM-dd so that the values passed to the stored procedure do
             // not depend on culture.
-            DataTable resultSP = unityOfWork.ExecuteStoreProcedure(string.Format(dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"), dealerCode), null);
+            DataTable resultSP = unityOfWork.ExecuteStoreProcedure("GetInstantCommissionPivotReport", new object[] { dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"), dealerCode });
             var result = (List<GetInstantCommissionPivotReportResult>)DataTableHelper.ToList<GetInstantCommissionPivotReportResult>(resultSP);
             if (result != null && result.Count > 0)
             {
@@ -391,7 +391,7 @@ public partial class CommissionServies : ICommissionServies
         List<CommissionSummary> commissionSummaries = new List<CommissionSummary>();
         try
         {
-            DataTable resultSP = unityOfWork.ExecuteStoreProcedure(string.Format(dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"), dealerCode), null);
+            DataTable resultSP = unityOfWork.ExecuteStoreProcedure("GetDealerCommissionData", new object[] { dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"), dealerCode });
             var result = (List<GetDealerCommissionDataResult>)DataTableHelper.ToList<GetDealerCommissionDataResult>(resultSP);
 
             if (result != null && result.Count > 0)
@@ -473,7 +473,7 @@ public partial class CommissionServies : ICommissionServies
     public async Task<List<PayoutCommissionReport>> GetPayoutCommissions(DateTime? dateFrom, DateTime? dateTo, string distributor, string area, int regionId, int segmentId, string dealer, int paymentStatus, int requesterId, long cycleFrequencyId)
     {
 
-       var payoutComissions= await CommissionDummyData.GetPayoutCommissions(dateFrom ,dateTo, distributor,  area,  regionId,  segmentId,  dealer,  paymentStatus,  requesterId,  cycleFrequencyId);
+       var payoutComissions= await GetPayoutListModal(dateFrom ,dateTo, distributor,  area,  regionId,  segmentId,  dealer,  paymentStatus,  requesterId,  cycleFrequencyId);
 
         #region New
 
@@ -525,7 +525,7 @@ public partial class CommissionServies : ICommissionServies
     public async Task<List<TotalPayoutCommissions>> GetTotalPayoutCommissionsByStatus(DateTime? dateFrom, DateTime? dateTo, string distributor, string area, int regionId, int segmentId, string dealer, int paymentStatus, int requesterId, long cycleFrequencyId)
     {
 
-        var totalPayoutCommissions = await CommissionDummyData.GetTotalPayoutCommissionsByStatus(dateFrom , dateTo,  distributor, area  ,regionId ,segmentId, dealer ,paymentStatus, requesterId, cycleFrequencyId);
+        var totalPayoutCommissions = await GetTotalPayoutCommissions(dateFrom , dateTo,  distributor, area  ,regionId ,segmentId, dealer ,paymentStatus, requesterId, cycleFrequencyId);
 
         #region New
 

@@ -6,15 +6,12 @@ using EVBERO.CommissionEngine.Common.DataContract;
 using EVBERO.CommissionEngine.DummyData;
 using EVBERO.CommissionEngine.ExternalIntegrations;
 using EVBERO.Utilities;
+using StatusEnum = EVBERO.CommissionEngine.Common.DataContract.StatusEnum;
 
 namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 {
-    public class CommissionServies : ICommissionServies
+    public partial class CommissionServies : ICommissionServies
     {
-        private List<OrderHistoryDto> _orderHistories;
-        private List<PaymentHistoryDto> _paymentHistories;
-        private List<UpgradeHistoryDto> _upgradeHistories;
-        private readonly IUnitOfWork unityOfWork;
         public async Task<DealerInstantCommissionDetails> ProcessDealerCommissions(string ChannelCode, DateTime? fromDate, DateTime? toDate, bool isCommission = false)
         {
             var result = new DealerInstantCommissionDetails();
@@ -59,7 +56,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             catch (Exception er)
             {
                 Exception ex = er;
-                result.Orders.UpgradeHistories.Add(new CalculationDetails() { Messages = new List<string>() { "Error While Processing Payment History : " + ex.Message } });
+                result.Orders.PaymentHistories.Add(new CalculationDetails() { Messages = new List<string>() { "Error While Processing Payment History : " + ex.Message } });
                 unityOfWork.Logs.LogToDb("Error While Processing Payment History", LogType.Exception, "Error Mesasge : " + ex.Message + " Stack Trace : " + ex.StackTrace, "").Wait();
             }
             try
@@ -74,7 +71,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             catch (Exception er)
             {
                 Exception ex = er;
-                result.Orders.UpgradeHistories.Add(new CalculationDetails() { Messages = new List<string>() { "Error While Processing Order History : " + ex.Message } });
+                result.Orders.OrderHistories.Add(new CalculationDetails() { Messages = new List<string>() { "Error While Processing Order History : " + ex.Message } });
                 unityOfWork.Logs.LogToDb("Error While Processing Order History", LogType.Exception, "Error Mesasge : " + ex.Message + " Stack Trace : " + ex.StackTrace, "").Wait();
             }
             return result;

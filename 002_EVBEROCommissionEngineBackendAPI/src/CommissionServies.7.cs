@@ -16,12 +16,20 @@ using DummyData = EVBERO.CommissionEngine.DummyData;
 using EVBERO.CommissionEngine.Common.DataContract;
 using EVBERO.CommissionEngine.BackendAPIs.DataContract.Exceptions;
 using Domains = EVBERO.CommissionEngine.Core.Domain;
+using EvaluationResult = EVBERO.CommissionEngine.Core.Domain.EvaluationResult;
 using PersistenceInterfaces = EVBERO.CommissionEngine.Core.Persistence.Interfaces;
 
 namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 {
     public partial class CommissionServies : ICommissionServies
     {
+        // Read by this piece only, which no endpoint reaches; nothing assigns them.
+        private readonly PersistenceInterfaces.IPersistenceContext _PersistenceContext;
+        private readonly ISchemaManager _SchemaManager;
+        private readonly IAMBManager _AMBManager;
+        private readonly IAPIIntegration _APIIntegration;
+        private readonly IMapper _Mapper;
+        private readonly List<DummyData.RequesterDto> _Users;
 
         public async Task<List<CommissionSchemaView>> GetCommissionSchemasViewAsync(long commissionCycleId, int schemaIdFilter, string dealerCode, bool includeNonAchived)
         {

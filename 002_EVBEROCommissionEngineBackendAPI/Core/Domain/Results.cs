@@ -1,0 +1,54 @@
+namespace EVBERO.CommissionEngine.Core.Domain
+{
+    public class CommissionCycle
+    {
+        public long ID { get; set; }
+        public string Name { get; set; }
+        public string ChannelMemberType { get; set; }
+        public string ChannelMemberSalesType { get; set; }
+        public DateTime? RunDateTime { get; set; }
+        public int Count { get; set; }
+        public double Total { get; set; }
+        public double Vat { get; set; }
+        public double ChildVat { get; set; }
+    }
+
+    // A row of the CycleTransaction_Status view.
+    public class CycleTransactionStatus
+    {
+        public long ID { get; set; }
+        public long StatusID { get; set; }
+    }
+
+    // A row of the GetInstantCommissionPivotReport function.
+    public class GetInstantCommissionPivotReportResult
+    {
+        public DateTime? CycleDate { get; set; }
+        public DateTime? ActivationDate { get; set; }
+        public string Dealer { get; set; }
+        public string IMSI { get; set; }
+        public string PaymentStatus { get; set; }
+        public string Payload { get; set; }
+        public double Guaranteed { get; set; }
+        public double TargetExceeded { get; set; }
+    }
+
+    // A row of the GetDealerCommissionData function.
+    public class GetDealerCommissionDataResult
+    {
+        public string DealerCode { get; set; }
+        public DateTime? RunDateTime { get; set; }
+        public int PrepaidCustomerBase { get; set; }
+        public int PostpaidCustomerBase { get; set; }
+        public int TotalCustomerBase { get; set; }
+        public int PrepaidTarget { get; set; }
+        public int PostpaidTarget { get; set; }
+        public double CalculatedAmount { get; set; }
+        public double PayoutAmount { get; set; }
+    }
+
+    public static class Enums
+    {
+        public enum PaymentMethodTypeEnum { BankAccount, Wallet }
+    }
+}
