@@ -46,7 +46,8 @@ namespace EVBERO.CommissionEngine.Common.DataContract
 
     public enum ActivityTypeEnums { None, NewConnection, DueService, PaymentCollection }
 
-    public enum CommissionStatusEnums { Earned = 1, Pending = 2, Rejected = 3 }
+    // Compared with the status of a result: approved, unapproved and rejected.
+    public enum CommissionStatusEnums { Earned = 4, Pending = 2, Rejected = 5 }
 
     public enum InstantCommissionTypeEnum { OrderHistory, PaymentHistory, UpgradeHistory }
 
