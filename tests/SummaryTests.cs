@@ -22,7 +22,7 @@ namespace CommissionApi.Tests
         {
             var s = SeedThreeResults();
             AddDealerData(s, "D100");
-            var rows = await Get<List<CommissionSumary>>(Summary("GetCommissionSummaries", s, false));
+            var rows = (await Get<List<CommissionSumary>>(Summary("GetCommissionSummaries", s, false))).OrderBy(r => r.Code).ToList();
             Assert.Equal(new[] { "D100", "D200" }, rows.Select(r => r.Code));
             Assert.Equal(("Calculated", "15", "40", "10"), (rows[0].Status, rows[0].TotalCommissionAmount, rows[0].Target, rows[0].Achievements));
             Assert.Equal(new[] { ("Guaranteed", "10"), ("TargetExceeded", "5") }, rows[0].SumaryElements.Select(e => (e.Name, e.Amount)));
@@ -60,7 +60,7 @@ namespace CommissionApi.Tests
         public async Task GetCommissionData_lists_the_dealers_activations_with_their_amounts()
         {
             var s = SeedThreeResults();
-            var packs = await Get<List<CommissionSIMPack>>($"/Commission/GetCommissionData?commissionCycle={s.Transaction}&schemaId={s.Schema}&dealer=D100");
+            var packs = (await Get<List<CommissionSIMPack>>($"/Commission/GetCommissionData?commissionCycle={s.Transaction}&schemaId={s.Schema}&dealer=D100")).OrderBy(p => p.PrimaryImsi).ToList();
             Assert.Equal(new[] { "IMSI1", "IMSI2" }, packs.Select(p => p.PrimaryImsi));
             Assert.Equal(("Distributor", "Dealer", "S10"), (packs[0].DistributionChannel, packs[0].SalesChannel, packs[0].DistributedBy));
             Assert.Equal(5, packs[1].ElementAmounts["TargetExceeded"].Amount);
@@ -70,7 +70,7 @@ namespace CommissionApi.Tests
         public async Task GetCommissionSimsPack_lists_every_dealers_activations_without_a_dealer_code()
         {
             var s = SeedThreeResults();
-            var packs = await Get<List<CommissionSIMPack>>($"/Commission/GetCommissionSimsPack?commissionCycle={s.Transaction}&schemaId={s.Schema}");
+            var packs = (await Get<List<CommissionSIMPack>>($"/Commission/GetCommissionSimsPack?commissionCycle={s.Transaction}&schemaId={s.Schema}")).OrderBy(p => p.PrimaryImsi).ToList();
             Assert.Equal(new[] { "D100", "D100", "D200", "D200" }, packs.Select(p => p.ActivationDealerCode));
             Assert.Equal(100, packs[3].ElementAmounts["Hidden"].Amount);
         }

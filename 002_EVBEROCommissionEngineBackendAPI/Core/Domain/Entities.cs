@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations.Schema;
+using System.Text.Json.Serialization;
 
 namespace EVBERO.CommissionEngine.Core.Domain
 {
@@ -133,7 +134,8 @@ namespace EVBERO.CommissionEngine.Core.Domain
         public bool? Reward { get; set; }
         // Read by CommissionServies.7 and .11 only.
         [NotMapped] public ElementResult Result { get; set; }
-        [NotMapped] public long? SchemaID { get; set; }
+        // Twin of SchemaId in another case: kept out of JSON, whose names ignore case.
+        [NotMapped, JsonIgnore] public long? SchemaID { get; set; }
     }
 
     public class ElementResult
