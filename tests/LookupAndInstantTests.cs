@@ -109,6 +109,24 @@ namespace CommissionApi.Tests
         }
 
         [Fact]
+        public async Task ProcessInstantCommission_reports_an_unreachable_history_under_its_own_kind()
+        {
+            string histories = Environment.GetEnvironmentVariable("HistoriesURL");
+            Environment.SetEnvironmentVariable("HistoriesURL", "http://127.0.0.1:9");
+            try
+            {
+                var orders = (await Get<List<DealerInstantCommissionDetails>>("/Commmission/ProcessInstantCommission?fromDate=2026-11-01&toDate=2026-11-30"))[0].Orders;
+                Assert.StartsWith("Error While Processing Upgrade History", Assert.Single(Assert.Single(orders.UpgradeHistories).Messages));
+                Assert.StartsWith("Error While Processing Payment History", Assert.Single(Assert.Single(orders.PaymentHistories).Messages));
+                Assert.StartsWith("Error While Processing Order History", Assert.Single(Assert.Single(orders.OrderHistories).Messages));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HistoriesURL", histories);
+            }
+        }
+
+        [Fact]
         public async Task ProcessDealerTargetOfRange_answers_true() =>
             Assert.True(await Get<bool>("/Commmission/ProcessDealerTargetOfRange?fromDate=2026-11-01&toDate=2026-11-30&dealerCode=D100"));
 

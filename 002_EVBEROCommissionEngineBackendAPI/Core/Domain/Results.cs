@@ -20,17 +20,9 @@ namespace EVBERO.CommissionEngine.Core.Domain
         public long StatusID { get; set; }
     }
 
-    // A row of the GetInstantCommissionPivotReport function.
-    public class GetInstantCommissionPivotReportResult
+    // A row of the GetInstantCommissionPivotReport function: the columns of the report item.
+    public class GetInstantCommissionPivotReportResult : BackendAPIs.DataContract.InstantCommissionDetails
     {
-        public DateTime? CycleDate { get; set; }
-        public DateTime? ActivationDate { get; set; }
-        public string Dealer { get; set; }
-        public string IMSI { get; set; }
-        public string PaymentStatus { get; set; }
-        public string Payload { get; set; }
-        public double Guaranteed { get; set; }
-        public double TargetExceeded { get; set; }
     }
 
     // A row of the GetDealerCommissionData function.
