@@ -15,7 +15,7 @@ export HistoriesURL="${HistoriesURL:-http://127.0.0.1:5081}"
 export MerchantsURL="${MerchantsURL:-http://127.0.0.1:5081}"
 
 database() {
-    if ! command -v pg_ctlcluster >/dev/null || [ ! -d /usr/lib/postgresql/15 ]; then
+    if ! command -v pg_ctlcluster >/dev/null || [ ! -x /usr/lib/postgresql/15/bin/postgres ]; then
         apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
     fi
     [ -d /etc/postgresql/15/main ] || pg_createcluster 15 main >/dev/null
