@@ -1,7 +1,6 @@
 using System.Text.Json;
 using EVBERO.CommissionEngine.BackendAPIs.DataContract;
 using EVBERO.CommissionEngine.Core.Domain;
-using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static EVBERO.CommissionEngine.Common.DataContract.StatusEnum;
 
