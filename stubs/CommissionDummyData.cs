@@ -2,7 +2,6 @@
 // cannot be had here. This class answers for them from dummydata.json (beside it in stubs/,
 // embedded in the library) and keeps the points in memory for the life of the process.
 using EVBERO.CommissionEngine.BackendAPIs.DataContract;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace EVBERO.CommissionEngine.DummyData
@@ -15,7 +14,10 @@ namespace EVBERO.CommissionEngine.DummyData
         private static readonly Dictionary<string, PointsInfo> Points =
             Seed["Points"].ToObject<List<PointsInfo>>().ToDictionary(p => p.Name);
 
-        public static List<RequesterDto> GetRequesterDetails() => Seed["Requesters"].ToObject<List<RequesterDto>>();
+        public static List<RequesterDto> GetRequesterDetails()
+        {
+            return Seed["Requesters"].ToObject<List<RequesterDto>>();
+        }
 
         // Rows carry the numeric channel-member id in Channel; the date is the month they cover.
         public static Task<List<DealerRevenueShareReportItem>> GetDealerRevenueShareReport(int? channel, string dealerCode, DateTime? fromDate, DateTime? toDate)
@@ -33,9 +35,7 @@ namespace EVBERO.CommissionEngine.DummyData
         {
             lock (Points)
             {
-                return Points.TryGetValue(dealerCode ?? "", out var info)
-                    ? JsonConvert.DeserializeObject<PointsInfo>(JsonConvert.SerializeObject(info))
-                    : new PointsInfo { Name = dealerCode };
+                return Points.TryGetValue(dealerCode ?? "", out var info) ? info : new PointsInfo { Name = dealerCode };
             }
         }
 

@@ -6,10 +6,21 @@ using System.Globalization;
 using System.Text.Json.Nodes;
 
 var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")));
-IEnumerable<JsonNode> Section(string name) => seed[name].AsArray();
-string Text(JsonNode node, string name) => node[name]?.ToString();
-bool InRange(JsonNode node, DateTime from, DateTime to) =>
-    DateTime.Parse(Text(node, "Date"), CultureInfo.InvariantCulture) is var date && date >= from.Date && date < to.Date.AddDays(1);
+IEnumerable<JsonNode> Section(string name)
+{
+    return seed[name].AsArray();
+}
+
+string Text(JsonNode node, string name)
+{
+    return node[name]?.ToString();
+}
+
+bool InRange(JsonNode node, DateTime from, DateTime to)
+{
+    DateTime date = DateTime.Parse(Text(node, "Date"), CultureInfo.InvariantCulture);
+    return date >= from.Date && date < to.Date.AddDays(1);
+}
 
 var app = WebApplication.CreateBuilder(args).Build();
 

@@ -11,8 +11,8 @@ using Xunit;
 
 namespace CommissionApi.Tests
 {
-    // The real program on the test database (ConnectionStrings__Commission) with the stand-in of
-    // stubs/ on 127.0.0.1:5081; run.sh test starts both.
+    // The real program on the test database (ConnectionStrings__Commission, else commission_test)
+    // with the stand-in of stubs/ on 127.0.0.1:5081; run.sh test starts both.
     public class ApiFixture : IDisposable
     {
         public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
@@ -29,13 +29,20 @@ namespace CommissionApi.Tests
             {
                 Environment.SetEnvironmentVariable(url, Environment.GetEnvironmentVariable(url) ?? "http://127.0.0.1:5081");
             }
+            Environment.SetEnvironmentVariable("ConnectionStrings__Commission", Environment.GetEnvironmentVariable("ConnectionStrings__Commission") ?? "Host=127.0.0.1;Port=5432;Database=commission_test;Username=commission;Password=commission");
             factory = new WebApplicationFactory<Program>();
             Client = factory.CreateClient();
         }
 
-        public CommissionContext Db() => factory.Services.CreateScope().ServiceProvider.GetRequiredService<CommissionContext>();
+        public CommissionContext Db()
+        {
+            return factory.Services.CreateScope().ServiceProvider.GetRequiredService<CommissionContext>();
+        }
 
-        public void Dispose() => factory.Dispose();
+        public void Dispose()
+        {
+            factory.Dispose();
+        }
     }
 
     [CollectionDefinition("api")]
@@ -85,7 +92,10 @@ namespace CommissionApi.Tests
         // One cycle transaction run at runAt with one schema (of the given id, when not 0) and its
         // three elements (the last hidden), and one result per (dealer, element index, amount,
         // status), each on a master datum of its own with an activation.
-        protected Seeded Seed(DateTime runAt, string handlerType, params (string Dealer, int Element, double Amount, long Status)[] results) => SeedSchema(0, runAt, handlerType, results);
+        protected Seeded Seed(DateTime runAt, string handlerType, params (string Dealer, int Element, double Amount, long Status)[] results)
+        {
+            return SeedSchema(0, runAt, handlerType, results);
+        }
 
         protected Seeded SeedSchema(long schemaId, DateTime runAt, string handlerType, params (string Dealer, int Element, double Amount, long Status)[] results)
         {

@@ -8,7 +8,10 @@ namespace CommissionApi.Tests
     {
         public ApprovalTests(ApiFixture api) : base(api) { }
 
-        private long[] Statuses() => Results().Select(r => r.StatusID).ToArray();
+        private long[] Statuses()
+        {
+            return Results().Select(r => r.StatusID).ToArray();
+        }
 
         [Fact]
         public async Task ApproveCommissionTransaction_approves_the_unapproved_results_of_its_schemas()
@@ -77,8 +80,10 @@ namespace CommissionApi.Tests
         public async Task CheckCycleEligiblility_answers_per_requested_status()
         {
             var s = Seed(Run, "Dealer", ("D100", 0, 10, (long)UnApprove));
-            async Task<bool> Check(long transaction, EVBERO.CommissionEngine.Common.DataContract.StatusEnum status) =>
-                await Post<bool>($"/Commission/CheckCycleEligiblility?cycleTransactionID={transaction}&statusId={(long)status}");
+            async Task<bool> Check(long transaction, EVBERO.CommissionEngine.Common.DataContract.StatusEnum status)
+            {
+                return await Post<bool>($"/Commission/CheckCycleEligiblility?cycleTransactionID={transaction}&statusId={(long)status}");
+            }
             Assert.True(await Check(s.Transaction, Approve));
             Assert.True(await Check(s.Transaction, Reject));
             Assert.True(await Check(s.Transaction, Suspend));
@@ -101,8 +106,10 @@ namespace CommissionApi.Tests
         public async Task ChangeEvaluationResultStatus_refuses_invalid_input_and_unmatched_dealers()
         {
             var s = Seed(Run, "Dealer", ("D100", 0, 10, (long)UnApprove));
-            string url(long transaction, long status, string dealer) =>
-                $"/Commission/ChangeEvaluationResultStatus?cycleTransactionID={transaction}&schemaID={s.Schema}&dealerCodes={dealer}&status={status}&changedBy=eve";
+            string url(long transaction, long status, string dealer)
+            {
+                return $"/Commission/ChangeEvaluationResultStatus?cycleTransactionID={transaction}&schemaID={s.Schema}&dealerCodes={dealer}&status={status}&changedBy=eve";
+            }
             Assert.False(await Post<bool>(url(s.Transaction, 99, "D100")));
             Assert.False(await Post<bool>(url(0, (long)Reject, "D100")));
             Assert.False(await Post<bool>(url(s.Transaction, (long)Reject, "D999")));

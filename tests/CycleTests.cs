@@ -8,8 +8,10 @@ namespace CommissionApi.Tests
     {
         public CycleTests(ApiFixture api) : base(api) { }
 
-        private static string Cycles(string from, string to, int status) =>
-            $"/Commission/GetCommissionCycles?dateFrom={from}&dateTo={to}&approvalStatus={status}&schemaIdFilter=0&area=0&regionId=0&segmentId=0";
+        private static string Cycles(string from, string to, int status)
+        {
+            return $"/Commission/GetCommissionCycles?dateFrom={from}&dateTo={to}&approvalStatus={status}&schemaIdFilter=0&area=0&regionId=0&segmentId=0";
+        }
 
         [Fact]
         public async Task GetCommissionCycles_lists_the_transactions_run_in_the_range_with_their_status()
@@ -28,8 +30,7 @@ namespace CommissionApi.Tests
             Assert.Equal(new[] { october.Transaction }, (await Get<List<CommissionCycleView>>(Cycles("2026-10-01", "2026-11-30", (int)Approve))).Select(c => c.CommissionCycleId));
             Assert.Equal("Calculated", Assert.Single(await Get<List<CommissionCycleView>>(Cycles("2026-11-01", "2026-11-30", 0))).Status);
             Assert.Empty(await Get<List<CommissionCycleView>>(Cycles("2026-11-11", "2026-11-30", 0)));
-            // Any dealer, distributor or area filter asks the repository for the dealers of an empty list.
-            Assert.Empty(await Get<List<CommissionCycleView>>(Cycles("2026-10-01", "2026-11-30", 0).Replace("area=0", "area=Downtown")));
+            Assert.Equal(new[] { mixed.Transaction }, (await Get<List<CommissionCycleView>>(Cycles("2026-10-01", "2026-11-30", 0) + "&dealerCode=D200")).Select(c => c.CommissionCycleId));
         }
 
         [Fact]

@@ -9,17 +9,28 @@ namespace CommissionApi.Tests
     {
         public LookupAndInstantTests(ApiFixture api) : base(api) { }
 
-        private async Task<string[]> Names(string endpoint) => (await Get<List<LookupView>>("/Commission/" + endpoint)).Select(l => l.Id + " " + l.Name).ToArray();
+        private async Task<string[]> Names(string endpoint)
+        {
+            return (await Get<List<LookupView>>("/Commission/" + endpoint)).Select(l => l.Id + " " + l.Name).ToArray();
+        }
 
         [Fact]
-        public async Task GetRequesterClasses_lists_the_channel_member_classes() =>
+        public async Task GetRequesterClasses_lists_the_channel_member_classes()
+        {
             Assert.Equal(new[] { "1 Dealer", "2 Distributor" }, await Names("GetRequesterClasses"));
+        }
 
         [Fact]
-        public async Task GetRegions_lists_the_regions() => Assert.Equal(new[] { "1 North", "2 South" }, await Names("GetRegions"));
+        public async Task GetRegions_lists_the_regions()
+        {
+            Assert.Equal(new[] { "1 North", "2 South" }, await Names("GetRegions"));
+        }
 
         [Fact]
-        public async Task GetAreas_lists_the_areas() => Assert.Equal(new[] { "1 Downtown", "2 Harbour", "3 " }, await Names("GetAreas"));
+        public async Task GetAreas_lists_the_areas()
+        {
+            Assert.Equal(new[] { "1 Downtown", "2 Harbour", "3 " }, await Names("GetAreas"));
+        }
 
         [Fact]
         public async Task GetRequesterDetails_lists_the_dealers_with_their_area()
@@ -35,8 +46,10 @@ namespace CommissionApi.Tests
             Assert.Equal("{}", await response.Content.ReadAsStringAsync());
         }
 
-        private static string Performance(string code, string from = "2026-11-01") =>
-            $"/Commission/GetChannelMemberPerformanc?dateform={from}&dateto=2026-11-30&channelMemberCode={code}";
+        private static string Performance(string code, string from = "2026-11-01")
+        {
+            return $"/Commission/GetChannelMemberPerformanc?dateform={from}&dateto=2026-11-30&channelMemberCode={code}";
+        }
 
         [Fact]
         public async Task GetChannelMemberPerformanc_measures_the_results_against_the_target()
@@ -62,8 +75,10 @@ namespace CommissionApi.Tests
             Seed(Run, "Dealer", ("D100", 0, 10, (long)Approve), ("D100", 1, 5, (long)UnApprove));
             using var db = api.Db();
             var data = db.Set<MasterDatum>().OrderBy(m => m.ID).ToList();
-            (data[0].Name, data[0].OrderHistory) = ("OrderHistory", new OrderHistory { OrderId = "O-1", Plan = "Gold", PlanPrice = 200 });
-            (data[1].Name, data[1].UpgradeHistory) = ("UpgradeHistory", new UpgradeHistory { UpgradeId = "U-1", NewPlan = "Platinum", NewPrice = 80 });
+            data[0].Name = "OrderHistory";
+            data[0].OrderHistory = new OrderHistory { OrderId = "O-1", Plan = "Gold", PlanPrice = 200 };
+            data[1].Name = "UpgradeHistory";
+            data[1].UpgradeHistory = new UpgradeHistory { UpgradeId = "U-1", NewPlan = "Platinum", NewPrice = 80 };
             db.SaveChanges();
         }
 
@@ -125,8 +140,13 @@ namespace CommissionApi.Tests
         }
 
         [Fact]
-        public async Task ProcessDealerTargetOfRange_answers_true() =>
+        public async Task ProcessDealerTargetOfRange_sends_the_dealer_to_the_calculation()
+        {
             Assert.True(await Get<bool>("/Commmission/ProcessDealerTargetOfRange?fromDate=2026-11-01&toDate=2026-11-30&dealerCode=D100"));
+            using var db = api.Db();
+            for (int i = 0; i < 50 && db.Set<Log>().Count() < 1; i++) await Task.Delay(100);
+            Assert.Contains("DealerTargetOfRange", Assert.Single(db.Set<Log>().Where(l => l.Title == "calculate commission")).Details);
+        }
 
         [Fact]
         public async Task ProcessData_sends_the_records_in_chunks_of_twenty()

@@ -90,7 +90,10 @@ namespace CommissionApi.Tests
         [Fact]
         public async Task RequestPointRedemption_refuses_amounts_below_the_minimum_off_its_multiples_or_beyond_the_points()
         {
-            async Task<ResponseResult> Request(string dealer, int amount) => await Get<ResponseResult>($"/Commission/RequestPointRedemption?dealerCode={dealer}&amount={amount}");
+            async Task<ResponseResult> Request(string dealer, int amount)
+            {
+                return await Get<ResponseResult>($"/Commission/RequestPointRedemption?dealerCode={dealer}&amount={amount}");
+            }
             Assert.Equal("Requested points must be more than or equal to 500", (await Request("D300", 400)).ErrorMessage);
             Assert.Equal("Requested points must be a multiple of 500", (await Request("D300", 1200)).ErrorMessage);
             var unavailable = await Request("D200", 500);

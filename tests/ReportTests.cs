@@ -9,8 +9,10 @@ namespace CommissionApi.Tests
     {
         public ReportTests(ApiFixture api) : base(api) { }
 
-        private Seeded SeedApproved(long schemaId = 0) =>
-            SeedSchema(schemaId, Run, "Dealer", ("D100", 0, 10, (long)Approve), ("D100", 1, 5, (long)Approve), ("D200", 0, 7, (long)Approve), ("D200", 0, 2, (long)UnApprove));
+        private Seeded SeedApproved(long schemaId = 0)
+        {
+            return SeedSchema(schemaId, Run, "Dealer", ("D100", 0, 10, (long)Approve), ("D100", 1, 5, (long)Approve), ("D200", 0, 7, (long)Approve), ("D200", 0, 2, (long)UnApprove));
+        }
 
         [Fact]
         public async Task GetDealerGeneralReport_sums_the_approved_results_per_dealer_and_element()
@@ -40,7 +42,7 @@ namespace CommissionApi.Tests
                 }
                 db.SaveChanges();
             }
-            var row = Assert.Single(await Get<List<DealerEarningsReportItem>>("/Commission/GetDealerEarningsReport?channel=1&dealerCode=D100&fromDate=2026-11-01&toDate=2026-12-01"));
+            var row = Assert.Single(await Get<List<DealerEarningsReportItem>>("/Commission/GetDealerEarningsReport?dealerCode=D100&fromDate=2026-11-01&toDate=2026-12-01"));
             Assert.Equal(("D100", "North Star Mobile", 2, 30.0, 0.15, "Acc D100", "11/2026"), (row.MerchantCode, row.MerchantName, row.NOfRecords, row.Total, row.SchemaVat, row.AccountName, row.Date));
         }
 
@@ -65,7 +67,10 @@ namespace CommissionApi.Tests
         public async Task GetInstantCommissionReport_keeps_rows_uncategorized_merges_them_by_payload_and_filters_dates()
         {
             SeedApproved();
-            string url(string from, string group) => $"/Commission/GetInstantCommissionReport?dateFrom={from}&dateTo=2026-11-30&dealerCode=D200&groupType={group}";
+            string url(string from, string group)
+            {
+                return $"/Commission/GetInstantCommissionReport?dateFrom={from}&dateTo=2026-11-30&dealerCode=D200&groupType={group}";
+            }
             var rows = await Get<List<InstantCommissionDetails>>(url("2026-11-01", "Uncategorized"));
             Assert.Equal(new[] { "IMSI4", "IMSI3" }, rows.Select(r => r.IMSI));
             var merged = Assert.Single(await Get<List<InstantCommissionDetails>>(url("2026-11-01", "Payload")));

@@ -10,11 +10,15 @@ namespace CommissionApi.Tests
     {
         public SummaryTests(ApiFixture api) : base(api) { }
 
-        private Seeded SeedThreeResults() =>
-            Seed(Run, "Dealer", ("D100", 0, 10, (long)UnApprove), ("D100", 1, 5, (long)Approve), ("D200", 0, 7, (long)UnApprove), ("D200", 2, 100, (long)UnApprove));
+        private Seeded SeedThreeResults()
+        {
+            return Seed(Run, "Dealer", ("D100", 0, 10, (long)UnApprove), ("D100", 1, 5, (long)Approve), ("D200", 0, 7, (long)UnApprove), ("D200", 2, 100, (long)UnApprove));
+        }
 
-        private static string Summary(string endpoint, Seeded s, bool includeNonAchived) =>
-            $"/Commission/{endpoint}?schemaId={s.Schema}&columnsCount=0&commissionCycleTransactionId={s.Transaction}&includeNonAchived={includeNonAchived}";
+        private static string Summary(string endpoint, Seeded s, bool includeNonAchived)
+        {
+            return $"/Commission/{endpoint}?schemaId={s.Schema}&columnsCount=0&commissionCycleTransactionId={s.Transaction}&includeNonAchived={includeNonAchived}";
+        }
 
         [Fact]
         public async Task GetCommissionSummaries_sums_the_visible_elements_per_dealer_and_reads_mixed_statuses_as_calculated()
@@ -79,7 +83,10 @@ namespace CommissionApi.Tests
         {
             var s = SeedThreeResults();
             AddDealerData(s, "D100", "D300");
-            string url(bool all) => $"/Commission/GetDealerCommissionDetails?commissionCycleTransactionID={s.Transaction}&schemaID={s.Schema}&includeNonAchived={all}";
+            string url(bool all)
+            {
+                return $"/Commission/GetDealerCommissionDetails?commissionCycleTransactionID={s.Transaction}&schemaID={s.Schema}&includeNonAchived={all}";
+            }
             var row = Assert.Single(await Get<List<CommissionDealerData>>(url(false)));
             Assert.Equal(("D100", 10, 100.0, 2.5), (row.DealerCode, row.CustomerBaseCount, row.TotalRecharges, row.AverageRecharges));
             Assert.Equal(new[] { "D100", "D300" }, (await Get<List<CommissionDealerData>>(url(true))).Select(r => r.DealerCode).OrderBy(c => c));

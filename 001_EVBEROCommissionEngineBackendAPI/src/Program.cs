@@ -26,7 +26,3 @@ using (var scope = app.Services.CreateScope())
 app.MapCommissionApi();
 
 app.Run();
-
-public partial class Program
-{
-}

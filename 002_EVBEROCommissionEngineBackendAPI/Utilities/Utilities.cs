@@ -33,7 +33,10 @@ namespace EVBERO.Utilities
 
     public static class UtilitiesAPI
     {
-        public static bool IsNullOrEmpty<T>(IEnumerable<T> source) => source == null || !source.Any();
+        public static bool IsNullOrEmpty<T>(IEnumerable<T> source)
+        {
+            return source == null || !source.Any();
+        }
     }
 
     // Calls a method of an outside HTTP service: GET, or POST of the data as JSON when there is
@@ -63,8 +66,14 @@ namespace EVBERO.Utilities.CacheService.Interface
     public static class CacheKeyExtensions
     {
         // The key of a date is the first day of its week.
-        public static string ToCasheKey(this DateTime date) => date.Date.AddDays(-(int)date.DayOfWeek).ToString("yyyy-MM-dd");
+        public static string ToCasheKey(this DateTime date)
+        {
+            return date.Date.AddDays(-(int)date.DayOfWeek).ToString("yyyy-MM-dd");
+        }
 
-        public static string ToCasheKey(this DateTime? date) => date.HasValue ? date.Value.ToCasheKey() : string.Empty;
+        public static string ToCasheKey(this DateTime? date)
+        {
+            return date.HasValue ? date.Value.ToCasheKey() : string.Empty;
+        }
     }
 }

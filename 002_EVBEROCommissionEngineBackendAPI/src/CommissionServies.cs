@@ -3,6 +3,7 @@ using EVBERO.CommissionEngine.BackendAPIs.Servies.Interface;
 using EVBERO.CommissionEngine.Common.DataContract;
 using EVBERO.CommissionEngine.Core.Domain;
 using EVBERO.CommissionEngine.Core.Persistence.Interfaces;
+using EVBERO.CommissionEngine.ExternalIntegrations;
 using EVBERO.Utilities;
 using System.Data;
 
@@ -380,7 +381,12 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             List<string> dealerCodes = new List<string>();
             try
             {
-                // The dealerCodes list passed here is always empty in this method.
+                if (hasDealerFilters)
+                {
+                    var requesters = await LopkupsIntegration.GetRequesterDetailsWithFilter(dealerCode, distributor, area, regionId, segmentId);
+                    if (requesters != null)
+                        dealerCodes = requesters.Select(x => x.Code).ToList();
+                }
                 var transactionsResult = await unityOfWork.CycleTransactions.GetCommissionCycles(dateFrom, dateTo, schemaIdFilter, dealerCodes, hasDealerFilters);
                 if(transactionsResult != null && transactionsResult.Count > 0)
                 {

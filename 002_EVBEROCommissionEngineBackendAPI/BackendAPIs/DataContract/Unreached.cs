@@ -77,7 +77,10 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Utils
 {
     public static class EnumerableExtensions
     {
-        public static bool IsNullOrEmpty<T>(this IEnumerable<T> source) => EVBERO.Utilities.UtilitiesAPI.IsNullOrEmpty(source);
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
+        {
+            return EVBERO.Utilities.UtilitiesAPI.IsNullOrEmpty(source);
+        }
     }
 
     public interface IMapper

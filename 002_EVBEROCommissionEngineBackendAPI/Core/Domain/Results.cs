@@ -25,18 +25,10 @@ namespace EVBERO.CommissionEngine.Core.Domain
     {
     }
 
-    // A row of the GetDealerCommissionData function.
-    public class GetDealerCommissionDataResult
+    // A row of the GetDealerCommissionData function: the columns of the summary, with the run date.
+    public class GetDealerCommissionDataResult : BackendAPIs.DataContract.CommissionSummary
     {
-        public string DealerCode { get; set; }
         public DateTime? RunDateTime { get; set; }
-        public int PrepaidCustomerBase { get; set; }
-        public int PostpaidCustomerBase { get; set; }
-        public int TotalCustomerBase { get; set; }
-        public int PrepaidTarget { get; set; }
-        public int PostpaidTarget { get; set; }
-        public double CalculatedAmount { get; set; }
-        public double PayoutAmount { get; set; }
     }
 
     public static class Enums

@@ -34,13 +34,15 @@ namespace EVBERO.CommissionEngine.Core.Persistence
         public ILogRepository Logs { get; }
 
         // The rows of a view, aliased s; the condition is SQL written by the caller for that alias.
-        public DataTable ExecuteSQLView<T>(string viewName, string whereCondition) =>
-            Query($"SELECT * FROM \"{viewName}\" s" + (string.IsNullOrWhiteSpace(whereCondition) ? "" : " WHERE " + whereCondition), Array.Empty<object>());
+        public DataTable ExecuteSQLView<T>(string viewName, string whereCondition)
+        {
+            return Query($"SELECT * FROM \"{viewName}\" s" + (string.IsNullOrWhiteSpace(whereCondition) ? "" : " WHERE " + whereCondition), Array.Empty<object>());
+        }
 
         // The rows of a stored function; parameters are its arguments in order (an object[]).
         public DataTable ExecuteStoreProcedure(string procedureName, object parameters)
         {
-            object[] values = parameters as object[] ?? (parameters == null ? Array.Empty<object>() : new[] { parameters });
+            object[] values = (object[])parameters;
             return Query($"SELECT * FROM \"{procedureName}\"({string.Join(", ", values.Select((_, i) => "@p" + i))})", values);
         }
 

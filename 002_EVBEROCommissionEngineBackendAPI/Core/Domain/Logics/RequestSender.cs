@@ -9,7 +9,11 @@ namespace EVBERO.CommissionEngine.Core.Domain.Logics
     {
         public static List<GetMerchantResponse> GetMerchants(string dealerCode, int? channel)
         {
-            string par = $"?dealerCode={Uri.EscapeDataString(dealerCode ?? "")}&channel={channel}";
+            string par = $"?dealerCode={Uri.EscapeDataString(dealerCode ?? "")}";
+            if (channel != null)
+            {
+                par += $"&channel={channel}";
+            }
             return RESTAPIWrapper.Call<List<GetMerchantResponse>>(IntegrationConstants.Url("MerchantsURL"), "Merchants", par, null).GetAwaiter().GetResult();
         }
     }
