@@ -19,7 +19,13 @@ database() {
         apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
     fi
     [ -d /etc/postgresql/15/main ] || pg_createcluster 15 main >/dev/null
-    pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
+    for _ in $(seq 1 30); do
+        pg_isready -q && break
+        # a server that was killed leaves lock files behind, and the PID they name may now be another process's
+        pgrep -u postgres -x postgres >/dev/null ||
+            rm -f /var/lib/postgresql/15/main/postmaster.pid /var/run/postgresql/.s.PGSQL.5432.lock
+        pg_ctlcluster 15 main start || sleep 1
+    done
     su postgres -c "psql -qtAc \"SELECT 1 FROM pg_roles WHERE rolname='commission'\"" | grep -q 1 ||
         su postgres -c "psql -qc \"CREATE ROLE commission LOGIN PASSWORD 'commission'\""
     su postgres -c "psql -qtAc \"SELECT 1 FROM pg_database WHERE datname='$1'\"" | grep -q 1 ||
