@@ -54,6 +54,16 @@ namespace EVBERO.CommissionEngine.DummyData
             }
         }
 
+        // One request per dealer with reserved points, for the points it has reserved.
+        public static List<RedeemRequest> GetRequestedToRedeemPoints()
+        {
+            lock (Points)
+            {
+                return Points.Values.Where(p => p.ReservedPoints > 0)
+                    .Select(p => new RedeemRequest { ID = p.PointID, DealerCode = p.Name, Quantity = (int)p.ReservedPoints }).ToList();
+            }
+        }
+
         // Every reserved point becomes redeemed.
         public static bool SubmitPointRedemption()
         {

@@ -89,6 +89,10 @@ namespace CommissionApi.Tests
             Assert.True(await Check(s.Transaction, Suspend));
             Assert.False(await Check(s.Transaction, Paid));
             Assert.False(await Check(s.Transaction + 1, Approve));
+            var paid = Seed(Run, "Dealer", ("D100", 0, 10, (long)Paid));
+            Assert.False(await Check(paid.Transaction, Approve));
+            Assert.False(await Check(paid.Transaction, Reject));
+            Assert.False(await Check(paid.Transaction, Suspend));
         }
 
         [Fact]

@@ -51,6 +51,8 @@ namespace CommissionApi.Tests
             Assert.Equal(2, views.Count);
             Assert.Equal((s.Schema, "Prepaid Activations", 2, "UnApprove", "22.000", "Dealer", 1), (views[0].SchemaId.Value, views[0].Name, views[0].NumberOfMerchants, views[0].Status, views[0].Total, views[0].BasedOn, views[0].PaymentMethod));
             Assert.Equal((1, "Non Achived", "0.000"), (views[1].NumberOfMerchants, views[1].Status, views[1].Total));
+            Assert.Equal(1, Assert.Single(await Get<List<CommissionSchemaView>>($"/Commission/GetAllSchemasPerCommissionCycle?commissionCycleId={s.Transaction}&distributionChannelId=0&dealerCode=D200&includeNonAchived=true")).NumberOfMerchants);
+            Assert.Empty(await Get<List<CommissionSchemaView>>($"/Commission/GetAllSchemasPerCommissionCycle?commissionCycleId={s.Transaction}&distributionChannelId=0&dealerCode=D300&includeNonAchived=false"));
         }
 
         [Fact]

@@ -90,6 +90,9 @@ namespace CommissionApi.Tests
             Assert.Equal((15.0, 15.0, 1, 1, 0, 30), (report.TotalCommission, report.PayOutAmount, report.NumberConnected, report.NumberPending, report.NumberReject, report.PayOutList.Count));
             Assert.Equal(new[] { ("NewConnection", "Gold", "O-1"), ("DueService", "Platinum", "U-1") }, report.Commissions.OrderBy(c => c.Id).Select(c => (c.Activity, c.PlanName, c.DataId)));
             Assert.Equal(20, report.TargetAchievement[0].Target);
+            Assert.Equal(("10/11/2026", 15.0, 2), (report.PayOutList[9].Date, report.PayOutList[9].Amount, report.TargetAchievement[9].Achievement));
+            var toRunDay = Assert.Single(await Get<List<CommissionReport>>("/Commission/GetCommissionReport?dateform=2026-11-01&dateto=2026-11-10&channelMemberCode=D100&activityType=None"));
+            Assert.Equal((15.0, 10), (toRunDay.TotalCommission, toRunDay.PayOutList.Count));
         }
 
         [Fact]
@@ -99,6 +102,8 @@ namespace CommissionApi.Tests
             var byMonth = Assert.Single(await Get<List<CommissionReport>>("/Commission/GetCommissionReport?dateform=2026-10-05&dateto=2026-12-20&channelMemberCode=D100&activityType=NewConnection"));
             Assert.Equal(new[] { ("05/10/2026", 0.0), ("05/11/2026", 10.0), ("05/12/2026", 0.0) }, byMonth.PayOutList.Select(p => (p.Date, p.Amount)));
             Assert.Equal(new[] { "O-1" }, byMonth.Commissions.Select(c => c.DataId));
+            var endDayEarlier = Assert.Single(await Get<List<CommissionReport>>("/Commission/GetCommissionReport?dateform=2026-09-20&dateto=2026-11-15&channelMemberCode=D100&activityType=NewConnection"));
+            Assert.Equal(new[] { ("20/09/2026", 0.0), ("20/10/2026", 0.0), ("20/11/2026", 10.0) }, endDayEarlier.PayOutList.Select(p => (p.Date, p.Amount)));
             Assert.Equal("Channel member code is not found", Assert.Single(await Get<List<CommissionReport>>("/Commission/GetCommissionReport?dateform=2026-11-01&dateto=2026-11-30&channelMemberCode=D999&activityType=None")).Message);
         }
 
@@ -119,6 +124,29 @@ namespace CommissionApi.Tests
             var details = await Get<List<DealerInstantCommissionDetails>>("/Commmission/ProcessInstantCommission?fromDate=2026-11-01&toDate=2026-11-30");
             var payment = Assert.Single(details.Single(d => d.ChannelCode == "D200").Orders.PaymentHistories);
             Assert.Equal(("P-1", 6.0), (payment.orderData["PaymentId"], Assert.Single(payment.evaluationResult).Amount));
+            var order = Assert.Single(details.Single(d => d.ChannelCode == "D200").Orders.OrderHistories);
+            Assert.Equal(("O-4", 3.0), (order.orderData["OrderId"], Assert.Single(order.evaluationResult).Amount));
+        }
+
+        [Fact]
+        public async Task ProcessInstantCommission_reports_and_logs_a_failed_calculation_as_a_failure()
+        {
+            string service = Environment.GetEnvironmentVariable("ExtendedServicesURL");
+            Environment.SetEnvironmentVariable("ExtendedServicesURL", "http://127.0.0.1:9");
+            try
+            {
+                var details = await Get<List<DealerInstantCommissionDetails>>("/Commmission/ProcessInstantCommission?fromDate=2026-11-01&toDate=2026-11-30");
+                Assert.All(details, d => Assert.False(d.IsSuccess));
+                Assert.All(await Get<List<DealerInstantCommissionDetails>>("/Commission/ProcessInstantCalculation?fromDate=2026-11-01&toDate=2026-11-30"), d => Assert.False(d.IsSuccess));
+                Assert.StartsWith("Error While Processing Upgrade History : Error While calculate UpgradeHistory data", Assert.Single(Assert.Single(details[0].Orders.UpgradeHistories).Messages));
+                using var db = api.Db();
+                Assert.Contains(db.Set<Log>(), l => l.Title == "Error While Processing Order History");
+                Assert.False(await Get<bool>("/Commmission/ProcessDealerTargetOfRange?fromDate=2026-11-01&toDate=2026-11-30&dealerCode=D100"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ExtendedServicesURL", service);
+            }
         }
 
         [Fact]

@@ -11,7 +11,8 @@ namespace CommissionApi.Tests
 
         private const string Filters = "dateFrom=2026-11-01&dateTo=2026-11-10&area=0&regionId=0&segmentId=0";
 
-        // Payouts of the seeded transaction: (dealer, amount, payment status).
+        // Payouts of the seeded transaction: (dealer, amount, payment status), its schema's query
+        // naming requesters 11 and 2.
         private Seeded SeedPayouts(params (string Dealer, double Amount, int Status)[] payouts)
         {
             var s = Seed(Run, "Dealer", ("D100", 0, 10, (long)Approve));
@@ -20,6 +21,11 @@ namespace CommissionApi.Tests
                 DealerCode = p.Dealer, Amount = p.Amount, GrossAmount = p.Amount + 10, PaymentStatusId = p.Status, SchemaID = s.Schema,
                 CommissionTransactionID = s.Transaction, Payload = "bank refused", LastUpdateDate = Run.AddDays(1)
             }).ToArray());
+            // A payout of no schema, which no report lists.
+            Add(new PayoutTransaction { DealerCode = "D100", Amount = 9, PaymentStatusId = 3, CommissionTransactionID = s.Transaction, LastUpdateDate = Run });
+            using var db = api.Db();
+            db.Set<Schema>().Single().Query = "11,2";
+            db.SaveChanges();
             return s;
         }
 
@@ -30,7 +36,8 @@ namespace CommissionApi.Tests
             var row = Assert.Single(await Get<List<FailedPayoutCommissionReport>>($"/Commission/GetFailedPayoutCommissions?{Filters}&requesterId=0"));
             Assert.Equal(("North Star Mobile", "100.000", "110.000", "Failed", "bank refused", "Dealer, Distributor", "BankTransfer-", "Monthly"),
                 (row.Dealer, row.Amount, row.GrossAmount, row.Reason, row.ReasonDetails, row.DistributionChannel, row.PaidAs, row.Cycle));
-            Assert.Empty(await Get<List<FailedPayoutCommissionReport>>($"/Commission/GetFailedPayoutCommissions?{Filters}&requesterId=3"));
+            Assert.Empty(await Get<List<FailedPayoutCommissionReport>>($"/Commission/GetFailedPayoutCommissions?{Filters}&requesterId=1"));
+            Assert.Single(await Get<List<FailedPayoutCommissionReport>>($"/Commission/GetFailedPayoutCommissions?{Filters}&requesterId=2"));
             Assert.Empty(await Get<List<FailedPayoutCommissionReport>>($"/Commission/GetFailedPayoutCommissions?{Filters}&requesterId=0&dealer=D200"));
         }
 
@@ -41,7 +48,7 @@ namespace CommissionApi.Tests
             var response = await api.Client.GetAsync("/Commission/ResubmitPayoutCommission?payoutTransactionID=1");
             Assert.True(response.IsSuccessStatusCode);
             using var db = api.Db();
-            Assert.Equal(1, db.Set<PayoutTransaction>().Single().PaymentStatusId);
+            Assert.Equal(1, db.Set<PayoutTransaction>().Single(p => p.ID == 1).PaymentStatusId);
         }
 
         [Fact]
@@ -54,6 +61,7 @@ namespace CommissionApi.Tests
             Assert.Equal(new[] { "Blue Line Telecom" }, (await Get<List<PayoutCommissionReport>>($"/Commission/GetPayoutCommissions?{Filters}&requesterId=0&paymentStatus=2&cycleFrequencyId=0")).Select(r => r.Dealer));
             Assert.Equal(new[] { "Blue Line Telecom" }, (await Get<List<PayoutCommissionReport>>($"/Commission/GetPayoutCommissions?{Filters}&dealer=D200&requesterId=0&paymentStatus=0&cycleFrequencyId=0")).Select(r => r.Dealer));
             Assert.Empty(await Get<List<PayoutCommissionReport>>($"/Commission/GetPayoutCommissions?{Filters}&requesterId=0&paymentStatus=0&cycleFrequencyId=99"));
+            Assert.Empty(await Get<List<PayoutCommissionReport>>($"/Commission/GetPayoutCommissions?{Filters}&requesterId=1&paymentStatus=0&cycleFrequencyId=0"));
         }
 
         [Fact]
@@ -62,13 +70,16 @@ namespace CommissionApi.Tests
             SeedPayouts(("D100", 100, 1), ("D200", 50, 1), ("D100", 30, 2));
             var totals = await Get<List<TotalPayoutCommissions>>($"/Commission/GetTotalPayoutCommissionsByStatus?{Filters}&requesterId=0&paymentStatus=0&cycleFrequencyId=0");
             Assert.Equal(new[] { ("ApprovedToBePaid", 1, 150.0), ("Paid", 2, 30.0) }, totals.OrderBy(t => t.StatusId).Select(t => (t.Status, t.StatusId, t.Total)));
+            Assert.Empty(await Get<List<TotalPayoutCommissions>>($"/Commission/GetTotalPayoutCommissionsByStatus?{Filters}&requesterId=1&paymentStatus=0&cycleFrequencyId=0"));
         }
 
         [Fact]
-        public async Task GetRequestedToRedeemPointsList_lists_the_requests()
+        public async Task GetRequestedToRedeemPointsList_lists_the_reserved_points_of_each_dealer()
         {
-            var requests = await Get<List<RedeemRequest>>("/Commission/GetRequestedToRedeemPointsList");
-            Assert.Equal(new[] { (1L, "D100", 500), (2L, "D200", 1000) }, requests.Select(r => (r.ID, r.DealerCode, r.Quantity)));
+            await Get<ResponseResult>("/Commission/RequestPointRedemption?dealerCode=D300&amount=500");
+            var reserved = (await Get<PointsInfo>("/Commission/GetPointsInfo?dealerCode=D300")).ReservedPoints;
+            var request = Assert.Single(await Get<List<RedeemRequest>>("/Commission/GetRequestedToRedeemPointsList"));
+            Assert.Equal((3L, "D300", (int)reserved), (request.ID, request.DealerCode, request.Quantity));
         }
 
         [Fact]

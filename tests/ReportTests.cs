@@ -103,7 +103,7 @@ namespace CommissionApi.Tests
         public async Task GetDealerDailyReport_reports_the_points_of_the_filtered_dealers()
         {
             var rows = await Get<List<DealerDailyReportItem>>("/Commission/GetDealerDailyReport?area=0&regionId=1&segmentId=0&summary=true");
-            Assert.Equal(new[] { ("D100", 3500.0, "Distributor"), ("S10", 0.0, "") }, rows.Select(r => (r.DealerCode, r.TotalEarnedPoints, r.Distributor)));
+            Assert.Equal(new[] { ("D100", 3500.0, 500.0, "Distributor"), ("S10", 0.0, 0.0, "") }, rows.Select(r => (r.DealerCode, r.TotalEarnedPoints, r.TotalRedeemedPoints, r.Distributor)));
             Assert.Null(Assert.Single(await Get<List<DealerDailyReportItem>>("/Commission/GetDealerDailyReport?dealer=D200&area=0&regionId=0&segmentId=0&summary=false")).Distributor);
         }
     }

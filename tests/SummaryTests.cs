@@ -30,6 +30,13 @@ namespace CommissionApi.Tests
             Assert.Equal(("Calculated", "15", "40", "10"), (rows[0].Status, rows[0].TotalCommissionAmount, rows[0].Target, rows[0].Achievements));
             Assert.Equal(new[] { ("Guaranteed", "10"), ("TargetExceeded", "5") }, rows[0].SumaryElements.Select(e => (e.Name, e.Amount)));
             Assert.Equal(("UnApprove", "7"), (rows[1].Status, rows[1].TotalCommissionAmount));
+            using (var db = api.Db())
+            {
+                db.Set<Element>().Single(e => e.Name == "TargetExceeded").Ordinal = 0;
+                db.SaveChanges();
+            }
+            var reordered = (await Get<List<CommissionSumary>>(Summary("GetCommissionSummaries", s, false))).Single(r => r.Code == "D100");
+            Assert.Equal(new[] { ("TargetExceeded", "5"), ("Guaranteed", "10") }, reordered.SumaryElements.Select(e => (e.Name, e.Amount)));
         }
 
         [Fact]
@@ -39,7 +46,7 @@ namespace CommissionApi.Tests
             AddDealerData(s, "D100", "D300");
             var text = await Get<string>(Summary("GetCommissionSummary", s, true));
             var row = Assert.Single(JsonSerializer.Deserialize<List<CommissionSumary>>(text));
-            Assert.Equal(("D300", "0", null), (row.Code, row.TotalCommissionAmount, row.SumaryElements));
+            Assert.Equal(("D300", "0", null, "40", "20"), (row.Code, row.TotalCommissionAmount, row.SumaryElements, row.Target, row.Achievements));
         }
 
         [Fact]

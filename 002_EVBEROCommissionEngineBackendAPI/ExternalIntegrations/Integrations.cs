@@ -17,11 +17,8 @@ namespace EVBERO.CommissionEngine.ExternalIntegrations
 
     public class ChannelMemberCodeDto
     {
-        public long ID { get; set; }
         public int ChannelMemberID { get; set; }
         public string Name { get; set; }
-        public string DealerCode { get; set; }
-        public int Quantity { get; set; }
     }
 
     public static class IntegrationConstants

@@ -153,10 +153,10 @@ public partial class CommissionServies : ICommissionServies
             var dealers = await stocksPortalWorkerRepository.GetAll();
 
             // Uses the same optional-filter pattern and half-open date range as the general
-            // report. In addition, only results whose Amount equals zero are kept.
+            // report. In addition, results whose Amount equals zero are left out.
             var evaluationResults = await unityOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long?)IntegrationConstants.TransactionTypes.CommissionCalculation
                                                                                            && e.StatusID == (long)approvedStatus
-                                                                                           && e.Amount == 0
+                                                                                           && e.Amount != 0
                                                                                            && (e.MasterDatum.Activation.ActivatedByClassID == channel || channel == null)
                                                                                            && (e.Dealer == dealerCode || dealerCode == null)
                                                                                            && (e.CycleTransaction.RunDateTime >= fromDate || fromDate == null)

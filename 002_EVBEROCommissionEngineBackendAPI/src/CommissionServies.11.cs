@@ -203,12 +203,12 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
             foreach (var transaction in payoutResult)
             {
-                // Every transaction's SchemaID must match a loaded schema, or First throws.
-                // Transactions with no SchemaID reach this line too.
-                var schema = schemas.First(m => m.ID == transaction.SchemaID);
-                // The requester filter is a text match against the schema query. A requesterId of
-                // 0 turns the filter off.
-                if (schema.Query.Contains(requesterId.ToString()) || requesterId == 0)
+                // A transaction whose SchemaID matches no loaded schema, or that has none, is
+                // left out.
+                var schema = schemas.FirstOrDefault(m => m.ID == transaction.SchemaID);
+                // The requester filter matches the requesterId as a whole number in the schema
+                // query. A requesterId of 0 turns the filter off.
+                if (schema != null && (QueryNamesRequester(schema.Query, requesterId) || requesterId == 0))
                 {
                     var paymentMethodEnum = (PaymentMethod)schema.PaymentMethod.Value;
                     // Amounts are formatted to three decimals, for example 12.5 gives "12.500".

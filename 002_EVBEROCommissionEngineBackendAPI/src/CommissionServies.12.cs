@@ -48,13 +48,12 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 foreach (var item in groupBy)
                     foreach (var carr in item.ToList())
                     {
-                        // First throws if a transaction's schema was not loaded; every SchemaID
-                        // comes from these same transactions, so each should be present.
-                        var schema = schemas.ToList().First(p => (p.ID == carr.SchemaID));
-                        // The requester filter is a substring test on the schema query text, so
-                        // requesterId 1 also matches a query that contains 11 or 21. A requesterId
+                        // A transaction with no SchemaID has no loaded schema and is left out.
+                        var schema = schemas.ToList().FirstOrDefault(p => (p.ID == carr.SchemaID));
+                        // The requester filter matches the requesterId as a whole number in the
+                        // schema query, so requesterId 1 does not match 11 or 21. A requesterId
                         // of 0 keeps every schema.
-                        if (schema.Query.Contains(requesterId.ToString()) || requesterId == 0)
+                        if (schema != null && (QueryNamesRequester(schema.Query, requesterId) || requesterId == 0))
                         {
 
                             var nc = new PayoutCommissionReport();
@@ -109,8 +108,8 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 foreach (var item in groupBy)
                     foreach (var carr in item.ToList())
                     {
-                        var schema = schemas.ToList().First(p => (p.ID == carr.SchemaID));
-                        if (schema.Query.Contains(requesterId.ToString()) || requesterId == 0)
+                        var schema = schemas.ToList().FirstOrDefault(p => (p.ID == carr.SchemaID));
+                        if (schema != null && (QueryNamesRequester(schema.Query, requesterId) || requesterId == 0))
                         {
                             var statusId = carr.PaymentStatusId;
                             var status =
@@ -134,6 +133,12 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             }
 
             return transactions;
+        }
+
+        // The schema query names the requester as a whole number: requester 1 is not named by 11.
+        private static bool QueryNamesRequester(string query, int requesterId)
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(query, $@"(?<!\d){requesterId}(?!\d)");
         }
     }
 }

@@ -51,7 +51,8 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 string productType = string.Empty;
                 List<DealerCommissionDatum> dealerCommissionDataList = null;
 
-                var allElements = await unityOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId.Value && p.IsHidden == false);
+                // In Ordinal order, as GetCommissionSummaryColumns lists their headings.
+                var allElements = (await unityOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId.Value && p.IsHidden == false)).OrderBy(p => p.Ordinal).ToList();
                 var groupingDealers = result.GroupBy((DroupingDealers p) => p.Dealer);
                 if (isDealerSchema)
                 {
@@ -75,7 +76,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                                    return new DroupingDealers
                                                    {
                                                        Dealer = eval.DealerCode,
-                                                       CommissionDataID = eval.ID,
+                                                       CommissionDataID = eval.MasterDatumID,
                                                        ElementID = 0L,
                                                        Status = 0L,
                                                        Amount = 0
@@ -103,9 +104,8 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                     string dealerName = groupingDealer.Key;
                     
-                    // The first row's master datum ID stands for the whole dealer. For placeholder
-                    // rows this is the DealerCommissionDatum ID, and the lookup below matches it
-                    // against MasterDatumID.
+                    // The first row's master datum ID stands for the whole dealer; placeholder
+                    // rows carry the master datum ID of their DealerCommissionDatum.
                     var CommissionDataID = list.Select((DroupingDealers p) => p.CommissionDataID).FirstOrDefault();
                     data.CommissionDataID = CommissionDataID.ToString();
                     data.Code = dealerName;

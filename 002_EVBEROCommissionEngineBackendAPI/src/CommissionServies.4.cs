@@ -33,9 +33,8 @@ public partial class CommissionServies : ICommissionServies
         {
             // The channel field arrives holding a numeric member ID and is overwritten with the
             // matching channel name. A channel value that is not an integer makes int.Parse throw,
-            // and an ID with no matching lookup makes FirstOrDefault return null, so reading .Name
-            // throws.
-            dealer.Channel = lstChannel.FirstOrDefault(d => d.ChannelMemberID.Equals(int.Parse(dealer.Channel))).Name;
+            // and an ID with no matching lookup keeps the ID.
+            dealer.Channel = lstChannel.FirstOrDefault(d => d.ChannelMemberID.Equals(int.Parse(dealer.Channel)))?.Name ?? dealer.Channel;
         }
 
 
@@ -46,7 +45,8 @@ public partial class CommissionServies : ICommissionServies
 
     public async Task<List<RedeemRequest>> GetRequestedToRedeemPointsList()
     {
-        var list = await LopkupsIntegration.GetSystemChannelMemberCode();
+        // The points each dealer has reserved and that wait to be redeemed.
+        var list = CommissionDummyData.GetRequestedToRedeemPoints();
 
          var selectList =  list.Select(req => new RedeemRequest
         {
@@ -185,9 +185,8 @@ public partial class CommissionServies : ICommissionServies
         {
 
             // The dealer code is replaced by the requester name from the class-38 lookups. A code
-            // with no matching entry leaves FirstOrDefault returning null and .Name throws, which
-            // fails the whole report. A null Dealer also throws, inside Code.Equals.
-            failedCommission.Dealer = lstRequestersList.FirstOrDefault(d => d.Code.Equals(failedCommission.Dealer)).Name;
+            // with no matching entry is kept.
+            failedCommission.Dealer = lstRequestersList.FirstOrDefault(d => d.Code.Equals(failedCommission.Dealer))?.Name ?? failedCommission.Dealer;
 
         }
 
@@ -270,7 +269,7 @@ public partial class CommissionServies : ICommissionServies
             var reportItem = new DealerDailyReportItem()
             {
                 DealerCode = dealerobj.Code,
-                TotalRedeemedPoints = (double) pointsInfo.ReservedPoints,
+                TotalRedeemedPoints = (double) pointsInfo.RedeemedPoints,
                 TotalEarnedPoints = (double) pointsInfo.TotalPoint
             };
             if (summary)
@@ -511,8 +510,8 @@ public partial class CommissionServies : ICommissionServies
         {
 
             // As in the failed-payout report, each payout row's dealer code becomes a requester
-            // name, and an unmatched code throws on .Name.
-            payoutCommission.Dealer = lstRequestersList.FirstOrDefault(d => d.Code.Equals(payoutCommission.Dealer)).Name;
+            // name, and an unmatched code is kept.
+            payoutCommission.Dealer = lstRequestersList.FirstOrDefault(d => d.Code.Equals(payoutCommission.Dealer))?.Name ?? payoutCommission.Dealer;
 
         }
 
@@ -563,8 +562,8 @@ public partial class CommissionServies : ICommissionServies
         {
 
             // Each total row's dealer code is swapped for the requester name; an unmatched code
-            // throws on .Name.
-            totalCommission.Dealer = lstRequestersList.FirstOrDefault(d => d.Code.Equals(totalCommission.Dealer)).Name;
+            // is kept.
+            totalCommission.Dealer = lstRequestersList.FirstOrDefault(d => d.Code.Equals(totalCommission.Dealer))?.Name ?? totalCommission.Dealer;
 
         }
 

@@ -82,10 +82,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
             var dealers = await LopkupsIntegration.GetChannelMembersByCode(channelMemberCode);
 
-            // Only the Seconds and Milliseconds components are logged, so a call taking a minute
-            // or longer logs without its minutes.
+            // The whole seconds elapsed, minutes included, and the milliseconds beyond them.
             var getChannelsTotalDate = DateTime.Now - getChannelsStartData;
-            await unityOfWork.Logs.LogToDb("Debug Time performance GetChannelMemberByCode", LogType.Information, $"Log Time Performance pluginEndDate S:{getChannelsTotalDate.Seconds} MS: {getChannelsTotalDate.Milliseconds}", "");
+            await unityOfWork.Logs.LogToDb("Debug Time performance GetChannelMemberByCode", LogType.Information, $"Log Time Performance pluginEndDate S:{(int)getChannelsTotalDate.TotalSeconds} MS: {getChannelsTotalDate.Milliseconds}", "");
 
 
             // Exact, case-sensitive code match; the lookup may return other members.
@@ -99,8 +98,8 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
 
             // Only the first criterion is used for the target, so it must exist and carry a value
-            // before the ratio below.
-            if (!dealer.Criterias.Any() || !dealer.Criterias[0].Target.HasValue)
+            // other than zero before the ratio below.
+            if (!dealer.Criterias.Any() || !dealer.Criterias[0].Target.HasValue || dealer.Criterias[0].Target == 0)
             {
                 result.Message = "Channel Member Code is not have range value";
                 return result;
@@ -116,8 +115,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 double totalCommision = dealerCommisisonResport.Sum(item => item.Amount);
 
                 // Achievement ratio is record count over the first criterion's target, not the
-                // amount earned. Example: 7 records against a target of 20 gives 0.35. A target of
-                // zero throws DivideByZeroException here.
+                // amount earned. Example: 7 records against a target of 20 gives 0.35.
                 decimal achPercentage = dealerCommisisonResport.Count / (decimal)dealer.Criterias.First().Target.Value;
 
                 // Truncated, not rounded, to three decimals: 0.33369 becomes 0.333.
@@ -132,7 +130,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             }
 
             var dataQueryTotalDate = DateTime.Now - dataQueryStartData;
-            await unityOfWork.Logs.LogToDb("Debug Time performance QueryChannelMemberData", LogType.Information, $"Log Time Performance pluginEndDate S:{dataQueryTotalDate.Seconds} MS: {dataQueryTotalDate.Milliseconds}", "");
+            await unityOfWork.Logs.LogToDb("Debug Time performance QueryChannelMemberData", LogType.Information, $"Log Time Performance pluginEndDate S:{(int)dataQueryTotalDate.TotalSeconds} MS: {dataQueryTotalDate.Milliseconds}", "");
 
             return result;
         }
@@ -188,9 +186,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                     continue;
                 }
 
-                // The repository query already takes the same range. This filter compares full
-                // timestamps, so with a midnight dateto anything later that day is dropped.
-                List<ListCommissionReport> Commissions = allCommissions.Where(x => x.Date >= dateform && x.Date <= dateto).ToList();
+                // The repository query already takes the same range, the whole day of dateto
+                // included.
+                List<ListCommissionReport> Commissions = allCommissions.Where(x => x.Date >= dateform && x.Date < dateto.Date.AddDays(1)).ToList();
 
                 // The first check looks at every returned record, the second only at records
                 // inside the range, so the message tells "nothing at all" apart from "nothing in
@@ -259,21 +257,19 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                     for (DateTime day = dateform.Date; day.Date <= dateto.Date; day = day.AddDays(1))
                     {
                         double amount = 0;
-                        // Matches on the full DateTime, so only a commission whose timestamp is
-                        // exactly midnight falls into the bucket. Only the first such match's
-                        // BillAmount is taken, not a sum, while the achievement count below counts
-                        // every match.
-                        ListCommissionReport data = Commissions.FirstOrDefault(x => x.Date == day);
-                        if (data != null)
+                        // Every commission made on that day falls into its bucket, and their
+                        // BillAmounts are summed.
+                        var data = Commissions.Where(x => x.Date.Date == day);
+                        if (data.Any())
                         {
-                            amount = data.BillAmount;
+                            amount = data.Sum(x => x.BillAmount);
                         }
 
                         PayOutList.Add(new PayOutListReport() { Date = day.ToString("dd/MM/yyyy"), Amount = amount });
 
                         TargetAchievementList.Add(new TargetAchievementReport()
                         {
-                            Achievement = Commissions.Count(x => x.Date == day),
+                            Achievement = Commissions.Count(x => x.Date.Date == day),
                             Target = dealertarget.HasValue ? dealertarget.Value : 0,
                             Date = day.ToString("dd/MM/yyyy")
                         });
@@ -281,11 +277,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 }
                 else
                 {
-                    // Monthly buckets step from dateform's own day-of-month, so the month that
-                    // holds dateto is skipped when its day is earlier than dateform's. Example:
-                    // 20/01 to 10/03 visits 20/01 and 20/02 only, and March commissions get no
-                    // bucket.
-                    for (DateTime day = dateform.Date; day.Date <= dateto.Date; day = day.AddMonths(1))
+                    // Monthly buckets step from dateform's own day-of-month, up to the month that
+                    // holds dateto. Example: 20/01 to 10/03 visits 20/01, 20/02 and 20/03.
+                    for (DateTime day = dateform.Date; new DateTime(day.Year, day.Month, 1) <= dateto.Date; day = day.AddMonths(1))
                     {
                         var data = Commissions.Where(x => x.Date.Year == day.Year && x.Date.Month == day.Month);
                         double amount = data.Sum(x => x.BillAmount);
@@ -413,7 +407,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         channelCommissionDetails.ChannelCode = channelData.Code;
                         // The final flag is passed as false for every member in this batch.
                         channelCommissionDetails = await ProcessDealerCommissions(channelData.Code, fromDate, toDate, false);
-                        channelCommissionDetails.IsSuccess = true;
+                        channelCommissionDetails.IsSuccess = HistoriesProcessed(channelCommissionDetails);
                     }
                     catch (Exception ex)
                     {

@@ -30,7 +30,8 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             try{
                 // The fetched list stays in the field and is reused while it is non-empty. Later
                 // calls on this instance, such as each channel in ProcessInstantCommission, filter
-                // the first fetch and do not fetch again for new dates.
+                // the first fetch and do not fetch again for new dates. Orders are fetched per
+                // channel, so they are fetched again when none of them is this channel's.
                 if(UtilitiesAPI.IsNullOrEmpty(_upgradeHistories))
                     _upgradeHistories = await UpgradeHistoryIntegration.GetUpgradeHistories(filterFromDate, filterToDate);
                 // Upgrade records belong to a channel by UpgradeBy.
@@ -61,7 +62,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             }
             try
             {
-                if (UtilitiesAPI.IsNullOrEmpty(_orderHistories))
+                if (UtilitiesAPI.IsNullOrEmpty(_orderHistories) || !_orderHistories.Exists(x => x.CreatedBy == ChannelCode))
                     _orderHistories = await OrderHistoryIntegration.GetOrderHistories(filterFromDate, filterToDate, ChannelCode);
                 // Order records belong to a channel by CreatedBy.
                 var channelMemberData = _orderHistories.FindAll(x => x.CreatedBy == ChannelCode);
@@ -82,15 +83,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             List<CalculationDetails> calculationDetails = new List<CalculationDetails>();
             try
             {
-                // If this call throws, calculationDetails is still the empty list, so no message
-                // is attached and an empty result is returned.
+                // If this call throws, the caller reports and logs the failure under its history
+                // kind.
                 calculationDetails = await ProcessDataCalculation(dataList, instantCommissionType, isCommission);
                 result.AddRange(calculationDetails);
             }
             catch (Exception ex)
             {
-                if (calculationDetails.Any())
-                    calculationDetails.First().Messages.Add(ex.Message);
+                throw;
             }
             return result;
         }
@@ -166,7 +166,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         // The code is set again because the result object is replaced by the
                         // returned one.
                         channelCommissionDetails.ChannelCode = channelData.Code;
-                        channelCommissionDetails.IsSuccess = true;
+                        channelCommissionDetails.IsSuccess = HistoriesProcessed(channelCommissionDetails);
                     }catch(Exception e)
                     {
                         Exception ex = e;
@@ -217,12 +217,17 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 data.Add("DealerCode", dealerCode);
                 // The single record carries only the dealer code, and the range dates are not
                 // sent.
-                var result = ProcessDataCalculation(new List<Dictionary<string, string>>() { data }, "DealerTargetOfRange", isCommission: true);
+                var result = await ProcessDataCalculation(new List<Dictionary<string, string>>() { data }, "DealerTargetOfRange", isCommission: true);
                 return true;
             }catch(Exception e)
             {
                 return false;
             }
+        }
+        // A channel is processed when none of its histories carries an error message.
+        private bool HistoriesProcessed(DealerInstantCommissionDetails details)
+        {
+            return !details.Orders.UpgradeHistories.Concat(details.Orders.PaymentHistories).Concat(details.Orders.OrderHistories).Any(d => d.Messages.Any());
         }
         /// <summary>
         /// Cuts the array into consecutive chunks of size items. The last chunk holds the

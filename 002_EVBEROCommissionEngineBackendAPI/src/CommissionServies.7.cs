@@ -101,9 +101,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
 
                 // Deferred query over executions of this schema in this cycle for the given
-                // dealer. With an empty dealerCode it matches only rows whose Dealer equals that
-                // value, so the Amount total covers just those rows.
-                var SchemeExecutionQuery = _PersistenceContext.SchemeExecutionPersistence.GetQueryable<PersistenceInterfaces.Models.SchemeExecution>().Where(r => r.CommissionCycleID == schema.CycleTransactionID && r.schema == schema.SchemaID && r.Dealer == dealerCode);
+                // dealer. With an empty dealerCode it matches every dealer's rows, which the
+                // Amount total covers.
+                var SchemeExecutionQuery = _PersistenceContext.SchemeExecutionPersistence.GetQueryable<PersistenceInterfaces.Models.SchemeExecution>().Where(r => r.CommissionCycleID == schema.CycleTransactionID && r.schema == schema.SchemaID && (isDealerCodeEmpty || r.Dealer == dealerCode));
 
 
                 var dealers = evaluations.Select(r => r.Dealer);
@@ -131,8 +131,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 }
                 var industry = _AMBManager.GetAMBClasses()?.Industrey;
                 // The region and city lookup uses the requested dealerCode, not the evaluated
-                // dealers, so every schema in one call gets the same Region and City.
-                var ambIntegrationResult1 = _AMBManager.GetDealersDistributerId(ambIntegrationResult, Convert.ToInt32(dealerCode));
+                // dealers, so every schema in one call gets the same Region and City. No dealer
+                // code is looked up as 0.
+                var ambIntegrationResult1 = _AMBManager.GetDealersDistributerId(ambIntegrationResult, isDealerCodeEmpty ? 0 : Convert.ToInt32(dealerCode));
                 var state = industry?.State?.FirstOrDefault(x => x.Id == ambIntegrationResult1.VLocationId)?.NameAr ?? string.Empty;
                 var city = industry?.City?.FirstOrDefault(x => x.Id == ambIntegrationResult1.Vlocationarea?.LocationCityID)?.Name ?? string.Empty;
 

@@ -33,14 +33,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             var commissionCycleTransactionSchemas = await unityOfWork.CycleTransactionSchemas.GetCycleTransactionSchemas(commissionCycleId, schemaIdFilter);
             if (commissionCycleTransactionSchemas != null && commissionCycleTransactionSchemas.Count > 0)
             {
-                var evaluationResults = await unityOfWork.EvaluationResults.ListAllAsync(evaluation => evaluation.CycleTransactionID == commissionCycleId);
+                var evaluationResults = await unityOfWork.EvaluationResults.ListAllAsync(evaluation => evaluation.CycleTransactionID == commissionCycleId && (isDealerCodeEmpty || evaluation.Dealer == dealerCode));
                 if (evaluationResults != null && evaluationResults.Count > 0)
                 {
                     var schemasFromEvaluationQuery = evaluationResults.Select(evaluation => new { evaluation.SchemaID, evaluation.Dealer }).ToList();
 
-                    // With a dealer code given, only schemas that appear in this cycle's
-                    // evaluation results are kept; the code itself is not compared here. With no
-                    // dealer code, every cycle schema is kept.
+                    // With a dealer code given, only schemas that appear in that dealer's results
+                    // of this cycle are kept, and only that dealer is counted. With no dealer
+                    // code, every cycle schema is kept.
                     var filteredSchemas = isDealerCodeEmpty ? commissionCycleTransactionSchemas.ToList() : commissionCycleTransactionSchemas.Where(p => schemasFromEvaluationQuery.Select(p => new { p.SchemaID }).Contains(new { SchemaID = p.SchemaID })).ToList();
                     var commissionCycleTransactionSchemasIDs = (from schemas in filteredSchemas
                                                                 select schemas.ID).ToList();

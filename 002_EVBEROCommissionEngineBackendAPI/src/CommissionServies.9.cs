@@ -30,8 +30,8 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                
 
 
-                // The year comes from the local clock, so only results run in the current calendar
-                // year are included.
+                // Without fromDate or toDate the range falls back to the current calendar year of
+                // the local clock; toDate itself is excluded.
                 DateTime startOfYear = new DateTime(DateTime.Now.Year, 1, 1);
                 DateTime endOfYear = startOfYear.AddYears(1);
 
@@ -44,8 +44,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 // dealer code.
                 var list = await unityOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long)XmlType.CommissionTransaction
                                                                              && (e.StatusID == (long)approvedStatus)
-                                                                             && e.CycleTransaction.RunDateTime >= startOfYear
-                                                                             && e.CycleTransaction.RunDateTime < endOfYear
+                                                                             && e.CycleTransaction.RunDateTime >= (fromDate ?? startOfYear)
+                                                                             && e.CycleTransaction.RunDateTime < (toDate ?? endOfYear)
+                                                                             && (channel == null || e.MasterDatum.Activation.ActivatedByClassID == channel)
                                                                              && (dealerCode == null || e.Dealer == dealerCode));
                 // A null or empty result skips the loop and returns an empty list.
                 if (list != null && list.Count > 0) 
@@ -60,11 +61,11 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                 foreach (var dr in groupedByDealer)
                 {
-                    // The month windows are anchored on this dealer's latest run date, not on
-                    // calendar months. For example, if the last run is on the 15th, the last-month
-                    // window runs from the 15th to the 15th of the next month. The previous
-                    // windows are the same span shifted back one and two months.
+                    // The month windows are the calendar month of this dealer's latest run date
+                    // and the two months before it. For example, if the last run is on 15 March,
+                    // the windows are March, February and January.
                     DateTime? lastTransactionDate = dr.Max(er => er.CycleTransaction.RunDateTime);
+                    lastTransactionDate = new DateTime(lastTransactionDate.Value.Year, lastTransactionDate.Value.Month, 1);
                     DateTime previousTransactionDate = lastTransactionDate.Value.AddMonths(-1);
                     DateTime prePreviousTransactionDate = lastTransactionDate.Value.AddMonths(-2);
 
@@ -140,8 +141,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 int approvedStatus = (int)EvaluationResultStatus.Approved;
                 var list = await unityOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long)XmlType.CommissionTransaction
                                                                              && (e.StatusID == (long)approvedStatus)
-                                                                             && e.CycleTransaction.RunDateTime >= startOfYear
-                                                                             && e.CycleTransaction.RunDateTime < endOfYear
+                                                                             && e.CycleTransaction.RunDateTime >= (fromDate ?? startOfYear)
+                                                                             && e.CycleTransaction.RunDateTime < (toDate ?? endOfYear)
+                                                                             && (channel == null || e.MasterDatum.Activation.ActivatedByClassID == channel)
                                                                              && (dealerCode == null || e.Dealer == dealerCode));
                 // The member list is fetched a second time for the channel lookup.
                 var requesterListDic= LopkupsIntegration.GetChannelMembers().Result;
@@ -175,7 +177,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         var resulatItem = new DealerGeneralReportItem
                         {
                             DealerCode = group.Key,
-                            Channel = requesterListDic.Where(x=>x.TypeCode=="Default_Dealer_Name").First().ToString().Replace("_", " "),
+                            Channel = requesterListDic.First(x => x.MasterId == group.Key).RequesterClassId.ToString().Replace("_", " "),
                             CurrentWeekStartDate = currentWeekStartDate,
                             LastWeekStartDate = lastWeekStartDate,
                             LastTwoWeekStartDate = lastTwoWeekStartDate,

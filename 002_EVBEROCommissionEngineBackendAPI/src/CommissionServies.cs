@@ -148,8 +148,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
         /// <summary>
         /// Approves every result of one schema whatever its current status, except trap statuses.
-        /// If the query returns an empty list, IsSuccess is left at the ResponseResult default and
-        /// no error message is set.
+        /// An empty result list reports failure with its error message.
         /// </summary>
         public async Task<ResponseResult> ApproveCycleTransactionSchema(long cycleTransactionID, long schemaId, string approvedBy, bool includeNonAchived)
         {
@@ -176,6 +175,11 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         }
                         SendApprovalEmail(evalResults, approvedBy);
                         response.IsSuccess = true;
+                    }
+                    else
+                    {
+                        response.IsSuccess = false;
+                        response.ErrorMessage = "Evaluation results for cycle transaction and Schema is not found";
                     }
                 }
                 else
@@ -312,11 +316,10 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 var evalResults = results.ToList();
                 if (statusId == (long)StatusEnum.Approve)
                 {
-                    // The first operand can only be false for a result in New, so the whole test
-                    // is true for any result that is not Paid, or that is Paid.
+                    // Eligible when a result is neither New nor Paid.
                     if (evalResults.Any(evalResult => 
                             !(evalResult.StatusID != (long)StatusEnum.UnApprove && evalResult.StatusID == (long)StatusEnum.New)
-                            || !(evalResult.StatusID == (long)StatusEnum.Paid)
+                            && !(evalResult.StatusID == (long)StatusEnum.Paid)
                         )
                     )
                     {
@@ -325,15 +328,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 }
                 else if(statusId == (long)StatusEnum.Reject)
                 {
-                    // The conjunction can never hold for a single status, so the first operand is
-                    // always true. Any non-empty result list therefore returns true.
+                    // Eligible when a result is none of New, Paid, RejectPayment and Approve.
                     if (evalResults.Any(evalResult => 
                             !(evalResult.StatusID != (long)StatusEnum.UnApprove 
-                                && evalResult.StatusID == (long)StatusEnum.New 
-                                && evalResult.StatusID == (long)StatusEnum.Paid 
-                                && evalResult.StatusID == (long)StatusEnum.RejectPayment
+                                && (evalResult.StatusID == (long)StatusEnum.New 
+                                || evalResult.StatusID == (long)StatusEnum.Paid 
+                                || evalResult.StatusID == (long)StatusEnum.RejectPayment)
                             )
-                            || !(evalResult.StatusID == (long)StatusEnum.Approve)
+                            && !(evalResult.StatusID == (long)StatusEnum.Approve)
                         )
                     )
                     {
@@ -342,15 +344,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 }
                 else if(statusId == (long)StatusEnum.Suspend)
                 {
-                    // As in the reject branch, the conjunction is never satisfiable, so any
-                    // non-empty result list makes the cycle eligible.
+                    // Eligible when a result is none of Approve, Reject, RejectPayment and Paid.
                     if (evalResults.Any(evalResult => 
                             !(evalResult.StatusID != (long)StatusEnum.UnApprove 
-                                && evalResult.StatusID == (long)StatusEnum.Approve 
-                                && evalResult.StatusID == (long)StatusEnum.Reject 
-                                && evalResult.StatusID == (long)StatusEnum.RejectPayment
+                                && (evalResult.StatusID == (long)StatusEnum.Approve 
+                                || evalResult.StatusID == (long)StatusEnum.Reject 
+                                || evalResult.StatusID == (long)StatusEnum.RejectPayment)
                             )
-                            || !(evalResult.StatusID == (long)StatusEnum.Paid)
+                            && !(evalResult.StatusID == (long)StatusEnum.Paid)
                         )
                     )
                     {

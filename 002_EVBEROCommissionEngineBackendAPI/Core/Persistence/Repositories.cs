@@ -100,14 +100,15 @@ namespace EVBERO.CommissionEngine.Core.Persistence
                 .ToListAsync();
         }
 
-        // The member's results created in the range, with the history record each came from.
+        // The member's results created in the range, the whole day of dateTo included, with the
+        // history record each came from.
         public Task<List<EvaluationResult>> GetCommissionReport(DateTime dateFrom, DateTime dateTo, string channelMemberCode)
         {
             return Set.Include(e => e.CycleTransaction)
                 .Include(e => e.MasterDatum).ThenInclude(m => m.OrderHistory)
                 .Include(e => e.MasterDatum).ThenInclude(m => m.UpgradeHistory)
                 .Include(e => e.MasterDatum).ThenInclude(m => m.PaymentHistory)
-                .Where(e => e.Dealer == channelMemberCode && e.CreationDate >= dateFrom && e.CreationDate <= dateTo)
+                .Where(e => e.Dealer == channelMemberCode && e.CreationDate >= dateFrom && e.CreationDate < dateTo.Date.AddDays(1))
                 .ToListAsync();
         }
     }
