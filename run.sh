@@ -51,7 +51,7 @@ case "${1:-}" in
     start)
         database commission
         stub
-        dotnet run --project 001_EVBEROCommissionEngineBackendAPI -- --urls http://127.0.0.1:5080
+        dotnet run --project EVBERO.CommissionEngine.BackendAPIs.ServiceHost -- --urls http://127.0.0.1:5080
         ;;
     *) sed -n '2,3p' "$0"; exit 2 ;;
 esac
