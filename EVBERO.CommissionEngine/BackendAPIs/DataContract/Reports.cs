@@ -6,7 +6,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.DataContract
         public string Channel { get; set; }
         public Dictionary<string, EvaluatedElementDetails> ElementAmounts { get; set; }
         public double TotalCommission { get; set; }
-        // Read by CommissionServies.9 only.
+        // Read by CommissionServies.EarningsByDealer only.
         public string CurrentWeekStartDate { get; set; }
         public string LastWeekStartDate { get; set; }
         public string LastTwoWeekStartDate { get; set; }
@@ -36,7 +36,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.DataContract
         public double VAT { get; set; }
         public double ChildVat { get; set; }
         public double SchemaVat { get; set; }
-        // Read by CommissionServies.9 only.
+        // Read by CommissionServies.EarningsByDealer only.
         public string DealerCode { get; set; }
         public string Channel { get; set; }
         public double LastMonthTotalCommission { get; set; }
@@ -63,7 +63,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.DataContract
         public double TotalSIMCommission { get; set; }
         public double TotalBucketsCommission { get; set; }
         public double TotalRevenueShareCommission { get; set; }
-        // Read by CommissionServies.7 and .11 only.
+        // Read by CommissionServies.SchemasAndEvaluations and .RevenueShareAndFailedPayouts only.
         public long EvaluationTransactionID { get; set; }
         public string DistributorCode { get; set; }
         public string DistributorLegacyCode { get; set; }

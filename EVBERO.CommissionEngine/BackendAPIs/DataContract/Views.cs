@@ -140,7 +140,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.DataContract
         public DateTime? ApplicableTo { get; set; }
         public double Vat { get; set; }
         public double ChildVat { get; set; }
-        // Read by CommissionServies.7 only.
+        // Read by CommissionServies.SchemasAndEvaluations only.
         public long CycleTransactionSchemaID { get; set; }
         public string SchemaName { get; set; }
         public string SchemaStatus { get; set; }
@@ -167,7 +167,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.DataContract
         public long CycleTransactionSchemaID { get; set; }
         public long? SchemaId { get; set; }
         public long StatusID { get; set; }
-        // Read by CommissionServies.7 only.
+        // Read by CommissionServies.SchemasAndEvaluations only.
         public long ID { get; set; }
         public long? SchemaID { get; set; }
         public long? CycleTransactionID { get; set; }

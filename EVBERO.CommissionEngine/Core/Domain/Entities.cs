@@ -106,7 +106,7 @@ namespace EVBERO.CommissionEngine.Core.Domain
         public virtual CalculationSpecification CalculationSpecification { get; set; }
         public virtual ICollection<Element> Elements { get; set; } = new List<Element>();
         public virtual ICollection<EvaluationResult> EvaluationResults { get; set; } = new List<EvaluationResult>();
-        // Read by CommissionServies.7 only.
+        // Read by CommissionServies.SchemasAndEvaluations only.
         [NotMapped] public CommissionEngineEnums.SchemaStatus Status { get; set; }
         [NotMapped] public int ApprovalStep { get; set; }
         [NotMapped] public long? SchemaID { get; set; }
@@ -132,7 +132,7 @@ namespace EVBERO.CommissionEngine.Core.Domain
         public DateTime? ModifiedAt { get; set; }
         public string Code { get; set; }
         public bool? Reward { get; set; }
-        // Read by CommissionServies.7 and .11 only.
+        // Read by CommissionServies.SchemasAndEvaluations and .RevenueShareAndFailedPayouts only.
         [NotMapped] public ElementResult Result { get; set; }
         // Twin of SchemaId in another case: kept out of JSON, whose names ignore case.
         [NotMapped, JsonIgnore] public long? SchemaID { get; set; }
@@ -220,7 +220,7 @@ namespace EVBERO.CommissionEngine.Core.Domain
         public int PostpaidTarget { get; set; }
         public decimal TotalRecharges { get; set; }
         public double AverageRecharges { get; set; }
-        // Read by CommissionServies.11 only.
+        // Read by CommissionServies.RevenueShareAndFailedPayouts only.
         [NotMapped] public string RecordNumber { get; set; }
         [NotMapped] public string ParentR { get; set; }
         [NotMapped] public string DealerName { get; set; }
@@ -252,7 +252,7 @@ namespace EVBERO.CommissionEngine.Core.Domain
         public DateTime? LastUpdateDate { get; set; }
         public long? CommissionTransactionID { get; set; }
         public virtual CycleTransaction CommissionTransaction { get; set; }
-        // Read by CommissionServies.7 only.
+        // Read by CommissionServies.SchemasAndEvaluations only.
         [NotMapped] public DateTime? RunEndDateTime { get; set; }
         [NotMapped] public DateTime? ColAuditDate { get; set; }
         [NotMapped] public string WithholdReason { get; set; }

@@ -3,8 +3,8 @@ using EVBERO.CommissionEngine.Core.Persistence.Interfaces.Models;
 
 namespace EVBERO.CommissionEngine.Core.Domain
 {
-    // The schema definitions and their enums, read by CommissionServies.7 only; no endpoint
-    // reaches that code, so nothing builds them here.
+    // The schema definitions and their enums, read by CommissionServies.SchemasAndEvaluations only;
+    // no endpoint reaches that code, so nothing builds them here.
     public static class CommissionEngineEnums
     {
         public enum SchemaStatus { NotRun, Activated, Approved, SuccessfullyApproved, Rejected }

@@ -4,8 +4,8 @@ using EVBERO.CommissionEngine.Core.Persistence.Interfaces.Models;
 
 namespace EVBERO.CommissionEngine.Core.Persistence.Interfaces
 {
-    // The persistence objects that CommissionServies.7 reads. No endpoint reaches that code, so
-    // nothing implements them.
+    // The persistence objects that CommissionServies.SchemasAndEvaluations reads. No endpoint reaches
+    // that code, so nothing implements them.
     public interface IPersistenceContext
     {
         ICycleTransactionSchemaPersistence cycleTransactionSchemaPersistence { get; }

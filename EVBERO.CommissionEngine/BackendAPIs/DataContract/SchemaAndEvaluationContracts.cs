@@ -2,7 +2,7 @@ using EVBERO.CommissionEngine.Core.Domain;
 
 namespace EVBERO.CommissionEngine.BackendAPIs.DataContract
 {
-    // Types read by CommissionServies.7 only; no endpoint reaches that code.
+    // Types read by CommissionServies.SchemasAndEvaluations only; no endpoint reaches that code.
     public class SchemaExecution { }
     public class GoldmineAcccount { }
     public class CommissionSchemaReport { }
