@@ -177,9 +177,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.ServiceHost.API
               {
                   try
                   {
-                      var cyclSchemas = await commissionServies.GetCycleTransactionsSchemas(commissionCycleId,distributionChannelId,dealerCode, includeNonAchived);
+                      var cycleSchemas = await commissionServies.GetCycleTransactionsSchemas(commissionCycleId,distributionChannelId,dealerCode, includeNonAchived);
 
-                      return Results.Ok(cyclSchemas);
+                      return Results.Ok(cycleSchemas);
                   }
                   catch (Exception ex) { return Results.BadRequest(ex.Message); }
               });

@@ -47,7 +47,7 @@ namespace EVBERO.CommissionEngine.ExternalIntegrations
     }
 
     // The channel-member directory and the system lookups (setting LookupsURL).
-    public static class LopkupsIntegration
+    public static class LookupsIntegration
     {
         private static Task<List<T>> Get<T>(string methodName, string par = "")
         {

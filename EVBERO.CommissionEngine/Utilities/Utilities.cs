@@ -66,14 +66,14 @@ namespace EVBERO.Utilities.CacheService.Interface
     public static class CacheKeyExtensions
     {
         // The key of a date is the first day of its week.
-        public static string ToCasheKey(this DateTime date)
+        public static string ToCacheKey(this DateTime date)
         {
             return date.Date.AddDays(-(int)date.DayOfWeek).ToString("yyyy-MM-dd");
         }
 
-        public static string ToCasheKey(this DateTime? date)
+        public static string ToCacheKey(this DateTime? date)
         {
-            return date.HasValue ? date.Value.ToCasheKey() : string.Empty;
+            return date.HasValue ? date.Value.ToCacheKey() : string.Empty;
         }
     }
 }

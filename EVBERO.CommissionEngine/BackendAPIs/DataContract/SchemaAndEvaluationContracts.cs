@@ -4,7 +4,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.DataContract
 {
     // Types read by CommissionServies.SchemasAndEvaluations only; no endpoint reaches that code.
     public class SchemaExecution { }
-    public class GoldmineAcccount { }
+    public class GoldmineAccount { }
     public class CommissionSchemaReport { }
     public class EvaluationImportResult { }
     public class DealerReportItem { }

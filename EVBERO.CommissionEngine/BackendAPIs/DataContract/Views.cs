@@ -47,7 +47,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.DataContract
         public double ChildVat { get; set; }
     }
 
-    public class DroupingDealers
+    public class GroupingDealers
     {
         public string Dealer { get; set; }
         public long CommissionDataID { get; set; }

@@ -16,7 +16,7 @@ namespace EVBERO.CommissionEngine.Core.Persistence.Interfaces
 
     public interface ICycleTransactionRepository : IRepository<CycleTransaction>
     {
-        CycleTransaction GetCycleTransactionIncudeSchemasAndCalculationSpecificationById(long id);
+        CycleTransaction GetCycleTransactionIncludeSchemasAndCalculationSpecificationById(long id);
         Task<List<CycleTransaction>> GetCommissionCycles(DateTime dateFrom, DateTime dateTo, int schemaIdFilter, List<string> dealerCodes, bool hasDealerFilters);
         Task<List<CycleTransaction>> GetCycleTransactionsIncludeCycle(DateTime runDateTime, bool isDealerCodeEmpty, string dealerCode);
     }
@@ -35,7 +35,7 @@ namespace EVBERO.CommissionEngine.Core.Persistence.Interfaces
 
     public interface IMasterDataRepository : IRepository<MasterDatum>
     {
-        Task<List<MasterDatum>> GetMListasterDatumIncludeActivation(List<long> ids);
+        Task<List<MasterDatum>> GetMasterDatumListIncludeActivation(List<long> ids);
     }
 
     public interface ICycleTransactionSchemaRepository : IRepository<CycleTransactionSchema>

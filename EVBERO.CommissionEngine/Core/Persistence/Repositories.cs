@@ -62,7 +62,7 @@ namespace EVBERO.CommissionEngine.Core.Persistence
     {
         public CycleTransactionRepository(CommissionContext context) : base(context) { }
 
-        public CycleTransaction GetCycleTransactionIncudeSchemasAndCalculationSpecificationById(long id)
+        public CycleTransaction GetCycleTransactionIncludeSchemasAndCalculationSpecificationById(long id)
         {
             return Set.Include(t => t.CycleTransactionSchemas).ThenInclude(s => s.Schema).ThenInclude(s => s.CalculationSpecification)
                 .FirstOrDefault(t => t.ID == id);
@@ -132,7 +132,7 @@ namespace EVBERO.CommissionEngine.Core.Persistence
     {
         public MasterDataRepository(CommissionContext context) : base(context) { }
 
-        public Task<List<MasterDatum>> GetMListasterDatumIncludeActivation(List<long> ids)
+        public Task<List<MasterDatum>> GetMasterDatumListIncludeActivation(List<long> ids)
         {
             return Set.Include(m => m.Activation).Include(m => m.EvaluationResults).ThenInclude(e => e.Element)
                 .Where(m => ids.Contains(m.ID)).ToListAsync();

@@ -30,10 +30,10 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         {
             var isDealerCodeEmpty = string.IsNullOrWhiteSpace(dealerCode);
             List<CommissionSchemaView> schemaViews = new();
-            var commissionCycleTransactionSchemas = await unityOfWork.CycleTransactionSchemas.GetCycleTransactionSchemas(commissionCycleId, schemaIdFilter);
+            var commissionCycleTransactionSchemas = await unitOfWork.CycleTransactionSchemas.GetCycleTransactionSchemas(commissionCycleId, schemaIdFilter);
             if (commissionCycleTransactionSchemas != null && commissionCycleTransactionSchemas.Count > 0)
             {
-                var evaluationResults = await unityOfWork.EvaluationResults.ListAllAsync(evaluation => evaluation.CycleTransactionID == commissionCycleId && (isDealerCodeEmpty || evaluation.Dealer == dealerCode));
+                var evaluationResults = await unitOfWork.EvaluationResults.ListAllAsync(evaluation => evaluation.CycleTransactionID == commissionCycleId && (isDealerCodeEmpty || evaluation.Dealer == dealerCode));
                 if (evaluationResults != null && evaluationResults.Count > 0)
                 {
                     var schemasFromEvaluationQuery = evaluationResults.Select(evaluation => new { evaluation.SchemaID, evaluation.Dealer }).ToList();
@@ -47,7 +47,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                     // The whole status view is read with no condition and narrowed in memory below
                     // by the filtered schema IDs.
-                    var schemasStatusTable = unityOfWork.ExecuteSQLView<CycleTransactionSchemaStatus>(viewName: "CycleTransaction_Schema_Status", whereCondition: "");
+                    var schemasStatusTable = unitOfWork.ExecuteSQLView<CycleTransactionSchemaStatus>(viewName: "CycleTransaction_Schema_Status", whereCondition: "");
                     var schemasStatusList = (List<CycleTransactionSchemaStatus>)DataTableHelper.ToList<CycleTransactionSchemaStatus>(schemasStatusTable);
 
                     if (schemasStatusList != null && schemasStatusList.Count > 0)
@@ -90,7 +90,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                 // Counts DealerCommissionDatum rows for this cycle and schema,
                                 // narrowed by dealer code when one is given. Rows are counted, not
                                 // distinct dealers.
-                                var allDealersNeedPaymentInSchema = await unityOfWork.DealerCommissionDatum.CountAsync(p => p.CommissionTransactionId == commissionCycleId && p.SchemaId == schema.SchemaID && (isDealerCodeEmpty || p.DealerCode == dealerCode));
+                                var allDealersNeedPaymentInSchema = await unitOfWork.DealerCommissionDatum.CountAsync(p => p.CommissionTransactionId == commissionCycleId && p.SchemaId == schema.SchemaID && (isDealerCodeEmpty || p.DealerCode == dealerCode));
                                 // Example: 10 dealers need payment and 7 were paid, so a row with
                                 // 3 merchants and a total of 0.000 is added. When the count is not
                                 // larger, no row is added.
@@ -134,7 +134,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
             // With a null fromDate or toDate the lifted comparison is false, so no results match.
             // fromDate is also read with .Value below.
-            var evaluationResults = await unityOfWork.EvaluationResults.ListAllAsync(p => p.CommissionCycleTransaction.CommissionCycleTransaction.PayDateFrom >= fromDate && p.CommissionCycleTransaction.CommissionCycleTransaction.PayDateTo <= toDate);
+            var evaluationResults = await unitOfWork.EvaluationResults.ListAllAsync(p => p.CommissionCycleTransaction.CommissionCycleTransaction.PayDateFrom >= fromDate && p.CommissionCycleTransaction.CommissionCycleTransaction.PayDateTo <= toDate);
             List<GetMerchantResponse> allMerchants = RequestSender.GetMerchants(dealerCode: dealerCode, channel: channel);
             if (evaluationResults != null && evaluationResults.Count > 0)
             {
@@ -148,7 +148,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                     // merchant is found.
                     var merchantsInfo = allMerchants.Where(p => p.SerialNumber == merchantsEvaluation.Key).FirstOrDefault();
 
-                    var result = unityOfWork.ExecuteSQLView<CycleTransactionSchemaStatus>(viewName: "DEALER_CommissionStatus", whereCondition: "");
+                    var result = unitOfWork.ExecuteSQLView<CycleTransactionSchemaStatus>(viewName: "DEALER_CommissionStatus", whereCondition: "");
 
                     DealerEarningsReportItem merchantsEvaluationReport = new()
                     {

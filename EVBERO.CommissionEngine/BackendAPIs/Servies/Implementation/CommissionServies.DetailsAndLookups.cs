@@ -22,10 +22,10 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
             // RunDateTime is local midnight of today, so the lookup is bound to the current
             // calendar day on the server clock.
-            DateTime curentDate = DateTime.Now;
-            DateTime RunDateTime = new DateTime(curentDate.Year, curentDate.Month, curentDate.Day);
+            DateTime currentDate = DateTime.Now;
+            DateTime RunDateTime = new DateTime(currentDate.Year, currentDate.Month, currentDate.Day);
             //Get all the transactions for the evaluation
-            List<CycleTransaction> transactionsResult = await unityOfWork.CycleTransactions.GetCycleTransactionsIncludeCycle(RunDateTime, isDealerCodeEmpty, dealerCode);
+            List<CycleTransaction> transactionsResult = await unitOfWork.CycleTransactions.GetCycleTransactionsIncludeCycle(RunDateTime, isDealerCodeEmpty, dealerCode);
 
             if (transactionsResult != null && transactionsResult.Count > 0)
             {
@@ -36,7 +36,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                 //from the evaluation query, get all evaluation record data
                 IReadOnlyList<CycleTransactionSchema> dbCommissionCycleTransactionsResult =
-                     await unityOfWork.CycleTransactionSchemas.ListAllAsync(p => commissionCycleTransactionIds.Contains(p.CycleTransactionID.Value));
+                     await unitOfWork.CycleTransactionSchemas.ListAllAsync(p => commissionCycleTransactionIds.Contains(p.CycleTransactionID.Value));
 
                 // When the transactions have no schema rows at all, no cycle is returned, even for
                 // transactions whose status qualifies.
@@ -60,7 +60,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         // assigned last. When neither is true, whereQuery stays empty.
                         if (EnablePostgreSQL) whereQuery = "s.\"ID\" = " + dbCommissionCycle.ID.ToString();
 
-                        DataTable resultSQLView = unityOfWork.ExecuteSQLView<CycleTransactionStatus>("CycleTransaction_Status", whereQuery);
+                        DataTable resultSQLView = unitOfWork.ExecuteSQLView<CycleTransactionStatus>("CycleTransaction_Status", whereQuery);
                         List<CycleTransactionStatus> resultSQLViewList = (List<CycleTransactionStatus>)DataTableHelper.ToList<CycleTransactionStatus>(resultSQLView);
                         // This takes the status from the CycleTransaction_Status view, not from
                         // the transaction row. If the view returns no row with this ID,
@@ -114,14 +114,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             bool isDealerCodeEmpty = string.IsNullOrWhiteSpace(dealerCode);
 
             IReadOnlyList<EvaluationResult> evaluationResult =
-                await unityOfWork.EvaluationResults.ListAllAsync(p => p.CycleTransactionID == commissionCycle && p.SchemaID == schemaId && (isDealerCodeEmpty || p.Dealer == dealerCode));
+                await unitOfWork.EvaluationResults.ListAllAsync(p => p.CycleTransactionID == commissionCycle && p.SchemaID == schemaId && (isDealerCodeEmpty || p.Dealer == dealerCode));
 
             if (evaluationResult != null && evaluationResult.Count > 0)
             {
                 // The dealer filter is applied here on evaluation results. The master data loaded
                 // from these IDs then supplies the SIM pack rows.
                 List<long> commissionDataIds = evaluationResult.Select(x => x.MasterDatumID).ToList();
-                List<MasterDatum> commissionDataResult = await unityOfWork.MasterData.GetMListasterDatumIncludeActivation(commissionDataIds);
+                List<MasterDatum> commissionDataResult = await unitOfWork.MasterData.GetMasterDatumListIncludeActivation(commissionDataIds);
 
                 if(commissionDataResult != null && commissionDataResult.Count > 0)
                 {
@@ -167,7 +167,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             List<SchemaView> schemaList = new List<SchemaView>();
             try
             {
-                List<Schema> result = await unityOfWork.Schemas.GetAllSchemasIncludeCycles();
+                List<Schema> result = await unitOfWork.Schemas.GetAllSchemasIncludeCycles();
 
                 if (result != null && result.Count > 0)
                     schemaList = result.Select(s => new SchemaView
@@ -193,7 +193,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             // The result is projected without a null check, so a null list from the repository
             // throws here.
             IReadOnlyList<DealerCommissionDatum> result =
-                await unityOfWork.DealerCommissionDatum.ListAllAsync(dcd => dcd.SchemaId == schemaID
+                await unitOfWork.DealerCommissionDatum.ListAllAsync(dcd => dcd.SchemaId == schemaID
                                                                         && dcd.CommissionTransactionId == commissionCycleTransactionID
                                                                         && ((includeNonAchived) ||
                                                                         (!includeNonAchived && dcd.MasterDatum.EvaluationResults.Count > 0)) &&
@@ -220,7 +220,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 try
                 {
                     IReadOnlyList<EvaluationResult> resultsEvaluationResults =
-                        await unityOfWork.EvaluationResults.ListAllAsync(er => (er.CycleTransactionID == cycleTransactionID && er.SchemaID == schemaID
+                        await unitOfWork.EvaluationResults.ListAllAsync(er => (er.CycleTransactionID == cycleTransactionID && er.SchemaID == schemaID
                                                                                 && dealerCodes.Any(d => d == er.Dealer)),
                                                                                 e => e.CycleTransaction, e => e.CycleTransaction.Cycle);
                     if (resultsEvaluationResults != null && resultsEvaluationResults.Count > 0)
@@ -245,7 +245,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                     evalResult.Amount = newAmount.Value;
                                 }
                                 // change in db...
-                                await unityOfWork.EvaluationResults.UpdateAsync(evalResult);
+                                await unitOfWork.EvaluationResults.UpdateAsync(evalResult);
                             }
                         }
 
@@ -285,7 +285,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
         public async Task<List<LookupView>> GetRequesterClasses()
         {
-            var list = await LopkupsIntegration.GetChannelMemberClass();
+            var list = await LookupsIntegration.GetChannelMemberClass();
             List<LookupView> selectList = list.Select(x => new LookupView
             {
                 Id = x.Id,
@@ -298,7 +298,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
         public async Task<List<LookupView>> GetRegions()
         {
-            var list = await LopkupsIntegration.GetSystemRegion();
+            var list = await LookupsIntegration.GetSystemRegion();
             List<LookupView> selectList = list.Select(x => new LookupView
             {
                 Id = x.Id,
@@ -310,7 +310,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
         public async Task<List<LookupView>> GetAreas()
         {
-            var list = await LopkupsIntegration.GetSystemAreas();
+            var list = await LookupsIntegration.GetSystemAreas();
             List<LookupView> selectList = list.Select(x => new LookupView
             {
                 Id = x.Id,
@@ -347,7 +347,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             try
             {
                 bool isDealerCodeEmpty = string.IsNullOrWhiteSpace(dealerCode);
-                List<EvaluationResult> resultsEvaluationResults = await unityOfWork.EvaluationResults.getEvaluationResultsInclude(commissionCycleTransactionId, schemaId, isDealerCodeEmpty, dealerCode);
+                List<EvaluationResult> resultsEvaluationResults = await unitOfWork.EvaluationResults.getEvaluationResultsInclude(commissionCycleTransactionId, schemaId, isDealerCodeEmpty, dealerCode);
 
                 if (resultsEvaluationResults != null && resultsEvaluationResults.Count > 0)
                 {

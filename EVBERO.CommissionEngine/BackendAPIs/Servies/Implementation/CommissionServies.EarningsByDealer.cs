@@ -36,13 +36,13 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 DateTime endOfYear = startOfYear.AddYears(1);
 
 
-                var requestersList = await LopkupsIntegration.GetChannelMembers();
+                var requestersList = await LookupsIntegration.GetChannelMembers();
 
                 var dealers = requestersList.Where(x => x.RequesterClassType == 0).Select(x => x.MasterId);
                 int approvedStatus = (int)EvaluationResultStatus.Approved;
                 // Only approved commission-transaction results are loaded, optionally for a single
                 // dealer code.
-                var list = await unityOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long)XmlType.CommissionTransaction
+                var list = await unitOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long)XmlType.CommissionTransaction
                                                                              && (e.StatusID == (long)approvedStatus)
                                                                              && e.CycleTransaction.RunDateTime >= (fromDate ?? startOfYear)
                                                                              && e.CycleTransaction.RunDateTime < (toDate ?? endOfYear)
@@ -121,7 +121,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
 
 
-        public async Task<List<DealerGeneralReportItem>> GetDealerGeneralSummeryFromEvaluationByDealers(int? channel, string? dealerCode, DateTime? fromDate, DateTime? toDate)
+        public async Task<List<DealerGeneralReportItem>> GetDealerGeneralSummaryFromEvaluationByDealers(int? channel, string? dealerCode, DateTime? fromDate, DateTime? toDate)
         {
             List<DealerGeneralReportItem> results = new List<DealerGeneralReportItem>();
             try
@@ -135,18 +135,18 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 DateTime endOfYear = startOfYear.AddYears(1);
 
 
-                var requestersList = LopkupsIntegration.GetChannelMembers().Result;
+                var requestersList = LookupsIntegration.GetChannelMembers().Result;
 
                 var dealers = requestersList.Where(x => x.RequesterClassType == 0).Select(x => x.MasterId);
                 int approvedStatus = (int)EvaluationResultStatus.Approved;
-                var list = await unityOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long)XmlType.CommissionTransaction
+                var list = await unitOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long)XmlType.CommissionTransaction
                                                                              && (e.StatusID == (long)approvedStatus)
                                                                              && e.CycleTransaction.RunDateTime >= (fromDate ?? startOfYear)
                                                                              && e.CycleTransaction.RunDateTime < (toDate ?? endOfYear)
                                                                              && (channel == null || e.MasterDatum.Activation.ActivatedByClassID == channel)
                                                                              && (dealerCode == null || e.Dealer == dealerCode));
                 // The member list is fetched a second time for the channel lookup.
-                var requesterListDic= LopkupsIntegration.GetChannelMembers().Result;
+                var requesterListDic= LookupsIntegration.GetChannelMembers().Result;
                 if (list != null && list.Count > 0)
                 {
                     // This report matches dealer codes exactly, with no leading-zero variants.
@@ -156,25 +156,25 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                     foreach (var group in groupedByDealer)
                     {
-                        // The key from ToCasheKey is parsed back with DateTime.Parse, so it has to
+                        // The key from ToCacheKey is parsed back with DateTime.Parse, so it has to
                         // be a date string that DateTime.Parse can read.
-                        string currentWeekStartDate = group.Max(g => g.CycleTransaction.RunDateTime).ToCasheKey();
+                        string currentWeekStartDate = group.Max(g => g.CycleTransaction.RunDateTime).ToCacheKey();
 
                         DateTime lastWeekStart = DateTime.Parse(currentWeekStartDate);
 
                         // The earlier weeks are exact 7-day steps back from the current week's
                         // key. A week's total only counts records whose own key string equals one
                         // of these strings.
-                        string lastWeekStartDate = lastWeekStart.AddDays(-7).ToCasheKey(); ;
-                        string lastTwoWeekStartDate = lastWeekStart.AddDays(-14).ToCasheKey();
-                        string lastThreeWeekStartDate = lastWeekStart.AddDays(-21).ToCasheKey();
-                        string lastFourWeekStartDate = lastWeekStart.AddDays(-28).ToCasheKey();
+                        string lastWeekStartDate = lastWeekStart.AddDays(-7).ToCacheKey(); ;
+                        string lastTwoWeekStartDate = lastWeekStart.AddDays(-14).ToCacheKey();
+                        string lastThreeWeekStartDate = lastWeekStart.AddDays(-21).ToCacheKey();
+                        string lastFourWeekStartDate = lastWeekStart.AddDays(-28).ToCacheKey();
 
                         // This takes the smallest key string in the group, compared as text.
-                        string earliestWeekStartDate = group.Min(r => r.CycleTransaction.RunDateTime.ToCasheKey());
+                        string earliestWeekStartDate = group.Min(r => r.CycleTransaction.RunDateTime.ToCacheKey());
 
 
-                        var resulatItem = new DealerGeneralReportItem
+                        var resultItem = new DealerGeneralReportItem
                         {
                             DealerCode = group.Key,
                             Channel = requesterListDic.First(x => x.MasterId == group.Key).RequesterClassId.ToString().Replace("_", " "),
@@ -186,37 +186,37 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                             EarliestWeekStartDate = earliestWeekStartDate,
 
                             CurrentWeekCommissionTotal = Math.Round(group.Where(e => e.CycleTransaction.RunDateTime.HasValue &&
-                                                                  e.CycleTransaction.RunDateTime.Value.ToCasheKey() == currentWeekStartDate)
+                                                                  e.CycleTransaction.RunDateTime.Value.ToCacheKey() == currentWeekStartDate)
                                                                  .Sum(e => e.Amount), 3),
 
 
                             LastWeekCommissionTotal = Math.Round(group.Where(e => e.CycleTransaction.RunDateTime.HasValue &&
-                                                                  e.CycleTransaction.RunDateTime.Value.ToCasheKey() == lastWeekStartDate)
+                                                                  e.CycleTransaction.RunDateTime.Value.ToCacheKey() == lastWeekStartDate)
                                                             .Sum(e => e.Amount), 3),
 
 
                             LastTwoWeekCommissionTotal = Math.Round(group.Where(e => e.CycleTransaction.RunDateTime.HasValue &&
-                                                                  e.CycleTransaction.RunDateTime.Value.ToCasheKey() == lastTwoWeekStartDate)
+                                                                  e.CycleTransaction.RunDateTime.Value.ToCacheKey() == lastTwoWeekStartDate)
                                                               .Sum(e => e.Amount), 3),
 
 
                             LastThreeWeekCommissionTotal = Math.Round(group.Where(e => e.CycleTransaction.RunDateTime.HasValue &&
-                                                                  e.CycleTransaction.RunDateTime.Value.ToCasheKey() == lastThreeWeekStartDate)
+                                                                  e.CycleTransaction.RunDateTime.Value.ToCacheKey() == lastThreeWeekStartDate)
                                                              .Sum(e => e.Amount), 3),
 
 
                             LastFourWeekCommissionTotal = Math.Round(group.Where(e => e.CycleTransaction.RunDateTime.HasValue &&
-                                                                  e.CycleTransaction.RunDateTime.Value.ToCasheKey() == lastFourWeekStartDate)
+                                                                  e.CycleTransaction.RunDateTime.Value.ToCacheKey() == lastFourWeekStartDate)
                                                            .Sum(e => e.Amount), 3),
 
 
                             EarliestWeekCommissionTotal = Math.Round(group.Where(e => e.CycleTransaction.RunDateTime.HasValue &&
-                                                                  e.CycleTransaction.RunDateTime.Value.ToCasheKey() == earliestWeekStartDate)
+                                                                  e.CycleTransaction.RunDateTime.Value.ToCacheKey() == earliestWeekStartDate)
                                                                 .Sum(e => e.Amount), 3),
 
                         };
 
-                        results.Add(resulatItem);
+                        results.Add(resultItem);
 
                     }
                 }

@@ -43,7 +43,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             }catch(Exception er){
                 Exception ex = er;
                 result.Orders.UpgradeHistories.Add(new CalculationDetails(){Messages = new List<string>() { "Error While Processing Upgrade History : " + ex.Message }});
-                unityOfWork.Logs.LogToDb("Error While Processing Upgrade History", LogType.Exception, "Error Mesasge : "+ex.Message+" Stack Trace : "+ex.StackTrace, "").Wait();
+                unitOfWork.Logs.LogToDb("Error While Processing Upgrade History", LogType.Exception, "Error Mesasge : "+ex.Message+" Stack Trace : "+ex.StackTrace, "").Wait();
             }
             try
             {
@@ -58,7 +58,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             {
                 Exception ex = er;
                 result.Orders.PaymentHistories.Add(new CalculationDetails() { Messages = new List<string>() { "Error While Processing Payment History : " + ex.Message } });
-                unityOfWork.Logs.LogToDb("Error While Processing Payment History", LogType.Exception, "Error Mesasge : " + ex.Message + " Stack Trace : " + ex.StackTrace, "").Wait();
+                unitOfWork.Logs.LogToDb("Error While Processing Payment History", LogType.Exception, "Error Mesasge : " + ex.Message + " Stack Trace : " + ex.StackTrace, "").Wait();
             }
             try
             {
@@ -73,7 +73,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             {
                 Exception ex = er;
                 result.Orders.OrderHistories.Add(new CalculationDetails() { Messages = new List<string>() { "Error While Processing Order History : " + ex.Message } });
-                unityOfWork.Logs.LogToDb("Error While Processing Order History", LogType.Exception, "Error Mesasge : " + ex.Message + " Stack Trace : " + ex.StackTrace, "").Wait();
+                unitOfWork.Logs.LogToDb("Error While Processing Order History", LogType.Exception, "Error Mesasge : " + ex.Message + " Stack Trace : " + ex.StackTrace, "").Wait();
             }
             return result;
         }
@@ -112,7 +112,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 // calculation endpoint is used.
                 string methodName = isCommission ? "Commission/NotifyActivation" : "Commission/TrialCalculation";
                 var par = $"?instantCommissionType={instantCommissionType}";
-                unityOfWork.Logs.LogToDb(
+                unitOfWork.Logs.LogToDb(
                     "calculate commission", LogType.EntryPoint, 0, 0, $"Calculating {methodName} , for:{par}"
                     );
                 var calculationResults = await RESTAPIWrapper.Call<List<EvaluationResult>>(url, methodName, par: par, data: listD);
@@ -127,18 +127,18 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                     {
                         // Results are matched by comparing the id's string form with the
                         // dictionary value. The two must format the same way to match.
-                        List<EvaluationResult> foundedRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.UpgradeHistory.UpgradeId.ToString() == singleRecord["UpgradeId"]).ToList();
-                        calculationDetail.evaluationResult.AddRange(foundedRecordEvaluations);
+                        List<EvaluationResult> foundRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.UpgradeHistory.UpgradeId.ToString() == singleRecord["UpgradeId"]).ToList();
+                        calculationDetail.evaluationResult.AddRange(foundRecordEvaluations);
                     }
                     if (instantCommissionType == "PaymentHistory" && singleRecord.ContainsKey("PaymentId"))
                     {
-                        List<EvaluationResult> foundedRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.PaymentHistory.PaymentId.ToString() == singleRecord["PaymentId"]).ToList();
-                        calculationDetail.evaluationResult.AddRange(foundedRecordEvaluations);
+                        List<EvaluationResult> foundRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.PaymentHistory.PaymentId.ToString() == singleRecord["PaymentId"]).ToList();
+                        calculationDetail.evaluationResult.AddRange(foundRecordEvaluations);
                     }
                     if (instantCommissionType == "OrderHistory" && singleRecord.ContainsKey("OrderId"))
                     {
-                        List<EvaluationResult> foundedRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.OrderHistory.OrderId.ToString() == singleRecord["OrderId"]).ToList();
-                        calculationDetail.evaluationResult.AddRange(foundedRecordEvaluations);
+                        List<EvaluationResult> foundRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.OrderHistory.OrderId.ToString() == singleRecord["OrderId"]).ToList();
+                        calculationDetail.evaluationResult.AddRange(foundRecordEvaluations);
                     }
                     calculationDetails.Add(calculationDetail);
                 }
@@ -155,7 +155,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             var result = new List<DealerInstantCommissionDetails>();
             try
             {
-                var lstAllRequesters = await LopkupsIntegration.GetChannelMembers();
+                var lstAllRequesters = await LookupsIntegration.GetChannelMembers();
                 foreach (var channelData in lstAllRequesters)
                 {
                     DealerInstantCommissionDetails channelCommissionDetails = new DealerInstantCommissionDetails();
@@ -192,7 +192,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 {
                     throw new Exception("The provided status is not recognized");
                 }
-                var resultsEvaluationResults = await unityOfWork.EvaluationResults.ListAllAsync();
+                var resultsEvaluationResults = await unitOfWork.EvaluationResults.ListAllAsync();
                 var evalResults = resultsEvaluationResults.ToList();
                 // Every stored evaluation result is updated, one update call per row. UpdateDate
                 // uses local server time.
@@ -200,7 +200,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 {
                     evalResult.StatusID = newStatus;
                     evalResult.UpdateDate = DateTime.Now;
-                    await unityOfWork.EvaluationResults.UpdateAsync(evalResult);
+                    await unitOfWork.EvaluationResults.UpdateAsync(evalResult);
                 }
                 return true;
             }

@@ -34,16 +34,16 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             bool filterRequesterCodes = !string.IsNullOrWhiteSpace(dealer) || !string.IsNullOrWhiteSpace(distributor) || area != "0" || regionId > 0 || segmentId > 0;
             if (filterRequesterCodes)
             {
-                requesters = await LopkupsIntegration.GetRequesterDetailsWithFilter(dealer, distributor, area, regionId, segmentId);
+                requesters = await LookupsIntegration.GetRequesterDetailsWithFilter(dealer, distributor, area, regionId, segmentId);
                 if (requesters != null)
                     requestersCode = requesters.Select(x => x.Code).ToList();
             }
-            var tr = await unityOfWork.PayoutTransactions.GetPayoutTransactionsInclude(dateFrom, dateTo, dealer, paymentStatus, cycleFrequencyId, filterRequesterCodes, requestersCode);
+            var tr = await unitOfWork.PayoutTransactions.GetPayoutTransactionsInclude(dateFrom, dateTo, dealer, paymentStatus, cycleFrequencyId, filterRequesterCodes, requestersCode);
             if (tr != null && tr.Count > 0)
             {
                 var schemasIds = tr.ToList().Select(p => p.SchemaID).ToList();
                 var groupBy = tr.GroupBy(p => p.DealerCode);
-                var schemas = await unityOfWork.Schemas.ListAllAsync(p => schemasIds.Contains(p.ID));
+                var schemas = await unitOfWork.Schemas.ListAllAsync(p => schemasIds.Contains(p.ID));
 
                 foreach (var item in groupBy)
                     foreach (var carr in item.ToList())
@@ -95,16 +95,16 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             bool filterRequesterCodes = !string.IsNullOrWhiteSpace(dealer) || !string.IsNullOrWhiteSpace(distributor) || area != "0" || regionId > 0 || segmentId > 0;
             if (filterRequesterCodes)
             {
-                requesters = await LopkupsIntegration.GetRequesterDetailsWithFilter(dealer, distributor, area, regionId, segmentId);
+                requesters = await LookupsIntegration.GetRequesterDetailsWithFilter(dealer, distributor, area, regionId, segmentId);
                 if (requesters != null)
                     requestersCode = requesters.Select(x => x.Code).ToList();
             }
-            var tr = await unityOfWork.PayoutTransactions.GetPayoutTransactionsInclude(dateFrom, dateTo, dealer, paymentStatus, cycleFrequencyId, filterRequesterCodes, requestersCode);
+            var tr = await unitOfWork.PayoutTransactions.GetPayoutTransactionsInclude(dateFrom, dateTo, dealer, paymentStatus, cycleFrequencyId, filterRequesterCodes, requestersCode);
             if (tr != null && tr.Count > 0)
             {
                 var schemasIds = tr.ToList().Select(p => p.SchemaID).ToList();
                 var groupBy = tr.GroupBy(p => p.DealerCode);
-                var schemas = await unityOfWork.Schemas.ListAllAsync(p => schemasIds.Contains(p.ID));
+                var schemas = await unitOfWork.Schemas.ListAllAsync(p => schemasIds.Contains(p.ID));
                 foreach (var item in groupBy)
                     foreach (var carr in item.ToList())
                     {

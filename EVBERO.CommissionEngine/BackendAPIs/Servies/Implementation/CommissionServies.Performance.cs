@@ -21,7 +21,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             // takes priority over Id when both are given.
             if (string.IsNullOrEmpty(Name) && (Id < 1 || Id == null))
             {
-                var elements = await unityOfWork.Elements.ListAllAsync();
+                var elements = await unitOfWork.Elements.ListAllAsync();
                 var result = elements.Select(x => new
                 {
                     x.ID,
@@ -37,7 +37,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             {
                 // Name matches either the primary or the foreign name; with several hits only the
                 // first is returned.
-                var elements = await unityOfWork.Elements.ListAllAsync(x => x.Name == Name || x.ForeignName == Name);
+                var elements = await unitOfWork.Elements.ListAllAsync(x => x.Name == Name || x.ForeignName == Name);
                 var result = elements.Select(x => new
                 {
                     x.ID,
@@ -50,7 +50,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             }
             else if (Id > 0 && Id != null)
             {
-                var elements = await unityOfWork.Elements.ListAllAsync(x => x.ID == Id);
+                var elements = await unitOfWork.Elements.ListAllAsync(x => x.ID == Id);
                 var result = elements.Select(x => new
                 {
                     x.ID,
@@ -80,11 +80,11 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
             var getChannelsStartData = DateTime.Now;
 
-            var dealers = await LopkupsIntegration.GetChannelMembersByCode(channelMemberCode);
+            var dealers = await LookupsIntegration.GetChannelMembersByCode(channelMemberCode);
 
             // The whole seconds elapsed, minutes included, and the milliseconds beyond them.
             var getChannelsTotalDate = DateTime.Now - getChannelsStartData;
-            await unityOfWork.Logs.LogToDb("Debug Time performance GetChannelMemberByCode", LogType.Information, $"Log Time Performance pluginEndDate S:{(int)getChannelsTotalDate.TotalSeconds} MS: {getChannelsTotalDate.Milliseconds}", "");
+            await unitOfWork.Logs.LogToDb("Debug Time performance GetChannelMemberByCode", LogType.Information, $"Log Time Performance pluginEndDate S:{(int)getChannelsTotalDate.TotalSeconds} MS: {getChannelsTotalDate.Milliseconds}", "");
 
 
             // Exact, case-sensitive code match; the lookup may return other members.
@@ -107,22 +107,22 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
             var dataQueryStartData = DateTime.Now;
 
-            List<EvaluationResult> dealerCommisisonResport = await unityOfWork.EvaluationResults.GetCommissionReport(dateform, dateto, channelMemberCode);
+            List<EvaluationResult> dealerCommissionReport = await unitOfWork.EvaluationResults.GetCommissionReport(dateform, dateto, channelMemberCode);
 
-            if (dealerCommisisonResport.Any())
+            if (dealerCommissionReport.Any())
             {
 
-                double totalCommision = dealerCommisisonResport.Sum(item => item.Amount);
+                double totalCommission = dealerCommissionReport.Sum(item => item.Amount);
 
                 // Achievement ratio is record count over the first criterion's target, not the
                 // amount earned. Example: 7 records against a target of 20 gives 0.35.
-                decimal achPercentage = dealerCommisisonResport.Count / (decimal)dealer.Criterias.First().Target.Value;
+                decimal achPercentage = dealerCommissionReport.Count / (decimal)dealer.Criterias.First().Target.Value;
 
                 // Truncated, not rounded, to three decimals: 0.33369 becomes 0.333.
                 result.AchievedPercentage = (double)((System.Math.Truncate(achPercentage * 1000) / 1000));
-                result.NumberAchievement = dealerCommisisonResport.Count;
+                result.NumberAchievement = dealerCommissionReport.Count;
                 result.NumberTargets = dealer.Criterias.First().Target.Value;
-                result.EarnedCommission = totalCommision;
+                result.EarnedCommission = totalCommission;
             }
             else
             {
@@ -130,7 +130,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             }
 
             var dataQueryTotalDate = DateTime.Now - dataQueryStartData;
-            await unityOfWork.Logs.LogToDb("Debug Time performance QueryChannelMemberData", LogType.Information, $"Log Time Performance pluginEndDate S:{(int)dataQueryTotalDate.TotalSeconds} MS: {dataQueryTotalDate.Milliseconds}", "");
+            await unitOfWork.Logs.LogToDb("Debug Time performance QueryChannelMemberData", LogType.Information, $"Log Time Performance pluginEndDate S:{(int)dataQueryTotalDate.TotalSeconds} MS: {dataQueryTotalDate.Milliseconds}", "");
 
             return result;
         }
@@ -150,7 +150,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
             // The full member list is fetched even when a single code is requested, and then
             // filtered in memory.
-            var dealers = await LopkupsIntegration.GetChannelMembers();
+            var dealers = await LookupsIntegration.GetChannelMembers();
 
             if (!dealers.Any())
             {
@@ -297,7 +297,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                 // The due amount and the payout amount are both this same BillAmount total.
                 double total = Commissions.Sum(x => x.BillAmount);
-                double totalCommisison = Commissions.Sum(x => x.EarnedCommission);
+                double totalCommission = Commissions.Sum(x => x.EarnedCommission);
 
                 int connectedNumber = Commissions.Count(x => x.StatusCode == (int)CommissionStatusEnums.Earned);
                 int pendingNumber = Commissions.Count(x => x.StatusCode == (int)CommissionStatusEnums.Pending);
@@ -306,7 +306,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 result.Add(new CommissionReport()
                 {
                     ChannelMemberCode = dealer.Code,
-                    TotalCommission = totalCommisison,
+                    TotalCommission = totalCommission,
                     Commissions = Commissions,
                     DueAmount = total,
                     NumberConnected = connectedNumber,
@@ -325,7 +325,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         {
             List<ListCommissionReport> Commissions = new List<ListCommissionReport>();
 
-            List<EvaluationResult> result = await unityOfWork.EvaluationResults.GetCommissionReport(dateform, dateto, channelMemberCode);
+            List<EvaluationResult> result = await unitOfWork.EvaluationResults.GetCommissionReport(dateform, dateto, channelMemberCode);
 
             foreach (var commissionReport in result)
             {
@@ -390,7 +390,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         {
             var result = new List<DealerInstantCommissionDetails>();
 
-            var lstAllRequesters = await LopkupsIntegration.GetChannelMembers();
+            var lstAllRequesters = await LookupsIntegration.GetChannelMembers();
 
 
             try

@@ -23,7 +23,7 @@ public partial class CommissionServies : ICommissionServies
                 
         #region lookups
 
-        var lstChannelsResults = await LopkupsIntegration.GetSystemChannelMemberCode();
+        var lstChannelsResults = await LookupsIntegration.GetSystemChannelMemberCode();
         var lstChannel = lstChannelsResults.Select(x => new { x.ChannelMemberID, x.Name }).ToList();
 
         #endregion
@@ -149,7 +149,7 @@ public partial class CommissionServies : ICommissionServies
 
         #region New
 
-        var lookups = await LopkupsIntegration.GetSystemLookups();
+        var lookups = await LookupsIntegration.GetSystemLookups();
 
         // Table 38 with entity type 1 supplies the dealer names used below. The region and area
         // lists built from table 37 are not read later in this method.
@@ -200,7 +200,7 @@ public partial class CommissionServies : ICommissionServies
 
         try
         {
-            var transaction = await unityOfWork.PayoutTransactions.GetByIdAsync(payoutTransactionID);
+            var transaction = await unitOfWork.PayoutTransactions.GetByIdAsync(payoutTransactionID);
 
             // A record counts as found only when it is not null and has a positive ID, so a
             // returned entity with ID 0 is treated as missing.
@@ -211,7 +211,7 @@ public partial class CommissionServies : ICommissionServies
                 // this is the whole resubmission step, and the change is saved only by the update
                 // call below.
                 transaction.PaymentStatusId = 1;
-                await unityOfWork.PayoutTransactions.UpdateAsync(transaction);
+                await unitOfWork.PayoutTransactions.UpdateAsync(transaction);
                 result.IsSuccess = true;
             }
             else
@@ -238,9 +238,9 @@ public partial class CommissionServies : ICommissionServies
 
         List<DealerDailyReportItem> dealerDailyReportItemList = new List<DealerDailyReportItem>();
 
-       var   requesterClasses = await LopkupsIntegration.GetChannelMemberClass();
+       var   requesterClasses = await LookupsIntegration.GetChannelMemberClass();
 
-        List<RequesterDto> requesterListObj = await LopkupsIntegration.GetRequesterDetailsWithFilter(dealer, distributor, area, regionId, segmentId);
+        List<RequesterDto> requesterListObj = await LookupsIntegration.GetRequesterDetailsWithFilter(dealer, distributor, area, regionId, segmentId);
 
         // Distinct works by value on these anonymous objects, so a requester repeated with
         // identical code, distributor, address and region appears once. Rows that differ in any of
@@ -248,10 +248,10 @@ public partial class CommissionServies : ICommissionServies
         var requestersList  = requesterListObj.Select(x => new { x.Code, x.DistributerId, x.Address, x.RegionID }).Distinct();
 
 
-       var sysArea = await LopkupsIntegration.GetSystemAreas();
+       var sysArea = await LookupsIntegration.GetSystemAreas();
         var lstAreas = sysArea.Where(x => !string.IsNullOrEmpty(x.Name)).Select(x => x.Name).ToList();
 
-       var Regions = await LopkupsIntegration.GetSystemRegion();
+       var Regions = await LookupsIntegration.GetSystemRegion();
         var lstRegions = Regions.Select(c => new LookupView
         {
             Id = c.Id,
@@ -296,7 +296,7 @@ public partial class CommissionServies : ICommissionServies
         {             
             // The date format is yyyy-MM-dd so that the values passed to the stored procedure do
             // not depend on culture.
-            DataTable resultSP = unityOfWork.ExecuteStoreProcedure("GetInstantCommissionPivotReport", new object[] { dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"), dealerCode });
+            DataTable resultSP = unitOfWork.ExecuteStoreProcedure("GetInstantCommissionPivotReport", new object[] { dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"), dealerCode });
             var result = (List<GetInstantCommissionPivotReportResult>)DataTableHelper.ToList<GetInstantCommissionPivotReportResult>(resultSP);
             if (result != null && result.Count > 0)
             {
@@ -390,7 +390,7 @@ public partial class CommissionServies : ICommissionServies
         List<CommissionSummary> commissionSummaries = new List<CommissionSummary>();
         try
         {
-            DataTable resultSP = unityOfWork.ExecuteStoreProcedure("GetDealerCommissionData", new object[] { dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"), dealerCode });
+            DataTable resultSP = unitOfWork.ExecuteStoreProcedure("GetDealerCommissionData", new object[] { dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"), dealerCode });
             var result = (List<GetDealerCommissionDataResult>)DataTableHelper.ToList<GetDealerCommissionDataResult>(resultSP);
 
             if (result != null && result.Count > 0)
@@ -472,11 +472,11 @@ public partial class CommissionServies : ICommissionServies
     public async Task<List<PayoutCommissionReport>> GetPayoutCommissions(DateTime? dateFrom, DateTime? dateTo, string distributor, string area, int regionId, int segmentId, string dealer, int paymentStatus, int requesterId, long cycleFrequencyId)
     {
 
-       var payoutComissions= await GetPayoutListModal(dateFrom ,dateTo, distributor,  area,  regionId,  segmentId,  dealer,  paymentStatus,  requesterId,  cycleFrequencyId);
+       var payoutCommissions= await GetPayoutListModal(dateFrom ,dateTo, distributor,  area,  regionId,  segmentId,  dealer,  paymentStatus,  requesterId,  cycleFrequencyId);
 
         #region New
 
-        var lookups = await LopkupsIntegration.GetSystemLookups();
+        var lookups = await LookupsIntegration.GetSystemLookups();
 
         var lstchannelMemberClass = lookups.Where(x => x.SystemTableID == 38 && x.TableEntityTypeId == 1);
 
@@ -506,7 +506,7 @@ public partial class CommissionServies : ICommissionServies
          }).ToList();
        #endregion
 
-        foreach (var payoutCommission in payoutComissions)
+        foreach (var payoutCommission in payoutCommissions)
         {
 
             // As in the failed-payout report, each payout row's dealer code becomes a requester
@@ -516,7 +516,7 @@ public partial class CommissionServies : ICommissionServies
         }
 
 
-        return payoutComissions;
+        return payoutCommissions;
     }
 
 
@@ -528,7 +528,7 @@ public partial class CommissionServies : ICommissionServies
 
         #region New
 
-        var lookups = await LopkupsIntegration.GetSystemLookups();
+        var lookups = await LookupsIntegration.GetSystemLookups();
 
         var lstchannelMemberClass = lookups.Where(x => x.SystemTableID == 38 && x.TableEntityTypeId == 1);
 

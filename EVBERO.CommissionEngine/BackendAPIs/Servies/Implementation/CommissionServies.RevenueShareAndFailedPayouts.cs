@@ -32,12 +32,12 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 fromDate = fromDate ?? null;
                 toDate = toDate ?? null;
 
-                var requestersList = await LopkupsIntegration.GetChannelMembers();
+                var requestersList = await LookupsIntegration.GetChannelMembers();
 
                 int approvedStatus = (int)PaymentStatusEnum.ApprovedToBePaid;
                 // The date range is half-open: results with a run time equal to toDate are
                 // excluded, and fromDate is included.
-                var evaluationResults = await unityOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (int)SchemaEnum.RevenueShareScheme &&
+                var evaluationResults = await unitOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (int)SchemaEnum.RevenueShareScheme &&
                     e.StatusID == approvedStatus
                     && (dealerCode == null || e.Dealer == dealerCode)
                     && (fromDate == null || e.CycleTransaction.RunDateTime >= fromDate)
@@ -188,17 +188,17 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             bool isRequesterSearch = !string.IsNullOrWhiteSpace(dealer) || !string.IsNullOrWhiteSpace(distributor) || area != "0" || regionId > 0 || segmentId > 0 ? true : false;
             if (isRequesterSearch)
             {
-                requesterDetails = await LopkupsIntegration.GetRequesterDetailsWithFilter(dealer,distributor,area,regionId,segmentId);
+                requesterDetails = await LookupsIntegration.GetRequesterDetailsWithFilter(dealer,distributor,area,regionId,segmentId);
                 // A null lookup result leaves the dealer list empty, while the search stays
                 // flagged as a requester search.
                 if (requesterDetails != null)
                     dealers = requesterDetails.Select(x=>x.Code).ToList();
             }
-            var payoutTransactioList = await unityOfWork.PayoutTransactions.GetPayoutTransactionsFailedInclude(dateFrom,dateTo,dealer,isRequesterSearch,dealers);
-            var payoutResult = payoutTransactioList.ToList();
+            var payoutTransactionList = await unitOfWork.PayoutTransactions.GetPayoutTransactionsFailedInclude(dateFrom,dateTo,dealer,isRequesterSearch,dealers);
+            var payoutResult = payoutTransactionList.ToList();
             var schemaIDs = payoutResult.Where(x => x.SchemaID.HasValue).Select(p => p.SchemaID.Value).ToList();
             schemaIDs = schemaIDs.Distinct().ToList();
-            var commissionSchemas = await unityOfWork.Schemas.ListAllAsync(p => schemaIDs.Contains(p.ID));
+            var commissionSchemas = await unitOfWork.Schemas.ListAllAsync(p => schemaIDs.Contains(p.ID));
             var schemas = commissionSchemas.ToList();
 
             foreach (var transaction in payoutResult)

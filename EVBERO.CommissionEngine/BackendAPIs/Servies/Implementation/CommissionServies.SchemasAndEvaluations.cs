@@ -36,12 +36,12 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             List<CommissionSchemaView> result = new List<CommissionSchemaView>();
             bool isDealerCodeEmpty = string.IsNullOrEmpty(dealerCode);
             
-            var cycleTansactionSchemas = await _PersistenceContext.cycleTransactionSchemaPersistence.GetAllCycleTransactionSchemasByCommissionCycleIdAsync(commissionCycleId);
+            var cycleTransactionSchemas = await _PersistenceContext.cycleTransactionSchemaPersistence.GetAllCycleTransactionSchemasByCommissionCycleIdAsync(commissionCycleId);
 
             // Keeps approved or activated schemes always; NotRun, Rejected and Approved-at-step-1
             // schemes are kept only when includeNonAchived is true. A null list from persistence
             // stays null here.
-            cycleTansactionSchemas = cycleTansactionSchemas?.Where(c => (c.Schema.Status == Domains.CommissionEngineEnums.SchemaStatus.Activated
+            cycleTransactionSchemas = cycleTransactionSchemas?.Where(c => (c.Schema.Status == Domains.CommissionEngineEnums.SchemaStatus.Activated
                                                                          || c.Schema.Status == Domains.CommissionEngineEnums.SchemaStatus.SuccessfullyApproved)
                                                                          || (includeNonAchived && (c.Schema.Status == Domains.CommissionEngineEnums.SchemaStatus.NotRun
                                                                                 || c.Schema.Status == Domains.CommissionEngineEnums.SchemaStatus.Rejected
@@ -49,24 +49,24 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
             // Zero or a negative schemaIdFilter means no filter on schema.
             if (schemaIdFilter > 0)
-                cycleTansactionSchemas = cycleTansactionSchemas?.Where(c => c.Schema.SchemaID == schemaIdFilter).ToList();
+                cycleTransactionSchemas = cycleTransactionSchemas?.Where(c => c.Schema.SchemaID == schemaIdFilter).ToList();
 
             // A dealer filter keeps only schemas with at least one evaluation result for that
             // dealer. This line has no null guard, so a null list from persistence throws here.
             if (!isDealerCodeEmpty)
-                cycleTansactionSchemas = cycleTansactionSchemas.Where(cycleTansaction => cycleTansaction.Schema.EvaluationResults.Any(evaluation => evaluation.Dealer == dealerCode)).ToList();
+                cycleTransactionSchemas = cycleTransactionSchemas.Where(cycleTransaction => cycleTransaction.Schema.EvaluationResults.Any(evaluation => evaluation.Dealer == dealerCode)).ToList();
 
             // Flatten to remove duplicates
             List<Domains.CycleTransactionSchema> flattened = new List<Domains.CycleTransactionSchema>();
             // IDs of the rows left after filtering; their status rows are fetched in one call
             // instead of one call per schema.
-            List<long> commissionCycleTransactionSchemasIDs = cycleTansactionSchemas.Select(c => c.ID).ToList();
+            List<long> commissionCycleTransactionSchemasIDs = cycleTransactionSchemas.Select(c => c.ID).ToList();
 
             var commissionCycleTransactionSchemasStatusListInDb = await _PersistenceContext.cycleTransactionSchemaStatusPersistence.GetAllCycleTransactionSchemasByIDsAsync(commissionCycleTransactionSchemasIDs);
 
             DataContract.CycleTransactionSchemaStatus commissionCycleTransactionSchemasStatusInDb = commissionCycleTransactionSchemasStatusListInDb.FirstOrDefault(t => commissionCycleTransactionSchemasIDs.Contains(t.ID));
 
-            foreach (Domains.CycleTransactionSchema schema in cycleTansactionSchemas)
+            foreach (Domains.CycleTransactionSchema schema in cycleTransactionSchemas)
             {
                 // The status is matched by cycle transaction and schema, not by row ID, so rows
                 // that share that pair share one status.
@@ -123,10 +123,10 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         // Dealer codes are parsed as Int32; a code that is not numeric or is out
                         // of range throws here.
                         var dealerObj = _AMBManager.GetDealersDistributerId(ambIntegrationResult, Convert.ToInt32(dealer));
-                        int? distirbuterId;
-                        distirbuterId = dealerObj.DistributerId;
+                        int? distributerId;
+                        distributerId = dealerObj.DistributerId;
 
-                        buildschema.Schema.ExecutionControl.DistributersExecutionControl.Add(new Domains.DistributersExecutionControl { DistributerId = distirbuterId, DistributerStartDate = dealerObj.MainDealerStartRefilling, DistributerEndDate = dealerObj.MainDealerEndRefilling });
+                        buildschema.Schema.ExecutionControl.DistributersExecutionControl.Add(new Domains.DistributersExecutionControl { DistributerId = distributerId, DistributerStartDate = dealerObj.MainDealerStartRefilling, DistributerEndDate = dealerObj.MainDealerEndRefilling });
                     }
                 }
                 var industry = _AMBManager.GetAMBClasses()?.Industrey;
@@ -206,7 +206,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             return result;
         }
 
-        public async Task<List<Domains.Element>> GetScheamElementsAsync(long schemaId)
+        public async Task<List<Domains.Element>> GetSchemaElementsAsync(long schemaId)
         {
             // The cast assumes the persistence layer returns a List; any other collection type
             // throws InvalidCastException.
@@ -232,9 +232,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             return result;
         }
 
-        public DataContract.GoldmineAcccount AddGoldmineAccount(string username, string password)
+        public DataContract.GoldmineAccount AddGoldmineAccount(string username, string password)
         {
-            return new DataContract.GoldmineAcccount();
+            return new DataContract.GoldmineAccount();
         }
 
         public List<DataContract.CommissionSchemaReport> GetCommissionSchemaReportsAsync(long? commissionCycleId = null)
@@ -463,7 +463,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             return payoutTransactions;
         }
 
-        public async Task<List<DataContract.DealerReportItem>> GetDealersRportsAsync()
+        public async Task<List<DataContract.DealerReportItem>> GetDealersReportsAsync()
         {
             var dealers = await _PersistenceContext.dealerProcessingReportPersistence.GetAllDealersReportsAsync();
 

@@ -14,15 +14,15 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         /// <summary>
         /// Builds one summary row per dealer for a commission run, taken from visible-element
         /// evaluation results, or for dealer schemas with includeNonAchived, from dealers that have
-        /// commission data but no result. columnsCount and isElemantID are not read here.
+        /// commission data but no result. columnsCount and isElementID are not read here.
         /// </summary>
-        public async Task<List<CommissionSumary>> GetCommissionSummary(long? schemaId, long columnsCount, long commissionCycleTransactionId, string dealerCode, bool includeNonAchived, bool isElemantID = false)
+        public async Task<List<CommissionSumary>> GetCommissionSummary(long? schemaId, long columnsCount, long commissionCycleTransactionId, string dealerCode, bool includeNonAchived, bool isElementID = false)
         {
             List<CommissionSumary> listOfSummary = new List<CommissionSumary>();
 
             // A null, empty or whitespace dealer code means every dealer in the run is included.
             bool isDealerCodeEmpty = string.IsNullOrWhiteSpace(dealerCode);
-            var resultEvaluationResults=(await unityOfWork.EvaluationResults.ListAllAsync(p => p.CycleTransactionID == commissionCycleTransactionId && p.SchemaID == schemaId 
+            var resultEvaluationResults=(await unitOfWork.EvaluationResults.ListAllAsync(p => p.CycleTransactionID == commissionCycleTransactionId && p.SchemaID == schemaId 
                                                                                           && p.Element.IsHidden == false
                                                                             && (isDealerCodeEmpty || p.Dealer== dealerCode))).ToList();
 
@@ -31,9 +31,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             // add dealers on its own.
             if (resultEvaluationResults != null && resultEvaluationResults.Count > 0)
             {
-                List<DroupingDealers> result = resultEvaluationResults.Select(delegate (EvaluationResult eval)
+                List<GroupingDealers> result = resultEvaluationResults.Select(delegate (EvaluationResult eval)
                 {
-                    return new DroupingDealers
+                    return new GroupingDealers
                     {
                         Dealer = eval.Dealer,
                         CommissionDataID = eval.MasterDatumID,
@@ -45,18 +45,18 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                 // schemaId must have a value by this point; Value throws on null, although the
                 // query above accepts a null schemaId.
-                var schema = await unityOfWork.Schemas.GetSchemaIncludeSchemaHandlerType(schemaId.Value);
+                var schema = await unitOfWork.Schemas.GetSchemaIncludeSchemaHandlerType(schemaId.Value);
                 bool isDealerSchema = schema.CalculationSpecification.SchemaHandlerType == "Dealer";
                 bool isPrepaidDealerSchema = false;
                 string productType = string.Empty;
                 List<DealerCommissionDatum> dealerCommissionDataList = null;
 
                 // In Ordinal order, as GetCommissionSummaryColumns lists their headings.
-                var allElements = (await unityOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId.Value && p.IsHidden == false)).OrderBy(p => p.Ordinal).ToList();
-                var groupingDealers = result.GroupBy((DroupingDealers p) => p.Dealer);
+                var allElements = (await unitOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId.Value && p.IsHidden == false)).OrderBy(p => p.Ordinal).ToList();
+                var groupingDealers = result.GroupBy((GroupingDealers p) => p.Dealer);
                 if (isDealerSchema)
                 {
-                    var dealerCommissionData = await this.unityOfWork.DealerCommissionDatum.ListAllAsync((dcd) => dcd.CommissionTransactionId == commissionCycleTransactionId && dcd.SchemaId == schemaId.Value);
+                    var dealerCommissionData = await this.unitOfWork.DealerCommissionDatum.ListAllAsync((dcd) => dcd.CommissionTransactionId == commissionCycleTransactionId && dcd.SchemaId == schemaId.Value);
                     dealerCommissionDataList = dealerCommissionData.ToList();
                     // Prepaid versus postpaid depends only on whether the schema name contains
                     // "prepaid", ignoring case. Any other name is treated as postpaid.
@@ -73,7 +73,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         groupingDealers = dealerCommissionDataList
                                                .Where(x => !Dealers.Contains(x.DealerCode)).Select(delegate (DealerCommissionDatum eval)
                                                {
-                                                   return new DroupingDealers
+                                                   return new GroupingDealers
                                                    {
                                                        Dealer = eval.DealerCode,
                                                        CommissionDataID = eval.MasterDatumID,
@@ -81,20 +81,20 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                                        Status = 0L,
                                                        Amount = 0
                                                    };
-                                               }).GroupBy((DroupingDealers p) => p.Dealer);
+                                               }).GroupBy((GroupingDealers p) => p.Dealer);
                     }
                 }
-                var cycleTransactions= await this.unityOfWork.CycleTransactions.GetByIdAsync(commissionCycleTransactionId);
+                var cycleTransactions= await this.unitOfWork.CycleTransactions.GetByIdAsync(commissionCycleTransactionId);
                 DateTime runDateTime = cycleTransactions.RunDateTime.GetValueOrDefault();
                // Neither requester list is read further on; the Distributor field is always left
                // empty.
-               List<RequesterDto> lstEvalResultRequesters = await LopkupsIntegration.GetDirectChannelMembersByCodesAndDate(
+               List<RequesterDto> lstEvalResultRequesters = await LookupsIntegration.GetDirectChannelMembersByCodesAndDate(
                    groupingDealers.Select(e => e.Key).ToList()
                    ,
                    runDateTime);
 
                 //get all channels
-                List<RequesterDto> lstAllRequesters = await LopkupsIntegration.GetChannelMembers();
+                List<RequesterDto> lstAllRequesters = await LookupsIntegration.GetChannelMembers();
 
                 foreach (var groupingDealer in groupingDealers)
                 {
@@ -106,7 +106,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                     
                     // The first row's master datum ID stands for the whole dealer; placeholder
                     // rows carry the master datum ID of their DealerCommissionDatum.
-                    var CommissionDataID = list.Select((DroupingDealers p) => p.CommissionDataID).FirstOrDefault();
+                    var CommissionDataID = list.Select((GroupingDealers p) => p.CommissionDataID).FirstOrDefault();
                     data.CommissionDataID = CommissionDataID.ToString();
                     data.Code = dealerName;
 
@@ -142,7 +142,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                             SumaryElementDetails sumaryElement = new SumaryElementDetails();
 
                             long elementId = allElements[i].ID;
-                            double amount = list.Where((DroupingDealers p) => p.ElementID == elementId).Sum((DroupingDealers x) => x.Amount);
+                            double amount = list.Where((GroupingDealers p) => p.ElementID == elementId).Sum((GroupingDealers x) => x.Amount);
 
 
                             // The name comes from allElements. Because elementId was just taken
@@ -158,7 +158,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                             data.SumaryElements.Add(sumaryElement);
 
                         }
-                        long[] distinctStatuses = list.Select((DroupingDealers er) => er.Status).Distinct().ToArray();
+                        long[] distinctStatuses = list.Select((GroupingDealers er) => er.Status).Distinct().ToArray();
                         // Mixed statuses are reported as Calculated. A single status is cast
                         // straight to StatusEnum. For example, statuses {3, 3} give the name of 3,
                         // and {2, 3} give Calculated.
@@ -169,7 +169,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                     // This is the sum of all of the dealer's rows, so it equals the element
                     // amounts added together. Placeholder rows give "0".
-                    data.TotalCommissionAmount = list.Sum((DroupingDealers p) => p.Amount).ToString();
+                    data.TotalCommissionAmount = list.Sum((GroupingDealers p) => p.Amount).ToString();
                     listOfSummary.Add(data);
                 }
             }
@@ -183,7 +183,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         {
             ElementView element = new ElementView();
             List<string> colNames = new List<string>();
-            var schema = await unityOfWork.Schemas.GetSchemaIncludeSchemaHandlerType(schemaId);
+            var schema = await unitOfWork.Schemas.GetSchemaIncludeSchemaHandlerType(schemaId);
             bool isDealerSchema = schema.CalculationSpecification.SchemaHandlerType == "Dealer";
             colNames.Add("Code");
             // Status and element columns are dropped under the same condition that leaves them
@@ -196,7 +196,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
             if (!includeNonAchived || !isDealerSchema)
             {
-                var resultElements = await unityOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId && p.IsHidden == false);
+                var resultElements = await unitOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId && p.IsHidden == false);
                 var result = resultElements.OrderBy((Element p) => p.Ordinal).Select((Element x) => x.Name).ToList();
                 colNames.AddRange(result);
             }
@@ -216,7 +216,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             List<string> colNames = new List<string>();
 
             colNames.Add("Account No");
-            var resultElements = await unityOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId && p.IsHidden == false);
+            var resultElements = await unitOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId && p.IsHidden == false);
             var result = resultElements.OrderBy((Element p) => p.Ordinal).Select((Element x) => x.Name).ToList();
             colNames.AddRange(result);
 
@@ -230,13 +230,13 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         public async Task<List<CommissionSIMPack>> GetCommissionData(long commissionCycle, long schemaId, string dealer)
         {
             List<CommissionSIMPack> commissionSimPack = new List<CommissionSIMPack>();
-            var evaluationResult = await unityOfWork.EvaluationResults.ListAllAsync(p => p.Dealer == dealer && p.CycleTransactionID == commissionCycle 
+            var evaluationResult = await unitOfWork.EvaluationResults.ListAllAsync(p => p.Dealer == dealer && p.CycleTransactionID == commissionCycle 
                                                                                      && p.SchemaID == schemaId);
             // A master datum with several results for the cycle appears here more than once, but
             // the Contains filter returns it only once.
             List<long> commissionDataIds = evaluationResult.ToList().Select((EvaluationResult x) => x.MasterDatumID).ToList();
 
-            var commissionData = await unityOfWork.MasterData.ListAllAsync(p => commissionDataIds.Contains(p.ID));
+            var commissionData = await unitOfWork.MasterData.ListAllAsync(p => commissionDataIds.Contains(p.ID));
 
             if (commissionData != null && commissionData.Count > 0)
             {

@@ -14,7 +14,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         private List<OrderHistoryDto> _orderHistories;
         private List<PaymentHistoryDto> _paymentHistories;
         private List<UpgradeHistoryDto> _upgradeHistories;
-        private readonly IUnitOfWork unityOfWork;
+        private readonly IUnitOfWork unitOfWork;
         /// <summary>
         /// Read once per instance from a comma-separated environment variable. Construction fails
         /// if it is unset or holds a non-numeric entry. Results whose status is in this list are
@@ -26,9 +26,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         /// </summary>
         private readonly string MinimumAmount = Environment.GetEnvironmentVariable("MinimumAmount");
 
-        public CommissionServies(IUnitOfWork unityOfWork)
+        public CommissionServies(IUnitOfWork unitOfWork)
         {
-            this.unityOfWork = unityOfWork;
+            this.unitOfWork = unitOfWork;
 
             _orderHistories = new List<OrderHistoryDto>();
             _paymentHistories = new List<PaymentHistoryDto>();
@@ -47,14 +47,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             ResponseResult response = new ResponseResult();
             try
             {
-                var transaction = unityOfWork.CycleTransactions.GetCycleTransactionIncudeSchemasAndCalculationSpecificationById(cycleTransactionID);
+                var transaction = unitOfWork.CycleTransactions.GetCycleTransactionIncludeSchemasAndCalculationSpecificationById(cycleTransactionID);
                 if(transaction != null && transaction.CycleTransactionSchemas.Any())
                 {
                     var schemas = transaction.CycleTransactionSchemas.Select(ts => ts.Schema).ToList();
 
                     foreach(var schema in schemas)
                     {
-                        var results = await unityOfWork.EvaluationResults
+                        var results = await unitOfWork.EvaluationResults
                             .ListAllAsync(er =>
                                 er.CycleTransactionID == cycleTransactionID
                                 && er.SchemaID == schema.ID
@@ -74,7 +74,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                     evalResult.StatusID = (long)StatusEnum.Approve;
                                     evalResult.UpdateDate = DateTime.Now;
                                     evalResult.UpdatedBy = approvedBy;
-                                    await unityOfWork.EvaluationResults.UpdateAsync(evalResult);
+                                    await unitOfWork.EvaluationResults.UpdateAsync(evalResult);
                                 }
                             }
                             // Called once per schema with that schema's results, even when the
@@ -113,7 +113,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             ResponseResult response = new ResponseResult();
             try
             {
-                var results = await unityOfWork.EvaluationResults.
+                var results = await unitOfWork.EvaluationResults.
                     ListAllAsync(er =>
                         er.CycleTransactionID == cycleTransactionID && er.StatusID == (long)StatusEnum.UnApprove
                     );
@@ -126,7 +126,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         if (!TrapStatuses.Contains(evalResult.StatusID))
                         {
                             evalResult.StatusID = (long)StatusEnum.Reject;
-                            await unityOfWork.EvaluationResults.UpdateAsync(evalResult);
+                            await unitOfWork.EvaluationResults.UpdateAsync(evalResult);
                         }
                     }
                     response.IsSuccess = true;
@@ -155,7 +155,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             ResponseResult response = new ResponseResult();
             try
             {
-                var results = await unityOfWork.EvaluationResults.ListAllAsync(er => er.CycleTransactionID == cycleTransactionID && er.SchemaID == schemaId);
+                var results = await unitOfWork.EvaluationResults.ListAllAsync(er => er.CycleTransactionID == cycleTransactionID && er.SchemaID == schemaId);
                 if(results != null)
                 {
                     
@@ -170,7 +170,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                 evalResult.StatusID = (long)StatusEnum.Approve;
                                 evalResult.UpdateDate = DateTime.Now;
                                 evalResult.UpdatedBy = approvedBy;
-                                await unityOfWork.EvaluationResults.UpdateAsync(evalResult);
+                                await unitOfWork.EvaluationResults.UpdateAsync(evalResult);
                             }
                         }
                         SendApprovalEmail(evalResults, approvedBy);
@@ -206,7 +206,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             ResponseResult response = new ResponseResult();
             try
             {
-                var results = await unityOfWork.EvaluationResults.ListAllAsync(er => er.CycleTransactionID == cycleTransactionID && er.SchemaID == schemaId);
+                var results = await unitOfWork.EvaluationResults.ListAllAsync(er => er.CycleTransactionID == cycleTransactionID && er.SchemaID == schemaId);
                 if(results != null)
                 {
                     var evalResults = results.ToList();
@@ -215,7 +215,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         if (!TrapStatuses.Contains(evalResult.StatusID))
                         {
                             evalResult.StatusID = (long)StatusEnum.Reject;
-                            await unityOfWork.EvaluationResults.UpdateAsync(evalResult);
+                            await unitOfWork.EvaluationResults.UpdateAsync(evalResult);
                         }
                     }
                     response.IsSuccess = true;
@@ -244,14 +244,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             ResponseResult response = new ResponseResult();
             try
             {
-                var results = await unityOfWork.EvaluationResults.ListAllAsync(er => er.CycleTransactionID == cycleTransactionID && er.StatusID == (long)StatusEnum.UnApprove);
+                var results = await unitOfWork.EvaluationResults.ListAllAsync(er => er.CycleTransactionID == cycleTransactionID && er.StatusID == (long)StatusEnum.UnApprove);
                 if(results != null)
                 {
                     var evalResults = results.ToList();
                     foreach(var evalResult in evalResults)
                     {
                         evalResult.StatusID = (long)StatusEnum.Suspend;
-                        await unityOfWork.EvaluationResults.UpdateAsync(evalResult);
+                        await unitOfWork.EvaluationResults.UpdateAsync(evalResult);
                     }
                     response.IsSuccess = true;
                 }
@@ -278,14 +278,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             ResponseResult response = new ResponseResult();
             try
             {
-                var results = await unityOfWork.EvaluationResults.ListAllAsync(er => er.CycleTransactionID == cycleTransactionID && er.SchemaID == schemaId);
+                var results = await unitOfWork.EvaluationResults.ListAllAsync(er => er.CycleTransactionID == cycleTransactionID && er.SchemaID == schemaId);
                 if (results != null)
                 {
                     var evalResults = results.ToList();
                     foreach (var evalResult in evalResults)
                     {
                         evalResult.StatusID = (long)StatusEnum.Suspend;
-                        await unityOfWork.EvaluationResults.UpdateAsync(evalResult);
+                        await unitOfWork.EvaluationResults.UpdateAsync(evalResult);
                     }
                     response.IsSuccess = true;
                 }
@@ -310,7 +310,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         /// </summary>
         public async Task<bool> CheckCycleEligiblility(long cycleTransactionID, long statusId)
         {
-            var results = await unityOfWork.EvaluationResults.ListAllAsync(er => er.CycleTransactionID == cycleTransactionID);
+            var results = await unitOfWork.EvaluationResults.ListAllAsync(er => er.CycleTransactionID == cycleTransactionID);
             if(results != null)
             {
                 var evalResults = results.ToList();
@@ -384,11 +384,11 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             {
                 if (hasDealerFilters)
                 {
-                    var requesters = await LopkupsIntegration.GetRequesterDetailsWithFilter(dealerCode, distributor, area, regionId, segmentId);
+                    var requesters = await LookupsIntegration.GetRequesterDetailsWithFilter(dealerCode, distributor, area, regionId, segmentId);
                     if (requesters != null)
                         dealerCodes = requesters.Select(x => x.Code).ToList();
                 }
-                var transactionsResult = await unityOfWork.CycleTransactions.GetCommissionCycles(dateFrom, dateTo, schemaIdFilter, dealerCodes, hasDealerFilters);
+                var transactionsResult = await unitOfWork.CycleTransactions.GetCommissionCycles(dateFrom, dateTo, schemaIdFilter, dealerCodes, hasDealerFilters);
                 if(transactionsResult != null && transactionsResult.Count > 0)
                 {
                     // Each transaction is reduced to the values of its first schema and its first
@@ -423,7 +423,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                         if (EnableMysql) whereQuery = $"ID = {transaction.Key}";
                         if (EnablePostgreSQL) whereQuery = $"s.\"ID\" = {transaction.Key}";
-                        var resultSQLView = unityOfWork.ExecuteSQLView<CycleTransactionStatus>("CycleTransaction_Status", whereQuery);
+                        var resultSQLView = unitOfWork.ExecuteSQLView<CycleTransactionStatus>("CycleTransaction_Status", whereQuery);
 
                         var resultSQLViewList = resultSQLView.ToList<CycleTransactionStatus>();
 

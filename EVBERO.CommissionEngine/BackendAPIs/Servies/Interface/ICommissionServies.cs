@@ -15,7 +15,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Interface
         Task<bool> CheckCycleEligiblility(long cycleTransactionID, long statusId);
         Task<List<CommissionCycleView>> GetCommissionCycles(DateTime dateFrom, DateTime dateTo, int approvalStatus, int schemaIdFilter, string dealerCode, string distributor, string area, int regionId, int segmentId);
         Task<List<CommissionSchemaView>> GetCycleTransactionsSchemas(long commissionCycleId, int schemaIdFilter, string dealerCode, bool includeNonAchived);
-        Task<List<CommissionSumary>> GetCommissionSummary(long? schemaId, long columnsCount, long commissionCycleTransactionId, string dealerCode, bool includeNonAchived, bool isElemantID = false);
+        Task<List<CommissionSumary>> GetCommissionSummary(long? schemaId, long columnsCount, long commissionCycleTransactionId, string dealerCode, bool includeNonAchived, bool isElementID = false);
         Task<ElementView> GetCommissionSummaryColumns(long schemaId, bool includeNonAchived);
         Task<ElementView> GetCommissionSummaryDetailsColumns(long schemaId);
         Task<List<CommissionSIMPack>> GetCommissionData(long commissionCycle, long schemaId, string dealer);
