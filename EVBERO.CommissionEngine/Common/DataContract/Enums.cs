@@ -24,7 +24,7 @@ namespace EVBERO.CommissionEngine.Common.DataContract
         Retail_Shop = 4
     }
 
-    // 1 puts a payout back into the payout flow (ResubmitPayoutCommission).
+    // ApprovedToBePaid puts a payout back into the payout flow (ResubmitPayoutCommission).
     public enum PaymentStatusEnum
     {
         ApprovedToBePaid = 1,

@@ -31,13 +31,13 @@ public partial class CommissionServies : ICommissionServies
 
         try
         {
-            int approvedStatus = 4;
+            int approvedStatus = (int)IntegrationConstants.TransactionStatuses.CGApproved;
 
             // Each optional filter is written as "field matches OR parameter is null", so an unset
             // filter drops out of the query. The date range includes fromDate and excludes toDate.
             // Only the activation and element navigations are eager-loaded.
-            var evaluationResults = await unitOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == 7
-                && e.StatusID == (long)approvedStatus
+            var evaluationResults = await unitOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long?)IntegrationConstants.TransactionTypes.CommissionCalculation
+                && e.StatusID == approvedStatus
                 && (e.MasterDatum.Activation.ActivatedByClassID == channel || channel == null)
                 && (e.Dealer == dealerCode || dealerCode == null)
                 && (e.CycleTransaction.RunDateTime >= fromDate || fromDate == null)
@@ -155,7 +155,7 @@ public partial class CommissionServies : ICommissionServies
             // Uses the same optional-filter pattern and half-open date range as the general
             // report. In addition, results whose Amount equals zero are left out.
             var evaluationResults = await unitOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long?)IntegrationConstants.TransactionTypes.CommissionCalculation
-                                                                                           && e.StatusID == (long)approvedStatus
+                                                                                           && e.StatusID == approvedStatus
                                                                                            && e.Amount != 0
                                                                                            && (e.MasterDatum.Activation.ActivatedByClassID == channel || channel == null)
                                                                                            && (e.Dealer == dealerCode || dealerCode == null)

@@ -65,7 +65,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                             // enum's values.
                             long statusID = status.StatusID;
 
-                            // A null PaymentMethod on the schema is reported as 1.
+                            // A null PaymentMethod on the schema is reported as BankTransfer.
                             CommissionSchemaView schemaView = new()
                             {
                                 CommissionCycleTransactionId = schema.CycleTransactionID,
@@ -77,7 +77,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                 BasedOn = schema.Schema.CalculationSpecification.SchemaHandlerType,
                                 ApplicableFrom = schema.Schema.ApplicableFrom,
                                 ApplicableTo = schema.Schema.ApplicableTo,
-                                PaymentMethod = schema.Schema.PaymentMethod ?? 1,
+                                PaymentMethod = schema.Schema.PaymentMethod ?? (int)PaymentMethod.BankTransfer,
                                 Vat = 0,
                                 ChildVat = 0
                             };
@@ -158,7 +158,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         ApplicableTo = merchantsEvaluation.FirstOrDefault().SchemaVersion.ApplicableTo.ToString("MM/dd/yyyy"),
                         AccountName = merchantsEvaluation.FirstOrDefault().BankAccount.AccountName,
                         AccounReference = merchantsEvaluation.FirstOrDefault().BankAccount.Reference,
-                        AccountNumber = ((PaymentMethodTypeEnum)(int)merchantsEvaluation.FirstOrDefault().CommissionCycleTransaction.AlternativePayment).ToString(),
+                        AccountNumber = ((PaymentMethodTypeEnum)merchantsEvaluation.FirstOrDefault().CommissionCycleTransaction.AlternativePayment).ToString(),
                         NOfRecords = merchantsEvaluation.Count(),
                         Total = merchantsEvaluation.Sum(p => p.Commission),
                         VAT = 0,

@@ -43,7 +43,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 // Only approved commission-transaction results are loaded, optionally for a single
                 // dealer code.
                 var list = await unitOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long)XmlType.CommissionTransaction
-                                                                             && (e.StatusID == (long)approvedStatus)
+                                                                             && (e.StatusID == approvedStatus)
                                                                              && e.CycleTransaction.RunDateTime >= (fromDate ?? startOfYear)
                                                                              && e.CycleTransaction.RunDateTime < (toDate ?? endOfYear)
                                                                              && (channel == null || e.MasterDatum.Activation.ActivatedByClassID == channel)
@@ -140,7 +140,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 var dealers = requestersList.Where(x => x.RequesterClassType == 0).Select(x => x.MasterId);
                 int approvedStatus = (int)EvaluationResultStatus.Approved;
                 var list = await unitOfWork.EvaluationResults.ListAllAsync(e => e.SchemaID == (long)XmlType.CommissionTransaction
-                                                                             && (e.StatusID == (long)approvedStatus)
+                                                                             && (e.StatusID == approvedStatus)
                                                                              && e.CycleTransaction.RunDateTime >= (fromDate ?? startOfYear)
                                                                              && e.CycleTransaction.RunDateTime < (toDate ?? endOfYear)
                                                                              && (channel == null || e.MasterDatum.Activation.ActivatedByClassID == channel)
@@ -165,7 +165,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         // The earlier weeks are exact 7-day steps back from the current week's
                         // key. A week's total only counts records whose own key string equals one
                         // of these strings.
-                        string lastWeekStartDate = lastWeekStart.AddDays(-7).ToCacheKey(); ;
+                        string lastWeekStartDate = lastWeekStart.AddDays(-7).ToCacheKey();
                         string lastTwoWeekStartDate = lastWeekStart.AddDays(-14).ToCacheKey();
                         string lastThreeWeekStartDate = lastWeekStart.AddDays(-21).ToCacheKey();
                         string lastFourWeekStartDate = lastWeekStart.AddDays(-28).ToCacheKey();

@@ -69,9 +69,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
         public async Task<RealTimeCalculationResult> RealTimeCalculation(DateTime dateform, DateTime dateto, string channelMemberCode)
         {
-            RealTimeCalculationResult result = new RealTimeCalculationResult();
-
-            return result;
+            return new RealTimeCalculationResult();
         }
 
         public async Task<ChannelMemberPerformanc> GetChannelMemberPerformanc(DateTime dateform, DateTime dateto, string channelMemberCode)

@@ -207,10 +207,10 @@ public partial class CommissionServies : ICommissionServies
             if (transaction != null && transaction.ID > 0)
             {
                 
-                // Setting the payment status to 1 puts the transaction back into the payout flow;
-                // this is the whole resubmission step, and the change is saved only by the update
-                // call below.
-                transaction.PaymentStatusId = 1;
+                // Setting the payment status to ApprovedToBePaid puts the transaction back into the
+                // payout flow; this is the whole resubmission step, and the change is saved only by
+                // the update call below.
+                transaction.PaymentStatusId = (int)PaymentStatusEnum.ApprovedToBePaid;
                 await unitOfWork.PayoutTransactions.UpdateAsync(transaction);
                 result.IsSuccess = true;
             }
@@ -269,8 +269,8 @@ public partial class CommissionServies : ICommissionServies
             var reportItem = new DealerDailyReportItem()
             {
                 DealerCode = dealerobj.Code,
-                TotalRedeemedPoints = (double) pointsInfo.RedeemedPoints,
-                TotalEarnedPoints = (double) pointsInfo.TotalPoint
+                TotalRedeemedPoints = pointsInfo.RedeemedPoints,
+                TotalEarnedPoints = pointsInfo.TotalPoint
             };
             if (summary)
             {

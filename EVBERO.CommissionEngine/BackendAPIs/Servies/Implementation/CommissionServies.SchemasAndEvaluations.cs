@@ -23,7 +23,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 {
     public partial class CommissionServies : ICommissionServies
     {
-        // Read by this piece only, which no endpoint reaches; nothing assigns them.
+        // Read by the members of this file only, which no endpoint reaches; nothing assigns them.
         private readonly PersistenceInterfaces.IPersistenceContext _PersistenceContext;
         private readonly ISchemaManager _SchemaManager;
         private readonly IAMBManager _AMBManager;
@@ -201,9 +201,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             if (!string.IsNullOrEmpty(schemeExecutionRequest.DealerCode))
                 SchemeExecutionQuery = SchemeExecutionQuery.Where(r => r.Dealer == schemeExecutionRequest.DealerCode);
 
-            var result = _Mapper.Map<List<DataContract.SchemaExecution>>(SchemeExecutionQuery);
-
-            return result;
+            return _Mapper.Map<List<DataContract.SchemaExecution>>(SchemeExecutionQuery);
         }
 
         public async Task<List<Domains.Element>> GetSchemaElementsAsync(long schemaId)
@@ -458,9 +456,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
         public async Task<List<Domains.PayoutTransaction>> GetCycleTransactionSchemasAsync()
         {
-            var payoutTransactions = await _PersistenceContext.ceTransactionSchePersistence.GetAllCeTransactionSchesAsync();
-
-            return payoutTransactions;
+            return await _PersistenceContext.ceTransactionSchePersistence.GetAllCeTransactionSchesAsync();
         }
 
         public async Task<List<DataContract.DealerReportItem>> GetDealersReportsAsync()
