@@ -53,14 +53,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                 // In Ordinal order, as GetCommissionSummaryColumns lists their headings.
                 var allElements = (await unitOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId.Value && p.IsHidden == false)).OrderBy(p => p.Ordinal).ToList();
-                var groupingDealers = result.GroupBy((GroupingDealers p) => p.Dealer);
+                var groupingDealers = result.GroupBy(p => p.Dealer);
                 if (isDealerSchema)
                 {
-                    var dealerCommissionData = await this.unitOfWork.DealerCommissionDatum.ListAllAsync((dcd) => dcd.CommissionTransactionId == commissionCycleTransactionId && dcd.SchemaId == schemaId.Value);
+                    var dealerCommissionData = await unitOfWork.DealerCommissionDatum.ListAllAsync((dcd) => dcd.CommissionTransactionId == commissionCycleTransactionId && dcd.SchemaId == schemaId.Value);
                     dealerCommissionDataList = dealerCommissionData.ToList();
                     // Prepaid versus postpaid depends only on whether the schema name contains
                     // "prepaid", ignoring case. Any other name is treated as postpaid.
-                    isPrepaidDealerSchema = schema.Name.ToString().ToLower().Contains(ProductType.Prepaid.ToString().ToLower());
+                    isPrepaidDealerSchema = schema.Name.ToLower().Contains(ProductType.Prepaid.ToString().ToLower());
                     productType = isPrepaidDealerSchema ? ProductType.Prepaid.ToString() : ProductType.Postpaid.ToString();
 
                     //get the non achived also 
@@ -81,10 +81,10 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                                        Status = 0L,
                                                        Amount = 0
                                                    };
-                                               }).GroupBy((GroupingDealers p) => p.Dealer);
+                                               }).GroupBy(p => p.Dealer);
                     }
                 }
-                var cycleTransactions= await this.unitOfWork.CycleTransactions.GetByIdAsync(commissionCycleTransactionId);
+                var cycleTransactions= await unitOfWork.CycleTransactions.GetByIdAsync(commissionCycleTransactionId);
                 DateTime runDateTime = cycleTransactions.RunDateTime.GetValueOrDefault();
                // Neither requester list is read further on; the Distributor field is always left
                // empty.
@@ -106,7 +106,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                     
                     // The first row's master datum ID stands for the whole dealer; placeholder
                     // rows carry the master datum ID of their DealerCommissionDatum.
-                    var CommissionDataID = list.Select((GroupingDealers p) => p.CommissionDataID).FirstOrDefault();
+                    var CommissionDataID = list.Select(p => p.CommissionDataID).FirstOrDefault();
                     data.CommissionDataID = CommissionDataID.ToString();
                     data.Code = dealerName;
 
@@ -142,12 +142,12 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                             SumaryElementDetails sumaryElement = new SumaryElementDetails();
 
                             long elementId = allElements[i].ID;
-                            double amount = list.Where((GroupingDealers p) => p.ElementID == elementId).Sum((GroupingDealers x) => x.Amount);
+                            double amount = list.Where(p => p.ElementID == elementId).Sum(x => x.Amount);
 
 
                             // The name comes from allElements. Because elementId was just taken
                             // from that list, First cannot fail.
-                            var key = allElements.First((Element p) => p.ID == elementId).Name;
+                            var key = allElements.First(p => p.ID == elementId).Name;
                             //Here add the element 
                             sumaryElement.Id = elementId.ToString();
                             sumaryElement.Amount = amount.ToString();
@@ -158,7 +158,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                             data.SumaryElements.Add(sumaryElement);
 
                         }
-                        long[] distinctStatuses = list.Select((GroupingDealers er) => er.Status).Distinct().ToArray();
+                        long[] distinctStatuses = list.Select(er => er.Status).Distinct().ToArray();
                         // Mixed statuses are reported as Calculated. A single status is cast
                         // straight to StatusEnum. For example, statuses {3, 3} give the name of 3,
                         // and {2, 3} give Calculated.
@@ -169,7 +169,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                     // This is the sum of all of the dealer's rows, so it equals the element
                     // amounts added together. Placeholder rows give "0".
-                    data.TotalCommissionAmount = list.Sum((GroupingDealers p) => p.Amount).ToString();
+                    data.TotalCommissionAmount = list.Sum(p => p.Amount).ToString();
                     listOfSummary.Add(data);
                 }
             }
@@ -197,7 +197,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             if (!includeNonAchived || !isDealerSchema)
             {
                 var resultElements = await unitOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId && p.IsHidden == false);
-                var result = resultElements.OrderBy((Element p) => p.Ordinal).Select((Element x) => x.Name).ToList();
+                var result = resultElements.OrderBy(p => p.Ordinal).Select(x => x.Name).ToList();
                 colNames.AddRange(result);
             }
 
@@ -217,7 +217,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
             colNames.Add("Account No");
             var resultElements = await unitOfWork.Elements.ListAllAsync(p => p.SchemaId == schemaId && p.IsHidden == false);
-            var result = resultElements.OrderBy((Element p) => p.Ordinal).Select((Element x) => x.Name).ToList();
+            var result = resultElements.OrderBy(p => p.Ordinal).Select(x => x.Name).ToList();
             colNames.AddRange(result);
 
             element.Name = colNames.ToArray();
@@ -234,7 +234,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                                                                                      && p.SchemaID == schemaId);
             // A master datum with several results for the cycle appears here more than once, but
             // the Contains filter returns it only once.
-            List<long> commissionDataIds = evaluationResult.ToList().Select((EvaluationResult x) => x.MasterDatumID).ToList();
+            List<long> commissionDataIds = evaluationResult.ToList().Select(x => x.MasterDatumID).ToList();
 
             var commissionData = await unitOfWork.MasterData.ListAllAsync(p => commissionDataIds.Contains(p.ID));
 
@@ -259,7 +259,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
                     // Results are filtered to this cycle only, so other cycles of the same master
                     // datum are left out. Results of hidden elements are still included.
-                    item.EvaluationResults.Where((EvaluationResult er) => er.CycleTransactionID == commissionCycle).OrderBy((EvaluationResult r) => r.Element.Ordinal).ToList()
+                    item.EvaluationResults.Where(er => er.CycleTransactionID == commissionCycle).OrderBy(r => r.Element.Ordinal).ToList()
                         .ForEach(delegate (EvaluationResult r)
                         {
                             // The element name is the dictionary key. Two results for elements
