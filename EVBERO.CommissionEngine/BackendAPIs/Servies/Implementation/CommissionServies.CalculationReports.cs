@@ -26,8 +26,6 @@ public partial class CommissionServies : ICommissionServies
         // query below treats a null value as "match all".
         channel = (channel == null || channel <= 0) ? null : channel;
         dealerCode = (string.IsNullOrWhiteSpace(dealerCode)) ? null : dealerCode;
-        fromDate = !fromDate.HasValue ? null : fromDate;
-        toDate = !toDate.HasValue ? null : toDate;
 
         try
         {
@@ -141,8 +139,6 @@ public partial class CommissionServies : ICommissionServies
 
         channel = (channel == null || channel <= 0) ? null : channel;
         dealerCode = (string.IsNullOrWhiteSpace(dealerCode)) ? null : dealerCode;
-        fromDate = !fromDate.HasValue ? null : fromDate;
-        toDate = !toDate.HasValue ? null : toDate;
 
         try
         {

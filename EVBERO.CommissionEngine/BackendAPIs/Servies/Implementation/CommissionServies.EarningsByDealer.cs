@@ -25,8 +25,6 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 // A blank dealer code becomes null, which turns off the dealer filter in the query
                 // below.
                 dealerCode = string.IsNullOrWhiteSpace(dealerCode) ? null : dealerCode;
-                fromDate = fromDate ?? null;
-                toDate = toDate ?? null;
                
 
 

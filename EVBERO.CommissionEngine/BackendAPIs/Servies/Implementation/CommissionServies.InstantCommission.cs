@@ -40,8 +40,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 // Each history source has its own try block, so a failure in one source still lets
                 // the other two run.
                 result.Orders.UpgradeHistories = await processHistoryDataCalculation(dataDictionary, "UpgradeHistory", isCommission);
-            }catch(Exception er){
-                Exception ex = er;
+            }catch(Exception ex){
                 result.Orders.UpgradeHistories.Add(new CalculationDetails(){Messages = new List<string>() { "Error While Processing Upgrade History : " + ex.Message }});
                 unitOfWork.Logs.LogToDb("Error While Processing Upgrade History", LogType.Exception, "Error Mesasge : "+ex.Message+" Stack Trace : "+ex.StackTrace, "").Wait();
             }
@@ -54,9 +53,8 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 var dataDictionary = PaymentHistoryIntegration.ConvertObjectsToDictionaryList(channelMemberData);
                 result.Orders.PaymentHistories = await processHistoryDataCalculation(dataDictionary, "PaymentHistory", isCommission);
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
-                Exception ex = er;
                 result.Orders.PaymentHistories.Add(new CalculationDetails() { Messages = new List<string>() { "Error While Processing Payment History : " + ex.Message } });
                 unitOfWork.Logs.LogToDb("Error While Processing Payment History", LogType.Exception, "Error Mesasge : " + ex.Message + " Stack Trace : " + ex.StackTrace, "").Wait();
             }
@@ -69,9 +67,8 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 var dataDictionary = OrderHistoryIntegration.ConvertObjectsToDictionaryList(channelMemberData);
                 result.Orders.OrderHistories = await processHistoryDataCalculation(dataDictionary, "OrderHistory", isCommission);
             }
-            catch (Exception er)
+            catch (Exception ex)
             {
-                Exception ex = er;
                 result.Orders.OrderHistories.Add(new CalculationDetails() { Messages = new List<string>() { "Error While Processing Order History : " + ex.Message } });
                 unitOfWork.Logs.LogToDb("Error While Processing Order History", LogType.Exception, "Error Mesasge : " + ex.Message + " Stack Trace : " + ex.StackTrace, "").Wait();
             }
@@ -127,17 +124,17 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                     {
                         // Results are matched by comparing the id's string form with the
                         // dictionary value. The two must format the same way to match.
-                        List<EvaluationResult> foundRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.UpgradeHistory.UpgradeId.ToString() == singleRecord["UpgradeId"]).ToList();
+                        List<EvaluationResult> foundRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.UpgradeHistory.UpgradeId.ToString() == singleRecord["UpgradeId"]);
                         calculationDetail.evaluationResult.AddRange(foundRecordEvaluations);
                     }
                     if (instantCommissionType == "PaymentHistory" && singleRecord.ContainsKey("PaymentId"))
                     {
-                        List<EvaluationResult> foundRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.PaymentHistory.PaymentId.ToString() == singleRecord["PaymentId"]).ToList();
+                        List<EvaluationResult> foundRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.PaymentHistory.PaymentId.ToString() == singleRecord["PaymentId"]);
                         calculationDetail.evaluationResult.AddRange(foundRecordEvaluations);
                     }
                     if (instantCommissionType == "OrderHistory" && singleRecord.ContainsKey("OrderId"))
                     {
-                        List<EvaluationResult> foundRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.OrderHistory.OrderId.ToString() == singleRecord["OrderId"]).ToList();
+                        List<EvaluationResult> foundRecordEvaluations = calculationResults.FindAll(record => record.MasterDatum != null && record.MasterDatum.OrderHistory.OrderId.ToString() == singleRecord["OrderId"]);
                         calculationDetail.evaluationResult.AddRange(foundRecordEvaluations);
                     }
                     calculationDetails.Add(calculationDetail);
@@ -169,16 +166,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         channelCommissionDetails.IsSuccess = HistoriesProcessed(channelCommissionDetails);
                     }catch(Exception e)
                     {
-                        Exception ex = e;
                         // The fresh object created above is added without results, so the channel
                         // still appears in the output.
                         channelCommissionDetails.IsSuccess = false;
                     }
                     result.Add(channelCommissionDetails);
                 }
-            }catch(Exception e)
+            }catch(Exception ex)
             {
-                var ex = e;
                 throw new Exception(ex.Message);
             }
             return result;
@@ -206,7 +201,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             }
             catch (Exception e)
             {
-                throw (new Exception(e.Message));
+                throw new Exception(e.Message);
             }
         }
         public async Task<bool> ProcessDealerTargetOfRange(DateTime? startDate, DateTime? endDate, string dealerCode)
@@ -217,7 +212,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 data.Add("DealerCode", dealerCode);
                 // The single record carries only the dealer code, and the range dates are not
                 // sent.
-                var result = await ProcessDataCalculation(new List<Dictionary<string, string>>() { data }, "DealerTargetOfRange", isCommission: true);
+                await ProcessDataCalculation(new List<Dictionary<string, string>>() { data }, "DealerTargetOfRange", isCommission: true);
                 return true;
             }catch(Exception e)
             {
@@ -266,7 +261,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             var dataArr = Split(dataList.ToArray(), 20);
             foreach (var data in dataArr)
             {
-                var res = await ProcessDataCalculation(data.ToList(), type, isCommission: true);
+                await ProcessDataCalculation(data, type, isCommission: true);
                 
             }
             return true;

@@ -76,13 +76,13 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         {
             ChannelMemberPerformanc result = new ChannelMemberPerformanc();
 
-            var getChannelsStartData = DateTime.Now;
+            var getChannelsStart = DateTime.Now;
 
             var dealers = await LookupsIntegration.GetChannelMembersByCode(channelMemberCode);
 
             // The whole seconds elapsed, minutes included, and the milliseconds beyond them.
-            var getChannelsTotalDate = DateTime.Now - getChannelsStartData;
-            await unitOfWork.Logs.LogToDb("Debug Time performance GetChannelMemberByCode", LogType.Information, $"Log Time Performance pluginEndDate S:{(int)getChannelsTotalDate.TotalSeconds} MS: {getChannelsTotalDate.Milliseconds}", "");
+            var getChannelsElapsed = DateTime.Now - getChannelsStart;
+            await unitOfWork.Logs.LogToDb("Debug Time performance GetChannelMemberByCode", LogType.Information, $"Log Time Performance pluginEndDate S:{(int)getChannelsElapsed.TotalSeconds} MS: {getChannelsElapsed.Milliseconds}", "");
 
 
             // Exact, case-sensitive code match; the lookup may return other members.
@@ -103,7 +103,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 return result;
             }
 
-            var dataQueryStartData = DateTime.Now;
+            var dataQueryStart = DateTime.Now;
 
             List<EvaluationResult> dealerCommissionReport = await unitOfWork.EvaluationResults.GetCommissionReport(dateform, dateto, channelMemberCode);
 
@@ -117,7 +117,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 decimal achPercentage = dealerCommissionReport.Count / (decimal)dealer.Criterias.First().Target.Value;
 
                 // Truncated, not rounded, to three decimals: 0.33369 becomes 0.333.
-                result.AchievedPercentage = (double)((System.Math.Truncate(achPercentage * 1000) / 1000));
+                result.AchievedPercentage = (double)(Math.Truncate(achPercentage * 1000) / 1000);
                 result.NumberAchievement = dealerCommissionReport.Count;
                 result.NumberTargets = dealer.Criterias.First().Target.Value;
                 result.EarnedCommission = totalCommission;
@@ -127,8 +127,8 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 result.Message = "No records for the provided Channel Member Code";
             }
 
-            var dataQueryTotalDate = DateTime.Now - dataQueryStartData;
-            await unitOfWork.Logs.LogToDb("Debug Time performance QueryChannelMemberData", LogType.Information, $"Log Time Performance pluginEndDate S:{(int)dataQueryTotalDate.TotalSeconds} MS: {dataQueryTotalDate.Milliseconds}", "");
+            var dataQueryElapsed = DateTime.Now - dataQueryStart;
+            await unitOfWork.Logs.LogToDb("Debug Time performance QueryChannelMemberData", LogType.Information, $"Log Time Performance pluginEndDate S:{(int)dataQueryElapsed.TotalSeconds} MS: {dataQueryElapsed.Milliseconds}", "");
 
             return result;
         }

@@ -147,7 +147,7 @@ public partial class CommissionServies : ICommissionServies
 
        var failedCommissions= await GetFailedPayoutCommissionReport(dateFrom,  dateTo,  distributor,  area , regionId,  segmentId,  dealer,  requesterId);
 
-        #region New
+        #region lookups
 
         var lookups = await LookupsIntegration.GetSystemLookups();
 
@@ -474,7 +474,7 @@ public partial class CommissionServies : ICommissionServies
 
        var payoutCommissions= await GetPayoutListModal(dateFrom ,dateTo, distributor,  area,  regionId,  segmentId,  dealer,  paymentStatus,  requesterId,  cycleFrequencyId);
 
-        #region New
+        #region lookups
 
         var lookups = await LookupsIntegration.GetSystemLookups();
 
@@ -526,7 +526,7 @@ public partial class CommissionServies : ICommissionServies
 
         var totalPayoutCommissions = await GetTotalPayoutCommissions(dateFrom , dateTo,  distributor, area  ,regionId ,segmentId, dealer ,paymentStatus, requesterId, cycleFrequencyId);
 
-        #region New
+        #region lookups
 
         var lookups = await LookupsIntegration.GetSystemLookups();
 

@@ -29,8 +29,6 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 // no channel.
                 channel = (channel.HasValue && channel.Value > 0) ? channel : null;
                 dealerCode = string.IsNullOrWhiteSpace(dealerCode) ? null : dealerCode;
-                fromDate = fromDate ?? null;
-                toDate = toDate ?? null;
 
                 var requestersList = await LookupsIntegration.GetChannelMembers();
 
