@@ -38,43 +38,43 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 if (requesters != null)
                     requestersCode = requesters.Select(x => x.Code).ToList();
             }
-            var tr = await unitOfWork.PayoutTransactions.GetPayoutTransactionsInclude(dateFrom, dateTo, dealer, paymentStatus, cycleFrequencyId, filterRequesterCodes, requestersCode);
-            if (tr != null && tr.Count > 0)
+            var payoutTransactions = await unitOfWork.PayoutTransactions.GetPayoutTransactionsInclude(dateFrom, dateTo, dealer, paymentStatus, cycleFrequencyId, filterRequesterCodes, requestersCode);
+            if (payoutTransactions != null && payoutTransactions.Count > 0)
             {
-                var schemasIds = tr.ToList().Select(p => p.SchemaID).ToList();
-                var groupBy = tr.GroupBy(p => p.DealerCode);
+                var schemasIds = payoutTransactions.ToList().Select(p => p.SchemaID).ToList();
+                var groupBy = payoutTransactions.GroupBy(p => p.DealerCode);
                 var schemas = await unitOfWork.Schemas.ListAllAsync(p => schemasIds.Contains(p.ID));
 
                 foreach (var item in groupBy)
-                    foreach (var carr in item.ToList())
+                    foreach (var payoutTransaction in item.ToList())
                     {
                         // A transaction with no SchemaID has no loaded schema and is left out.
-                        var schema = schemas.ToList().FirstOrDefault(p => (p.ID == carr.SchemaID));
+                        var schema = schemas.FirstOrDefault(p => p.ID == payoutTransaction.SchemaID);
                         // The requester filter matches the requesterId as a whole number in the
                         // schema query, so requesterId 1 does not match 11 or 21. A requesterId
                         // of 0 keeps every schema.
                         if (schema != null && (QueryNamesRequester(schema.Query, requesterId) || requesterId == 0))
                         {
 
-                            var nc = new PayoutCommissionReport();
+                            var row = new PayoutCommissionReport();
                             // Amounts are formatted with three decimals, e.g. 12.5 becomes
                             // "12.500".
-                            nc.Amount = string.Format("{0:0.000}", carr.Amount);
-                            nc.GrossAmount = string.Format("{0:0.000}", carr.GrossAmount);
-                            nc.Cycle = carr.CommissionTransaction.Cycle.ID.ToString();
-                            nc.Schema = schema.Name;
+                            row.Amount = string.Format("{0:0.000}", payoutTransaction.Amount);
+                            row.GrossAmount = string.Format("{0:0.000}", payoutTransaction.GrossAmount);
+                            row.Cycle = payoutTransaction.CommissionTransaction.Cycle.ID.ToString();
+                            row.Schema = schema.Name;
                             // The cast throws when RunDateTime has no value.
-                            nc.CycleDate = (DateTime)carr.CommissionTransaction.RunDateTime;
-                            nc.Dealer = carr.DealerCode;
-                            nc.Status = ((Common.DataContract.PaymentStatusEnum)carr.PaymentStatusId).ToString();
+                            row.CycleDate = (DateTime)payoutTransaction.CommissionTransaction.RunDateTime;
+                            row.Dealer = payoutTransaction.DealerCode;
+                            row.Status = ((Common.DataContract.PaymentStatusEnum)payoutTransaction.PaymentStatusId).ToString();
                             // CommissionMeritedClassId is a comma-separated list of requester ids;
                             // each is parsed with int.Parse, so a blank or non-numeric entry
                             // throws and fails the whole report. Underscores in the enum names
                             // become spaces, e.g. "1,2" turns into two names joined by ", ".
-                            nc.DistributionChannel = string.Join(", ", schema.CommissionMeritedClassId.Split(',').Select(c => ((Common.DataContract.Requester)int.Parse(c)).ToString().Replace("_", " ")));
-                            nc.PaidAs = schema.PaymentMethod != null ? ((Common.DataContract.PaymentMethod)schema.PaymentMethod).ToString() : "";
-                            nc.PaymentDate = carr.LastUpdateDate;
-                            transactions.Add(nc);
+                            row.DistributionChannel = string.Join(", ", schema.CommissionMeritedClassId.Split(',').Select(c => ((Common.DataContract.Requester)int.Parse(c)).ToString().Replace("_", " ")));
+                            row.PaidAs = schema.PaymentMethod != null ? ((Common.DataContract.PaymentMethod)schema.PaymentMethod).ToString() : "";
+                            row.PaymentDate = payoutTransaction.LastUpdateDate;
+                            transactions.Add(row);
                         }
                     }
             }
@@ -99,30 +99,30 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 if (requesters != null)
                     requestersCode = requesters.Select(x => x.Code).ToList();
             }
-            var tr = await unitOfWork.PayoutTransactions.GetPayoutTransactionsInclude(dateFrom, dateTo, dealer, paymentStatus, cycleFrequencyId, filterRequesterCodes, requestersCode);
-            if (tr != null && tr.Count > 0)
+            var payoutTransactions = await unitOfWork.PayoutTransactions.GetPayoutTransactionsInclude(dateFrom, dateTo, dealer, paymentStatus, cycleFrequencyId, filterRequesterCodes, requestersCode);
+            if (payoutTransactions != null && payoutTransactions.Count > 0)
             {
-                var schemasIds = tr.ToList().Select(p => p.SchemaID).ToList();
-                var groupBy = tr.GroupBy(p => p.DealerCode);
+                var schemasIds = payoutTransactions.ToList().Select(p => p.SchemaID).ToList();
+                var groupBy = payoutTransactions.GroupBy(p => p.DealerCode);
                 var schemas = await unitOfWork.Schemas.ListAllAsync(p => schemasIds.Contains(p.ID));
                 foreach (var item in groupBy)
-                    foreach (var carr in item.ToList())
+                    foreach (var payoutTransaction in item.ToList())
                     {
-                        var schema = schemas.ToList().FirstOrDefault(p => (p.ID == carr.SchemaID));
+                        var schema = schemas.FirstOrDefault(p => p.ID == payoutTransaction.SchemaID);
                         if (schema != null && (QueryNamesRequester(schema.Query, requesterId) || requesterId == 0))
                         {
-                            var statusId = carr.PaymentStatusId;
+                            var statusId = payoutTransaction.PaymentStatusId;
                             var status =
- ((Common.DataContract.PaymentStatusEnum)carr.PaymentStatusId).ToString();
-                            var amount = carr.Amount;
+ ((Common.DataContract.PaymentStatusEnum)payoutTransaction.PaymentStatusId).ToString();
+                            var amount = payoutTransaction.Amount;
                             // Entries are keyed by the status name, so each status appears only
                             // once; the first transaction seen for a status creates its entry and
                             // the later ones add to its Total.
-                            int r = transactions.FindIndex(r => r.Status == status);
-                            if (r >= 0)
+                            int index = transactions.FindIndex(t => t.Status == status);
+                            if (index >= 0)
                             {
-                                var summ = transactions.ElementAt(r);
-                                summ.Total = summ.Total + amount;
+                                var entry = transactions.ElementAt(index);
+                                entry.Total = entry.Total + amount;
                             }
                             else
                             {

@@ -176,14 +176,14 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         public async Task<List<FailedPayoutCommissionReport>> GetFailedPayoutCommissionReport(DateTime? dateFrom, DateTime? dateTo, string distributor , string area , int regionId , int segmentId, string dealer , int requesterId)
         {
             List<FailedPayoutCommissionReport> failedPayoutCommissionReportList = new List<FailedPayoutCommissionReport>();
-            FailedPayoutCommissionReport temp;
+            FailedPayoutCommissionReport row;
             // The end date is stretched to the last millisecond of that day, so a date-only toDate
             // includes the whole day. For example, 10 March 00:00 becomes 10 March 23:59:59.999.
             if (dateTo.HasValue)
                 dateTo = dateTo.Value.AddDays(1).AddMilliseconds(-1);
             List<RequesterDto> requesterDetails = new List<RequesterDto>();
             List<string> dealers = new List<string>();
-            bool isRequesterSearch = !string.IsNullOrWhiteSpace(dealer) || !string.IsNullOrWhiteSpace(distributor) || area != "0" || regionId > 0 || segmentId > 0 ? true : false;
+            bool isRequesterSearch = !string.IsNullOrWhiteSpace(dealer) || !string.IsNullOrWhiteSpace(distributor) || area != "0" || regionId > 0 || segmentId > 0;
             if (isRequesterSearch)
             {
                 requesterDetails = await LookupsIntegration.GetRequesterDetailsWithFilter(dealer,distributor,area,regionId,segmentId);
@@ -210,7 +210,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 {
                     var paymentMethodEnum = (PaymentMethod)schema.PaymentMethod.Value;
                     // Amounts are formatted to three decimals, for example 12.5 gives "12.500".
-                    temp = new FailedPayoutCommissionReport()
+                    row = new FailedPayoutCommissionReport()
                     {
                         PayoutTransactionID = transaction.ID,
                         Amount = string.Format("{0:0.000}", transaction.Amount),
@@ -225,7 +225,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                         PaidAs = $"{paymentMethodEnum.ToString()}{(paymentMethodEnum == PaymentMethod.BankTransfer ? "-" : string.Empty)}",
                         PaymentDate=transaction.LastUpdateDate
                     };
-                    failedPayoutCommissionReportList.Add(temp);
+                    failedPayoutCommissionReportList.Add(row);
                 }
             }
             return failedPayoutCommissionReportList;
