@@ -97,7 +97,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
             {
                 // The service receives a copy of the input list. The original list is still used
                 // below to match results back to records.
-                var listD = new List<Dictionary<string, string>>(data);
+                var dataCopy = new List<Dictionary<string, string>>(data);
                 // The base address of the calculation service comes only from this environment
                 // variable. When it is unset or empty, the call fails before anything is logged.
                 string url = Environment.GetEnvironmentVariable("ExtendedServicesURL");
@@ -112,7 +112,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
                 unitOfWork.Logs.LogToDb(
                     "calculate commission", LogType.EntryPoint, 0, 0, $"Calculating {methodName} , for:{par}"
                     );
-                var calculationResults = await RESTAPIWrapper.Call<List<EvaluationResult>>(url, methodName, par: par, data: listD);
+                var calculationResults = await RESTAPIWrapper.Call<List<EvaluationResult>>(url, methodName, par: par, data: dataCopy);
                 var calculationDetails = new List<CalculationDetails>();
                 // Every input record gets exactly one CalculationDetails, even when the service
                 // returned nothing for it. In that case evaluationResult stays empty.
