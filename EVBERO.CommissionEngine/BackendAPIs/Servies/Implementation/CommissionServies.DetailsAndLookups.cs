@@ -389,7 +389,7 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
 
         public async Task<List<DealerGeneralReportItem>> GetDealerGeneralReport(int? channel, string dealerCode, DateTime? fromDate, DateTime? toDate)
         {
-            return await GetReportForCommissionCalculation(channel, dealerCode, fromDate, toDate); ;
+            return await GetReportForCommissionCalculation(channel, dealerCode, fromDate, toDate);
         }
 
     }

@@ -77,18 +77,9 @@ namespace EVBERO.CommissionEngine.BackendAPIs.Servies.Implementation
         private async Task<List<CalculationDetails>> processHistoryDataCalculation(List<Dictionary<string, string>> dataList, string instantCommissionType, bool isCommission = false)
         {
             var result = new List<CalculationDetails>();
-            List<CalculationDetails> calculationDetails = new List<CalculationDetails>();
-            try
-            {
-                // If this call throws, the caller reports and logs the failure under its history
-                // kind.
-                calculationDetails = await ProcessDataCalculation(dataList, instantCommissionType, isCommission);
-                result.AddRange(calculationDetails);
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            // If this call throws, the caller reports and logs the failure under its history kind.
+            List<CalculationDetails> calculationDetails = await ProcessDataCalculation(dataList, instantCommissionType, isCommission);
+            result.AddRange(calculationDetails);
             return result;
         }
         private async Task<List<CalculationDetails>> ProcessDataCalculation(List<Dictionary<string, string>> data, string instantCommissionType, bool isCommission = false)
